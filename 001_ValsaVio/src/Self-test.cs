@@ -378,8 +378,8 @@ internal static class SelfTest
         var richFields = ScanReader.Parse(arbitrageSaved.Replace("[\"full\"]",
             "[\"evidenceVersion\"]=1,[\"listingExtras\"]=\"1,0;0,0\",[\"linkDictionary\"]=\"\",[\"receivedAt\"]=1791151199,[\"full\"]"))
             .ToList();
-        Check(richFields.Count == 1 && richFields[0].Serialized.Contains("listingExtras") &&
-              richFields[0].Serialized.Contains("receivedAt"),
+        Check(richFields.Count == 1 && richFields[0].Scan.Contains("listingExtras") &&
+              richFields[0].Scan.Contains("receivedAt"),
             "preserve scan evidence verbatim");
         var snapshots = ScanReader.Parse(arbitrageSaved).ToList();
         Check(snapshots.Count == 1, "one snapshot extraction");
@@ -420,9 +420,9 @@ internal static class SelfTest
                     "downloaded addon matches shared release source: " + pluginFile);
         // Regression: private profile name/budget must never join a public auction scan.
         Check(ScanReader.Parse(arbitrageSaved + "\nMeltaToTradeDB={characters={plan={title=\"私人计划\",budget=500}}}")
-            .Single().Serialized == snapshots[0].Serialized, "private plans excluded from scan upload");
+            .Single().Scan == snapshots[0].Scan, "private plans excluded from scan upload");
         Check(ScanReader.Parse(arbitrageSaved + "\nMeltaToLedgerDB={characters={records={{kind=\"sale\",total=21827,fee=1091,depositReturned=139}}}}")
-            .Single().Serialized == snapshots[0].Serialized, "private ledger excluded from public upload");
+            .Single().Scan == snapshots[0].Scan, "private ledger excluded from public upload");
         Check(Assets.Plugin("MeltaToLedger.lua").Contains("MeltaToLedgerDB") &&
               Assets.Plugin("MELTATO.toc").Contains("MeltaToLedgerDB"), "private ledger module and saved variable bundled");
         string testState = Path.Combine(AppContext.BaseDirectory, "test-state-" + Guid.NewGuid().ToString("N"));
@@ -609,7 +609,7 @@ internal static class SelfTest
             var preferences = new Preferences { Consent = true };
             var transfer = snapshots[0].Transfer;
             preferences.Transfers.Add(transfer);
-            File.WriteAllText(transfer.PayloadFile, snapshots[0].Serialized);
+            File.WriteAllText(transfer.PayloadFile, snapshots[0].Scan);
             LocalStore.Save(preferences);
             Check(LocalStore.Load().Transfers.Count == 1 && File.Exists(transfer.PayloadFile), "persistent offline queue");
 
@@ -738,7 +738,7 @@ internal static class SelfTest
                 body = Reject ? "{\"detail\":\"unknown market\"}" : "{\"inserted\":true,\"snapshot_id\":1}";
             }
             if (Busy && request.Method == HttpMethod.Post)
-                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.TooManyRequests)
+                return Task.FromResult(new HttpResponseMessage((HttpStatusCode)429)
                 {
                     Content = new StringContent("{\"detail\":\"服务器暂忙\"}"),
                     Headers = { RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.FromSeconds(10)) }

@@ -23,7 +23,7 @@ static class Program{[STAThread]static void Main(string[] args){
   var samples=new System.Diagnostics.Stopwatch();samples.Start();
   var latest=ScanReader.Parse(File.ReadAllText(args[1],Encoding.UTF8)).OrderByDescending(v=>v.Transfer.Timestamp).FirstOrDefault();
   if(latest.Transfer==null)throw new InvalidDataException("本地文件中没有扫描记录");
-  var v2=ScanSummaryV2.Build(latest.Search);File.WriteAllText(args[2],v2,new UTF8Encoding(false));samples.Stop();
+  var v2=ScanSummaryV2.Build(latest.Scan);File.WriteAllText(args[2],v2,new UTF8Encoding(false));samples.Stop();
   using var doc=JsonDocument.Parse(v2);
   File.WriteAllText(args[2]+".stats",JsonSerializer.Serialize(new{raw=Encoding.UTF8.GetByteCount(v2),ms=samples.Elapsed.TotalMilliseconds,lc=doc.RootElement.GetProperty("lc").GetInt32(),ic=doc.RootElement.GetProperty("ic").GetInt32()}),new UTF8Encoding(false));
   return;

@@ -91,10 +91,10 @@ sealed class MainForm : Form
   // Sync status
   var stateRow=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,Margin=new(0,0,0,14)};
   stateRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));stateRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));
-  var stateCard=new Card{Dock=DockStyle.Fill,Margin=new(0,0,7,0)},downloadCard=new Card{Dock=DockStyle.Fill,Margin=new(7,0,0,0)};
+  Card stateCard=new Card{Dock=DockStyle.Fill,Margin=new(0,0,7,0)},downloadCard=new Card{Dock=DockStyle.Fill,Margin=new(7,0,0,0)};
   Caption(stateCard,"↑","上传扫描","游戏插件 → 网站","扫描拍卖行并上传服务器，获取最新拍卖行分析数据。");
   Caption(downloadCard,"↓","下载数据","网站 → 游戏插件","获取网站数据，补充行情与插件基础资料。");
-  var uploadPanel=AddStatusPanel(stateCard),downloadPanel=AddStatusPanel(downloadCard);
+  StatusPanel uploadPanel=AddStatusPanel(stateCard),downloadPanel=AddStatusPanel(downloadCard);
   stateCard.Resize+=(_,_)=>uploadPanel.Width=Math.Max(100,stateCard.ClientSize.Width-32);
   downloadCard.Resize+=(_,_)=>downloadPanel.Width=Math.Max(100,downloadCard.ClientSize.Width-32);
   status.SetBounds(16,8,440,44);status.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;status.Font=Theme.Font(11,FontStyle.Bold);
@@ -389,7 +389,7 @@ sealed class MainForm : Form
  }
  void ChooseFolder()
  {
-  using var picker=new FolderBrowserDialog{Description="选择游戏的 Interface\\AddOns 文件夹，助手会在其中安装 MELTATO。",UseDescriptionForTitle=true};
+  using var picker=new FolderBrowserDialog{Description="选择游戏的 Interface\\AddOns 文件夹，助手会在其中安装 MELTATO。"};
   if(folderSelect.SelectedItem is string folder && Directory.Exists(Games.AddonDirectory(folder)))picker.SelectedPath=Games.AddonDirectory(folder);
   if(picker.ShowDialog(this)!=DialogResult.OK)return;
   try{SelectChosenFolder(Games.ClientFromAddons(picker.SelectedPath));}
@@ -452,7 +452,7 @@ sealed class MainForm : Form
     programUpdateFound=latest!=null;
     updateButton.Text=latest==null?engine.PluginUpdateAvailable?"插件可更新，点击安装":"检查更新":"发现新版，点击更新";
     updateButton.Invalidate();
-    if(latest==null||!SoftwareUpdate.ShouldPrompt(settings,latest.version))return;
+    if(latest==null||!SoftwareUpdate.ShouldPrompt(settings,latest.version,manual))return;
    }
    await SoftwareUpdate.RunDialog(settings,async()=>
    {

@@ -131,7 +131,7 @@ static class UploadPreflightTests
                 SmallMetadata = text.Length < 4096 && !text.Contains("2589:20") && !text.Contains("\"data\"");
                 if (mode == "network") throw new HttpRequestException("optional check unavailable");
                 if (mode == "unsupported") return Reply("{}", HttpStatusCode.NotFound);
-                if (mode == "busy") return Reply("{}", HttpStatusCode.TooManyRequests);
+                if (mode == "busy") return Reply("{}", (HttpStatusCode)429);
                 if (mode == "503") return Reply("{}", HttpStatusCode.ServiceUnavailable);
                 if (mode == "malformed") return Reply("{broken");
                 if (mode == "wait") return Reply("{\"action\":\"wait\",\"retry_after\":15}");

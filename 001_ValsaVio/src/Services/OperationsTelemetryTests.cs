@@ -29,7 +29,7 @@ internal static class OperationsTelemetryTests
                 var kind = data.RootElement.GetProperty("kind").GetString()!;
                 Kinds.Add(kind);
                 if (data.RootElement.GetProperty("account_token").GetString() != "fixture-account") throw new Exception("account snapshot lost");
-                if (kind == "first_start" && failFirst) { failFirst = false; return new HttpResponseMessage(HttpStatusCode.TooManyRequests); }
+                if (kind == "first_start" && failFirst) { failFirst = false; return new HttpResponseMessage((HttpStatusCode)429); }
             }
             return new HttpResponseMessage(HttpStatusCode.OK);
         }

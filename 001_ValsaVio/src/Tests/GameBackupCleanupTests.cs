@@ -86,7 +86,7 @@ internal static class GameBackupCleanupTests {
             var normalRight = file(BackupPath("linked", "20261002-120000-000-22222222222222222222222222222222", "SavedVariables/A/MELTATO.lua"), "pending");
             var outside = file("outside/never-delete.lua", "outside-data");
             var link = Path.Combine(scratch, BackupPath("linked", "20261003-120000-000-33333333333333333333333333333333", "previous-MELTATO"));
-            Directory.CreateDirectory(Path.GetDirectoryName(link)!); Directory.CreateSymbolicLink(link, Path.GetDirectoryName(outside)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(link)!); System.Diagnostics.Process.Start("ln", $"-s \"{Path.GetDirectoryName(outside)}\" \"{link}\"")!.WaitForExit();
             var linkRejected = false;
             try { GameBackupCleanup.Clean(Path.Combine(scratch, "linked")); } catch (IOException) { linkRejected = true; }
             finally { Directory.Delete(link); }

@@ -33,7 +33,7 @@ namespace GarsaNia
             string redirect = "";
             for (var attempt = 0; attempt < 5; attempt++)
             {
-                using var port = new TcpListener(IPAddress.Loopback, 0);
+                var port = new TcpListener(IPAddress.Loopback, 0);
                 port.Start();
                 var number = ((IPEndPoint)port.LocalEndpoint).Port;
                 port.Stop();

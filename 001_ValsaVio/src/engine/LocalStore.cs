@@ -5,7 +5,7 @@ namespace GarsaNia;
 internal static class LocalStore {
     private static long saveSequence,writtenSequence;private static readonly object saveLock=new();
     internal static string Root=Path.Combine(InstallRoot,"data");
-    internal static string InstallRoot=>InstallFiles.RootForExecutable(Environment.ProcessPath);
+    internal static string InstallRoot=>InstallFiles.RootForExecutable(System.Reflection.Assembly.GetEntryAssembly()!.Location);
     internal static string StartupExecutable=>Path.Combine(InstallRoot,"ValsaVio.exe");
     internal static bool AutoStartEnabled{get{using var key=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");return string.Equals(key?.GetValue("GarsaNiaAssistant") as string,"\""+StartupExecutable+"\" --tray",StringComparison.OrdinalIgnoreCase);}}
     internal static string Queue=>Path.Combine(Root,"queue");
@@ -34,6 +34,7 @@ internal static class LocalStore {
         Save(value);
         return value;
     }
+    internal static void Save(string relative,byte[] bytes){var file=InstallFiles.Child(Root,relative);Directory.CreateDirectory(Path.GetDirectoryName(file)!);InstallFiles.NoLinks(file+".tmp");File.WriteAllBytes(file+".tmp",bytes);File.Move(file+".tmp",file,true);}
     internal static void Save(Preferences preferences){
         Games.ForgetOtherFolders(preferences);
         var seq=Interlocked.Increment(ref saveSequence);

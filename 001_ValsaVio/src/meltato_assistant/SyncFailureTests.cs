@@ -118,7 +118,7 @@ internal static class SyncFailureTests {
         public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
         public override long Length => throw new NotSupportedException();
         public override long Position { get => 0; set => throw new NotSupportedException(); }
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default) {
+        public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken token) {
             await Task.Delay(Timeout.Infinite, token);
             return 0;
         }

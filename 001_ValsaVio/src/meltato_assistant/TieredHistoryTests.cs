@@ -17,9 +17,9 @@ internal static class TieredHistoryTests {
         var unsubscribed = DeskHistory.ToLua(Payload("43"), request with { Items = "43" });
         var pruned = TieredDeskHistory.Retain(lua, unsubscribed, now);
         check(!pruned.Contains("[42]=") && pruned.Contains("[43]="), "unsubscribe removes old history without growing the local cache");
-        foreach (var bad in new[] { json.Replace("\"version\":2", "\"version\":3", StringComparison.Ordinal),
-            json.Replace("forever.rppvp.horde.tw", "forever.rppvp.horde.kr", StringComparison.Ordinal),
-            json.Replace("999999999999", "-1", StringComparison.Ordinal) }) {
+        foreach (var bad in new[] { json.Replace("\"version\":2", "\"version\":3"),
+            json.Replace("forever.rppvp.horde.tw", "forever.rppvp.horde.kr"),
+            json.Replace("999999999999", "-1") }) {
             var rejected = false; try { DeskHistory.ToLua(bad, request); } catch (Exception e) when (e is InvalidDataException or JsonException) { rejected = true; }
             check(rejected, "invalid tiered identity/version/numbers rejected");
         }

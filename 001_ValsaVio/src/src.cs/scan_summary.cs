@@ -77,7 +77,7 @@ static class ScanSummary {
     }
     internal static ScanSummaryDocument BuildLatest(string savedVariables) {
         (Transfer transfer, string content) scan = ScanReader.Parse(savedVariables)
-            .OrderByDescending(v => v.transfer.Timestamp).FirstOrDefault();
+            .OrderByDescending(v => v.Transfer.Timestamp).FirstOrDefault();
         if (scan.transfer is null) throw new InvalidDataException("本地文件中没有扫描记录");
         return Build(scan.content);
     }

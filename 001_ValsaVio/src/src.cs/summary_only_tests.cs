@@ -30,7 +30,7 @@ static class ScanSummaryOnlyTests {
                     "missing ss2 capability falls back to the legacy raw path");
             }
             Transfer rejected = Transfer();
-            using (var server = new Server(capability: true, summary: System.Net.HttpStatusCode.UnprocessableEntity, direct: true)) {
+            using (var server = new Server(capability: true, summary: (System.Net.HttpStatusCode)422, direct: true)) {
                 var preferences = new Preferences() { Consent = true, Credential = LocalStore.Protect("test-only") };
                 preferences.Transfers = [rejected];
                 using var engine = new SyncEngine(preferences, server, null, "auto");
@@ -57,7 +57,7 @@ static class ScanSummaryOnlyTests {
         }
     }
     static Transfer Transfer() {
-        Transfer transfer = ScanReader.Parse(Source).Single().transfer;
+        Transfer transfer = ScanReader.Parse(Source).Single().Transfer;
         File.WriteAllText(transfer.PayloadFile, Source);
         return transfer;
     }

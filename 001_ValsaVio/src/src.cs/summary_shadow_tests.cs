@@ -43,7 +43,7 @@ static class ScanSummaryShadowTests {
         }
     }
     static Transfer Transfer() {
-        Transfer transfer = ScanReader.Parse(Source).Single().transfer;
+        Transfer transfer = ScanReader.Parse(Source).Single().Transfer;
         File.WriteAllText(transfer.PayloadFile, Source);
         return transfer;
     }
@@ -68,7 +68,7 @@ static class ScanSummaryShadowTests {
                 SummaryBody = await request.Content!.ReadAsStringAsync(token);
                 using System.Text.Json.JsonDocument body = System.Text.Json.JsonDocument.Parse(SummaryBody);
                 SummaryQueueId = body.RootElement.GetProperty("queue_id").GetString() ?? "";
-                return Reply(summaryRejected ? "{\"detail\":\"summary mismatch\"}" : "{\"inserted\":true}", summaryRejected ? System.Net.HttpStatusCode.UnprocessableEntity : System.Net.HttpStatusCode.OK);
+                return Reply(summaryRejected ? "{\"detail\":\"summary mismatch\"}" : "{\"inserted\":true}", summaryRejected ? (System.Net.HttpStatusCode)422 : System.Net.HttpStatusCode.OK);
             }
             if (path.StartsWith("/api/contributions/queue/")) return Reply("{\"inserted\":true}");
             if (path == "/api/contributions/scans") return directAccepted ? Reply("{\"inserted\":true}") : Reply(System.Text.Json.JsonSerializer.Serialize(new { inserted = true, queue_id = new string('a', 64) }), System.Net.HttpStatusCode.Accepted);

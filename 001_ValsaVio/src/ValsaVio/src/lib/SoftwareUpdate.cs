@@ -16,7 +16,7 @@ internal static class SoftwareUpdate {
     /// <summary>Show the update window in a separate process started from a private copy.</summary>
     internal static async Task RunDialog(Preferences settings, Func<Task<string>> checkPlugin) {
         await StorageMaintenance.CompleteBeforeUpdate();
-        string executable = Environment.ProcessPath ?? throw new IOException("无法确定同步器位置");
+        string executable = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? throw new IOException("无法确定同步器位置");
         string root = InstallFiles.RootForExecutable(executable);
         if (!InstallFiles.Installed(root)) throw new IOException("请先运行安装包安装咕咕赚钱助手同步器。");
         string updates = InstallFiles.Child(LocalStore.Root, "updates");
@@ -31,7 +31,7 @@ internal static class SoftwareUpdate {
             string copy = InstallFiles.Child(session, "ValsaVio.exe");
             File.Copy(Path.Combine(root, "ValsaVio.exe"), copy);
             string pipeName = "GarsaNia.UpdateHost." + Guid.NewGuid().ToString("N");
-            using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+            using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             var load = new ProcessStartInfo(copy) { UseShellExecute = false };
             foreach (string argument in new[] { "--update-dialog", executable, Environment.ProcessId.ToString(), Channel, VersionNumber, pipeName })
                 load.ArgumentList.Add(argument);
@@ -104,7 +104,7 @@ internal static class SoftwareUpdate {
     }
 
     internal static void Launch(string path) {
-        string current = Environment.ProcessPath ?? throw new InvalidDataException("无法确定安装路径");
+        string current = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? throw new InvalidDataException("无法确定安装路径");
         var start = new ProcessStartInfo(path) { UseShellExecute = false };
         foreach (string argument in new[] { "--apply-update", Environment.ProcessId.ToString(), current }) start.ArgumentList.Add(argument);
         if (Process.Start(start) == null) throw new IOException("无法启动更新程序");
@@ -112,7 +112,7 @@ internal static class SoftwareUpdate {
     internal static bool Apply(string[] args) {
         if (args.Length == 0 || args[0] != "--apply-update") return false;
         if (args.Length != 3 || !int.TryParse(args[1], out int owner)) throw new InvalidDataException("更新参数无效");
-        string updater = Path.GetFullPath(Environment.ProcessPath!), target = Path.GetFullPath(args[2]);
+        string updater = Path.GetFullPath(System.Reflection.Assembly.GetEntryAssembly()!.Location), target = Path.GetFullPath(args[2]);
         string updates = Path.GetFullPath(Path.Combine(LocalStore.Root, "updates")) + Path.DirectorySeparatorChar;
         if (!updater.StartsWith(updates, StringComparison.OrdinalIgnoreCase) || updater.Equals(target, StringComparison.OrdinalIgnoreCase) || !target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || !File.Exists(target)) throw new InvalidDataException("更新路径无效");
         string mutexName = "Local\\GarsaNia.Update." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(target.ToUpperInvariant())));

@@ -65,7 +65,7 @@ internal static class StorageMaintenance {
         if (!Directory.Exists(data)) return;
         StorageBudget.TrimLogs(data);
         foreach (var rel in new[] { "ValsaVio.exe", "runtime/ValsaVio.exe" }) {
-            var active = InstallFiles.Child(install, rel), old = InstallFiles.Child(install, rel + ".previous");
+            string active = InstallFiles.Child(install, rel), old = InstallFiles.Child(install, rel + ".previous");
             if (File.Exists(active) && File.Exists(old)) File.Delete(old);
         }
         var app = InstallFiles.Child(install, "install");
@@ -266,7 +266,7 @@ internal static class StorageMaintenanceTests {
             } finally { LocalStore.Root = localRoot; }
             var outside = Write("outside/keep.txt", "safe");
             var link = Path.Combine(root, "data/updates/lite");
-            Directory.CreateSymbolicLink(link, Path.Combine(root, "outside"));
+            System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(root, "outside")}\" \"{link}\"")!.WaitForExit();
             var rejectedLink = false;
             try { StorageMaintenance.Clean(Path.Combine(root, "data"), root, new Version("0.3.15")); } catch (IOException) { rejectedLink = true; }
             Directory.Delete(link);
