@@ -1,0 +1,3 @@
+-- Stand-in for the MELTATO website loot rules module.
+local _, G = ...
+G.disenchant = G.disenchant or {}
