@@ -9,9 +9,9 @@ internal static class ReferencePriceTests
     {
         string Pack(string market, long time, int price) => JsonSerializer.Serialize(new
         {
-            schemaVersion = 1,
-            generatedAt = time,
-            items = new Dictionary<string, object?> { [market] = new { generatedAt = time, entries = new Dictionary<string, int[]> { ["123"] = [price, 7] } } }
+            version = 1,
+            generated_at = time,
+            markets = new Dictionary<string, object?> { [market] = new { as_of = time, generated_at = time, items = new Dictionary<string, int[]> { ["123"] = [price, 7] } } }
         });
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         string recent = WebMarketPrices.ToLua(Pack("forever.normal.horde.cn", now - 7776000, 100));
@@ -43,7 +43,7 @@ internal static class ReferencePriceTests
         foreach (string market in markets)
         {
             var entries = Enumerable.Range(1, 10_000).ToDictionary(i => i.ToString(), i => new[] { i, 7 });
-            string text = JsonSerializer.Serialize(new { schemaVersion = 1, generatedAt = now, items = new Dictionary<string, object?> { [market] = new { generatedAt = now, entries } } });
+            string text = JsonSerializer.Serialize(new { version = 1, generated_at = now, markets = new Dictionary<string, object?> { [market] = new { as_of = now, generated_at = now, items = entries } } });
             many = WebMarketPrices.Merge(many, text);
         }
         check(markets.All(type => many.Contains(type)) && System.Text.RegularExpressions.Regex.Matches(many, "\\[\\d+\\]=\\{").Count == 60_000, "six reference markets retain ten thousand item prices each");
