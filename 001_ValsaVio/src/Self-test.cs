@@ -680,7 +680,7 @@ internal static class SelfTest
                 using (var receiptServer = new FakeServer())
                 {
                     receiptServer.ReceiptBody = System.Text.Json.JsonSerializer.Serialize(new {
-                        receipts = new[] { new { contribution_id = receiptTransfer.Id, accepted_at = 300, snapshot_id = 1, market = "receipt" } }
+                        receipts = new[] { new { transfer_id = receiptTransfer.Id, accepted_at = 300, snapshot_id = 1, market = "receipt" } }
                     });
                     using var receiptEngine = new SyncEngine(receiptPreferences, receiptServer);
                     receiptEngine.Tick(false).GetAwaiter().GetResult();

@@ -54,6 +54,7 @@ internal static class LocalStore {
             Directory.CreateDirectory(InstallFiles.Child(root,"queue"));
             var file=InstallFiles.Child(root,"settings.json");
             InstallFiles.NoLinks(file+".tmp");
+            if(File.Exists(file))using(new FileStream(file,FileMode.Open,FileAccess.ReadWrite,FileShare.None)){}// a rename under Mono ignores a file held open elsewhere
             File.WriteAllText(file+".tmp",json,System.Text.Encoding.UTF8);File.Move(file+".tmp",file,true);
             writtenSequence=seq;
         }
