@@ -18,7 +18,6 @@ sealed partial class SyncEngine
   var failed=settings.ReferenceUpdates.Values.FirstOrDefault(u=>u.LastError.Length>0);
   return failed!=null?"参考价更新待重试："+failed.LastError+"，保留上次数据，自动重试":settings.ReferenceUpdates.Count>0?pricesUpdated>0?$"已更新 {pricesUpdated} 个市场参考价，其余后台准备中":"扫描已确认，等待更新该市场参考价":
    priceNote.Length>0?priceNote:settings.LastPricesAt>0?"参考价已更新":"上传确认后更新参考价";}}
- static long Now=>DateTimeOffset.UtcNow.ToUnixTimeSeconds();
  // Called at the end of every Tick.
  async Task Download(bool force)
  {
