@@ -8,9 +8,9 @@ namespace GarsaNia;
 // is merged without holes, within a 96 MiB budget.
 internal static class HistoryRetention {
     internal const int Budget = 100663296;
-    private static readonly string[] Sections = ["markets", "intraday", "daily", "trend_samples", "trend_daily"];
+    internal static readonly string[] Sections = ["markets", "intraday", "daily", "trend_samples", "trend_daily"];
 
-    private static int Close(string text, int start) {
+    internal static int Close(string text, int start) {
         var depth = 0;
         for (var i = start; i < text.Length; i++) {
             if (text[i] == '{') depth++;

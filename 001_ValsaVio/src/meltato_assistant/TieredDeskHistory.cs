@@ -98,5 +98,5 @@ internal static class TieredDeskHistory {
         return text;
     }
 
-    private static string Compact(string value) => Regex.Replace(Regex.Replace(value, "(?m)^--[^\\r\\n]*", ""), @"\s+", "");
+    internal static string Compact(string value) => Regex.Replace(Regex.Replace(value, "(?m)^--[^\\r\\n]*", ""), @"\s+", "");
 }
