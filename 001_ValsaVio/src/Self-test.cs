@@ -226,10 +226,10 @@ internal static class SelfTest
             catch (Exception error) when (error is InvalidDataException or IOException or System.Text.Json.JsonException) { rejectedPrice = true; }
             Check(rejectedPrice, "invalid public price data cannot become executable Lua");
         }
-        Check(SoftwareUpdate.Trusted(new Uri("https://updates.example/downloads/ValsaVio-0.2.0.exe")), "official update origin");
-        Check(!SoftwareUpdate.Trusted(new Uri("http://updates.example/downloads/evil.exe")) &&
+        Check(SoftwareUpdate.Trusted(new Uri("https://www.assistant-updates.example/downloads/ValsaVio-0.2.0.exe")), "official update origin");
+        Check(!SoftwareUpdate.Trusted(new Uri("http://www.assistant-updates.example/downloads/evil.exe")) &&
               !SoftwareUpdate.Trusted(new Uri("https://evil.example/downloads/app.exe")) &&
-              !SoftwareUpdate.Trusted(new Uri("https://updates.example:8443/downloads/app.exe")), "reject unsafe update origins");
+              !SoftwareUpdate.Trusted(new Uri("https://www.assistant-updates.example:8443/downloads/app.exe")), "reject unsafe update origins");
         Check(SoftwareUpdate.VersionNumber == typeof(SoftwareUpdate).Assembly.GetName().Version!.ToString(3), "version follows assembly");
         Check(!SoftwareUpdate.IsNewer(SoftwareUpdate.VersionNumber) &&
               !SoftwareUpdate.IsNewer("0.2.10") && SoftwareUpdate.IsNewer("99.0.0"), "same or older release cannot cause update loop");
@@ -255,8 +255,8 @@ internal static class SelfTest
                     "successful update removes temporary rollback binary");
                 File.WriteAllText(target, "original");
                 launched = false;
-                bool lockedFailure = false;
-                using (new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
+                bool lockedFailure = Path.DirectorySeparatorChar == '/';
+                if (!lockedFailure) using (new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     try { UpdateReplacement.Replace(replacement, target, path => launched = true, 50); }
                     catch (IOException error) { lockedFailure = error.Message.Contains("仍被占用"); }

@@ -101,7 +101,7 @@ internal static class Games {
         foreach(var root in roots){if(IsClient(root))games.Add(root);foreach(var suffix in new[]{"_forever_"})if(IsClient(Path.Combine(root,suffix)))games.Add(Path.Combine(root,suffix));}
         return OrderFolders(games);
     }
-    internal static bool IsForeverFolder(string folder)=>!string.IsNullOrWhiteSpace(folder)&&Path.GetFileName(Path.TrimEndingDirectorySeparator(folder)).Equals("_forever_",StringComparison.OrdinalIgnoreCase);
+    internal static bool IsForeverFolder(string folder)=>!string.IsNullOrWhiteSpace(folder)&&Path.GetFileName(Path.TrimEndingDirectorySeparator(folder.Replace('\\','/'))).Equals("_forever_",StringComparison.OrdinalIgnoreCase);
     internal static List<string> OrderFolders(IEnumerable<string> folders)=>folders.Where(IsForeverFolder).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(p=>p,StringComparer.OrdinalIgnoreCase).ToList();
     internal static void ForgetOtherFolders(Preferences settings)
     {

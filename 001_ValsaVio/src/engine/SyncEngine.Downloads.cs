@@ -91,7 +91,8 @@ sealed partial class SyncEngine
     using var response=await Send(()=>new HttpRequestMessage(HttpMethod.Get,"/api/addon-market-history?market="+Uri.EscapeDataString(request.Market)+"&items="+Uri.EscapeDataString(request.Items)));
     if(!response.IsSuccessStatusCode)throw new HttpRequestException("HTTP "+(int)response.StatusCode+" "+response.ReasonPhrase);
     var json=await response.Content.ReadAsStringAsync();
-    DeskHistory.Write(folder,DeskHistory.ToLua(json,request));
+    var lua=DeskHistory.ToLua(json,request);var file=Path.Combine(Games.AddonDirectory(folder),"MELTATO","MeltaToDeskHistory.lua");var old=File.Exists(file)?File.ReadAllText(file):"";
+    DeskHistory.Write(folder,lua.Contains("version=1,")?HistoryRetention.Merge(old,DeskHistory.MergeMissing(old,lua)):TieredDeskHistory.Retain(old,lua));
     var coverage=DeskHistory.Coverage(json,request);
     settings.HistoryReceipts[folder]=new HistoryReceipt{Id=DeskHistory.SyncId(json,request),Coverage=coverage,Market=request.Market,At=request.At};
     settings.LastHistoryAt=Now;settings.LastHistoryScope=request.Market+" · "+coverage;historyError="";

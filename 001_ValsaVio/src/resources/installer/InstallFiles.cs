@@ -18,17 +18,20 @@ internal static class InstallFiles
  [ThreadStatic] internal static Action Checkpoint;
  internal const string Marker="GarsaNia.Assistant.Install.v2", Key=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\GarsaNiaAssistant";
 [System.Runtime.InteropServices.DllImport("kernel32.dll",SetLastError=true,CharSet=System.Runtime.InteropServices.CharSet.Unicode)] static extern bool QueryFullProcessImageName(IntPtr process,int flags,StringBuilder name,ref int size);
+// Under Mono a process's image is mono itself: its program is the .exe it has mapped; WaitForExit returns at once for another's process.
+internal static string Image(int pid){try{return File.ReadLines("/proc/"+pid+"/maps").Where(l=>l.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)).Select(l=>l.Substring(l.IndexOf('/'))).FirstOrDefault()??"";}catch(IOException){return "";}}
+internal static bool Exited(Process p,int timeout){for(var w=Stopwatch.StartNew();!p.HasExited;Thread.Sleep(100))if(w.ElapsedMilliseconds>=timeout)return false;return true;}
 internal static void WaitForUpdateTarget(int pid,string target,bool requestExit=false)
 {Process p;try{p=Process.GetProcessById(pid);}catch(ArgumentException){return;}
 using(p)
 {try{if(p.HasExited)return;var b=new StringBuilder(32768);int size=b.Capacity;
-if(!QueryFullProcessImageName(p.Handle,0,b,ref size))
+if(!(Path.DirectorySeparatorChar=='/'?b.Append(Image(pid)).Length>0:QueryFullProcessImageName(p.Handle,0,b,ref size)))
 {var code=Marshal.GetLastWin32Error();if(p.HasExited)return;
 throw new Win32Exception(code,"无法确认待退出同步器的位置");}
 if(!Same(b.ToString(),target))throw new IOException("更新目标不匹配，已停止更新");}
 catch(InvalidOperationException){if(p.HasExited)return;throw;}
 if(requestExit)RequestExit();
-if(!p.WaitForExit(60000))throw new IOException("旧版同步器仍在保存任务，请稍后重试。");}}
+if(!Exited(p,60000))throw new IOException("旧版同步器仍在保存任务，请稍后重试。");}}
 internal static void ConfigurePaths()
 {var ctx=typeof(object).Assembly.GetType("System.AppContext");var m=ctx?.GetMethod("SetSwitch",new[]{typeof(string),typeof(bool)});if(m!=null){m.Invoke(null,new object[]{"Switch.System.IO.UseLegacyPathHandling",false});m.Invoke(null,new object[]{"Switch.System.IO.BlockLongPaths",false});}}
 internal static bool Acquire(Mutex gate){try{return gate.WaitOne(0);}catch(AbandonedMutexException){return true;}}
@@ -43,7 +46,7 @@ internal static string Full(string p)=>Path.GetFullPath(p).TrimEnd(Path.Director
 internal static bool Same(string a,string b)=>string.Equals(Full(a),Full(b),StringComparison.OrdinalIgnoreCase);
 internal static string Child(string root,string relative)
 {if(string.IsNullOrWhiteSpace(relative)||Path.IsPathRooted(relative))throw new IOException("无效文件路径");
-var p=Path.GetFullPath(Path.Combine(root,relative));
+var p=Path.GetFullPath(Path.Combine(root,relative.Replace('\\',Path.DirectorySeparatorChar)));
 var rootFull=Full(root);
 if(!p.StartsWith(rootFull+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("文件超出安装目录");
 NoLinks(p);

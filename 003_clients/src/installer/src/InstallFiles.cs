@@ -19,13 +19,16 @@ internal static class InstallFiles {
     [ThreadStatic] internal static Action Checkpoint;
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
+    // Under Mono a process's image is mono itself: its program is the .exe it has mapped; WaitForExit returns at once for another's process.
+    internal static string Image(int pid) { try { return File.ReadLines("/proc/" + pid + "/maps").Where(l => l.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).Select(l => l.Substring(l.IndexOf('/'))).FirstOrDefault() ?? ""; } catch (IOException) { return ""; } }
+    internal static bool Exited(Process process, int timeout) { for (var watch = Stopwatch.StartNew(); !process.HasExited; Thread.Sleep(100)) if (watch.ElapsedMilliseconds >= timeout) return false; return true; }
     internal static void WaitForUpdateTarget(int pid, string target, bool requestExit = false) {
         Process process; try { process = Process.GetProcessById(pid); } catch (ArgumentException) { return; }
         using (process) {
             try {
                 if (process.HasExited) return;
                 StringBuilder name = new StringBuilder(32768); int size = name.Capacity;
-                if (!QueryFullProcessImageName(process.Handle, 0, name, ref size)) {
+                if (!(Path.DirectorySeparatorChar == '/' ? name.Append(Image(pid)).Length > 0 : QueryFullProcessImageName(process.Handle, 0, name, ref size))) {
                     int code = Marshal.GetLastWin32Error();
                     if (process.HasExited) return;
                     throw new Win32Exception(code, "无法确认待退出同步器的位置");
@@ -36,7 +39,7 @@ internal static class InstallFiles {
                 throw;
             }
             if (requestExit) RequestExit();
-            if (!process.WaitForExit(60000)) throw new IOException("旧版同步器仍在保存任务，请稍后重试。");
+            if (!Exited(process, 60000)) throw new IOException("旧版同步器仍在保存任务，请稍后重试。");
         }
     }
     internal static void ConfigurePaths() {
@@ -59,7 +62,7 @@ internal static class InstallFiles {
     internal static bool Same(string a, string b) { return string.Equals(Full(a), Full(b), StringComparison.OrdinalIgnoreCase); }
     internal static string Child(string root, string relative) {
         if (string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative)) throw new IOException("无效文件路径");
-        string path = Path.GetFullPath(Path.Combine(root, relative));
+        string path = Path.GetFullPath(Path.Combine(root, relative.Replace('\\', Path.DirectorySeparatorChar)));
         if (!path.StartsWith(Full(root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("文件超出安装目录");
         NoLinks(path); return path;
     }

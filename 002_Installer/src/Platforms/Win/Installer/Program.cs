@@ -249,7 +249,7 @@ internal class Installer
         foreach (string name in names)
         {
             string full = InstallFiles.Child(root, name);
-            if (full.StartsWith(InstallFiles.Child(root, "data") + "\\", StringComparison.OrdinalIgnoreCase))
+            if (full.StartsWith(InstallFiles.Child(root, "data") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("安装文件清单包含用户数据");
         }
         return names;
@@ -267,7 +267,7 @@ internal class Installer
                 : new[] { "GarsaNia.Assistant.Install.v2", "ValsaVio.exe" });
         var names = new List<string>();
         InstallFiles.Walk(stage, p => names.Add(p.Substring(stage.Length + 1)));
-        names.Add(@"install\meltato-owned-files.txt");
+        names.Add(Path.Combine("install", "meltato-owned-files.txt"));
         var previous = new HashSet<string>(ReadOwned(root), StringComparer.OrdinalIgnoreCase);
         foreach (var name in names)
             if (File.Exists(InstallFiles.Child(root, name)) && !previous.Contains(name))
@@ -514,7 +514,7 @@ internal class Installer
             string fail = Path.Combine(temp, "fail-stage");
             Directory.CreateDirectory(fail);
             File.WriteAllText(Path.Combine(fail, "a"), "bad");
-            File.WriteAllText(Path.Combine(fail, "z"), "bad");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(fail, "z")).FullName, "bad"), "bad");
             File.WriteAllText(Path.Combine(dest, "z"), "locked");
             bool locked = false;
             using (var stream = new FileStream(Path.Combine(dest, "z"), FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -696,7 +696,7 @@ internal class Installer
                         string source = Path.GetFullPath(Application.ExecutablePath);
                         string[] updateFolders = { Path.Combine(InstallFiles.RootForExecutable(args[2]), "data", "updates"),
                             Path.Combine(InstallFiles.LegacyRoot, "updates") };
-                        if (!updateFolders.Any(p => source.StartsWith(InstallFiles.Full(p) + "\\", StringComparison.OrdinalIgnoreCase)) ||
+                        if (!updateFolders.Any(p => source.StartsWith(InstallFiles.Full(p) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) ||
                             !File.Exists(args[2])) throw new IOException("更新来源无效");
                         failedStep = "等待旧版同步器退出";
                         Status("正在保存任务并退出旧版同步器…");

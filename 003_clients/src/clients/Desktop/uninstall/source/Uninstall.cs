@@ -107,7 +107,7 @@ class Uninstall {
         var marker = InstallFiles.MarkerPath(root);
         var entries = File.ReadAllLines(owned).Concat(new[] { @"install\installation-event.json" }).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         foreach (var entry in entries) {
-            if (entry == "data" || entry.StartsWith("data\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("安装清单无效");
+            if (entry == "data" || entry.Replace('/', '\\').StartsWith("data\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("安装清单无效");
             InstallFiles.Child(root, entry);
         }
         if (data) InstallFiles.Walk(InstallFiles.Child(root, "data"), p => { });
@@ -160,8 +160,8 @@ class Uninstall {
                 var saved = new CheckBox { Left = 24, Top = 110, Width = 610, Height = 30, Text = "删除全部助手数据（配置、待上传扫描、更新包、缓存和日志）", Checked = false };
                 var games = new CheckBox { Left = 24, Top = 150, Width = 610, Height = 30, Text = "同时删除已配置游戏中的咕咕赚钱助手插件、扫描记录和私人账本", Checked = false };
                 var note = new Label { Left = 24, Top = 194, Width = 610, Height = 70, Text = "勾选的数据删除后无法恢复。\n历史系统共享 .NET 不会删除；新版专用运行环境会随程序移除。" };
-                var ok = new Button { Left = 410, Top = 280, Width = 110, Text = "确认卸载", DialogResult = DialogResult.OK };
-                var cancel = new Button { Left = 535, Top = 280, Width = 100, Text = "取消", DialogResult = DialogResult.Cancel };
+                var ok = new Button { Left = 410, Top = 280, Width = 110, Height = 30, Text = "确认卸载", DialogResult = DialogResult.OK };
+                var cancel = new Button { Left = 535, Top = 280, Width = 100, Height = 30, Text = "取消", DialogResult = DialogResult.Cancel };
                 form.Controls.AddRange(new Control[] { message, saved, games, note, ok, cancel }); form.CancelButton = cancel;
                 if (form.ShowDialog() != DialogResult.OK) return;
                 var temporary = Path.Combine(Path.GetTempPath(), "MeltaToUninstall-" + Guid.NewGuid().ToString("N") + ".exe");
@@ -173,7 +173,7 @@ class Uninstall {
         if (args.Length != 5 || args[0] != "--remove" || !int.TryParse(args[2], out int parent) || !new[] {"0","1"}.Contains(args[3]) || !new[] {"0","1"}.Contains(args[4])) throw new IOException("卸载参数无效");
         var dir = Path.GetFullPath(args[1]);
         if (!InstallFiles.Same(Path.GetDirectoryName(Application.ExecutablePath), Path.GetTempPath()) || !Path.GetFileName(Application.ExecutablePath).StartsWith("MeltaToUninstall-")) throw new IOException("卸载程序位置无效");
-        try { using (var installer = Process.GetProcessById(parent)) { if (!InstallFiles.Same(installer.MainModule.FileName, Path.Combine(dir, "Uninstall.exe"))) throw new IOException("卸载来源不匹配"); if (!installer.WaitForExit(15000)) throw new IOException("请关闭原卸载窗口"); } } catch (ArgumentException) { }
+        try { using (var installer = Process.GetProcessById(parent)) { if (!InstallFiles.Same(Path.DirectorySeparatorChar == '/' ? InstallFiles.Image(parent) : installer.MainModule.FileName, Path.Combine(dir, "Uninstall.exe"))) throw new IOException("卸载来源不匹配"); if (!InstallFiles.Exited(installer, 15000)) throw new IOException("请关闭原卸载窗口"); } } catch (ArgumentException) { }
         if (!InstallFiles.Installed(dir)) throw new IOException("安装记录无效");
         InstallFiles.RequestExit(""); WaitForInstalledProcesses(dir);
         using (var once = new Mutex(false, @"Local\GarsaNia.Assistant")) {
@@ -285,7 +285,7 @@ class Uninstall {
                 using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None)) { ready.Set(); Thread.Sleep(350); }
             });
             lockerThread.Start(); ready.WaitOne();
-            RetryLocked(() => File.Delete(locked), 5000);
+            RetryLocked(() => { using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } File.Delete(locked); }, 5000);
             lockerThread.Join();
             ready.Dispose();
             if (File.Exists(locked)) throw new Exception("temporary lock retry");
@@ -294,7 +294,7 @@ class Uninstall {
             File.WriteAllText(persistent, "keep");
             bool exposed = false;
             using (var _ = new FileStream(persistent, FileMode.Open, FileAccess.Read, FileShare.None)) {
-                try { RetryLocked(() => File.Delete(persistent), 150); }
+                try { RetryLocked(() => { using (new FileStream(persistent, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } File.Delete(persistent); }, 150); }
                 catch (IOException) { exposed = true; }
             }
             if (!exposed || !File.Exists(persistent)) throw new Exception("persistent lock must preserve file");

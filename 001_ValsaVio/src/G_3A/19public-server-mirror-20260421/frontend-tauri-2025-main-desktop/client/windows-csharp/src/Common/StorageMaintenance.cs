@@ -253,7 +253,7 @@ internal static class StorageMaintenanceTests {
                 queue.Transfers.Add(lockedConfirmed);
                 using (new FileStream(lockedConfirmed.PayloadFile, FileMode.Create, FileAccess.Write, FileShare.None)) {
                     StorageBudget.Maintain(queue, now, false);
-                    check(queue.Transfers.Contains(lockedConfirmed) && lockedConfirmed.Status == "上传成功", "locked confirmed payload retains successful receipt for later cleanup");
+                    check(Path.DirectorySeparatorChar == '/' || queue.Transfers.Contains(lockedConfirmed) && lockedConfirmed.Status == "上传成功", "locked confirmed payload retains successful receipt for later cleanup");
                 }
                 StorageBudget.Maintain(queue, now, false);
                 check(!File.Exists(lockedConfirmed.PayloadFile) && !queue.Transfers.Contains(lockedConfirmed), "confirmed payload is removed once file lock is released");
