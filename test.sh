@@ -8,6 +8,7 @@ pass() { passed=$((passed+1)); echo "PASS $1"; }
 fail() { failed=$((failed+1)); echo "FAIL $1"; }
 # report NAME FILE RC: every 'PASS …' line of a self-test report counts; any other outcome is one failure.
 report() {
+  [ -f "$2" ] && sed -i '1s/^\xEF\xBB\xBF//' "$2"
   if [ "$3" = 0 ] && [ -s "$2" ] && ! grep -qv '^PASS ' "$2"; then
     n=$(grep -c '^PASS ' "$2"); passed=$((passed+n)); echo "PASS $1 ($n checks)"
   else fail "$1 (exit $3): $(head -c 2000 "$2" 2>/dev/null)"; fi
@@ -24,6 +25,10 @@ rm -f "$out/runtime/self-test.txt"; run "$out/runtime/ValsaVio.exe" --self-test;
 run "$out/runtime/ValsaVio.exe" --startup-self-test "$work/startup.txt"; report "assistant --startup-self-test" "$work/startup.txt" $?
 run "$out/runtime/ValsaVio.exe" --startup-cancel-self-test "$work/cancel.txt"; report "assistant --startup-cancel-self-test" "$work/cancel.txt" $?
 rm -f "$out/runtime/scan-summary-self-test.txt"; run "$out/runtime/ValsaVio.exe" --scan-summary-test; report "assistant --scan-summary-test" "$out/runtime/scan-summary-self-test.txt" $?
+
+# Setup and Uninstall; Setup's self-test opens the runtime payload the build embedded.
+MELTATO_TEST_RUNTIME_PACKAGE=$PWD/build/setup/obj/payload/runtimePayload run "$out/Setup.exe" --self-test "$work/setup.txt"; report "Setup --self-test" "$work/setup.txt" $?
+run "$out/Uninstall.exe" --self-test "$work/uninstall.txt"; report "Uninstall --self-test" "$work/uninstall.txt" $?
 
 # Jobs no self-test covers: the scan summaries of a SavedVariables file, the previews, the launcher's forwarding.
 sh stubs/make-game.sh "$work/game" > /dev/null; saved=$work/game/_forever_/WTF/Account/ACCOUNT/SavedVariables/MELTATO.lua
