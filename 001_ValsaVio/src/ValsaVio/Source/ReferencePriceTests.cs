@@ -36,7 +36,7 @@ internal static class ReferencePriceTests
             catch (InvalidDataException) { refused = true; }
             check(refused, "malformed local Lua cannot be executed or silently discarded");
         }
-        string unionSeed = WebMarketPrices.Merge(replaced, Pack("forever.normal.horde.cn", now + 1, 400).Replace("123", "456"));
+        string unionSeed = WebMarketPrices.Merge(replaced, Pack("forever.normal.horde.cn", now + 1, 400).Replace("\"123\"", "\"456\""));
         check(unionSeed.Contains("[123]={300,7,") && unionSeed.Contains("[456]={400,7,"), "new inventory preserves previously known missing items and their timestamps");
         string[] markets = new[] { "normal", "pvp" }.SelectMany(_ => new[] { "horde", "alliance", "neutral" }, (rule, side) => $"forever.{rule}.{side}.cn").ToArray();
         string many = "";
