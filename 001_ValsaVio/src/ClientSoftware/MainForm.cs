@@ -480,7 +480,7 @@ sealed class MainForm : Form
    await engine.StopAsync();
    await StorageMaintenance.StopAsync();
    LocalStore.Save(settings);
-   exiting=true;Close();
+   exiting=true;Enabled=true;Close();
   }
   catch(Exception ex)
   {
