@@ -393,7 +393,7 @@ sealed class MainForm : Form
   if(folderSelect.SelectedItem is string folder && Directory.Exists(Games.AddonDirectory(folder)))picker.SelectedPath=Games.AddonDirectory(folder);
   if(picker.ShowDialog(this)!=DialogResult.OK)return;
   try{SelectChosenFolder(Games.ClientFromAddons(picker.SelectedPath));}
-  catch(Exception ex) when(ex is IOException or ArgumentException or UnauthorizedAccessException){MessageBox.Show(ex.Message,Text);}
+  catch(Exception ex) when(ex is IOException or ArgumentException or UnauthorizedAccessException or InvalidDataException){MessageBox.Show(ex.Message,Text);}
  }
  internal string? SelectedGameFolder=>folderSelect.SelectedItem as string;
  internal void SelectChosenFolder(string path)
@@ -480,7 +480,7 @@ sealed class MainForm : Form
    await engine.StopAsync();
    await StorageMaintenance.StopAsync();
    LocalStore.Save(settings);
-   exiting=true;Close();
+   exiting=true;Enabled=true;Close();// Mono ignores a close request to a disabled form
   }
   catch(Exception ex)
   {
