@@ -59,7 +59,7 @@ sealed partial class SyncEngine:IDisposable
   {
    await Receipts(pending);
    foreach(var t in pending.Where(t=>t.Pending&&t.Status=="等待入库"&&t.RetryAt<=Now).ToList())if(RequiredClientUpdate==null)await Attempt(t,Poll);
-   var next=pending.Where(t=>t.Pending&&t.Status is not("需要处理" or "需要更新" or "等待入库")&&t.RetryAt<=Now).OrderByDescending(t=>t.Timestamp).FirstOrDefault();
+   var next=pending.Where(t=>t.Pending&&t.Status is not("需要处理" or "等待入库")&&t.RetryAt<=Now).OrderByDescending(t=>t.Timestamp).FirstOrDefault();
    if(next!=null&&RequiredClientUpdate==null)await Attempt(next,Transmit);
   }
   var waiting=settings.Transfers.Count(t=>t.Pending);
