@@ -31,6 +31,7 @@ Login? login = null;
 var codes = new ConcurrentDictionary<string, (string Challenge, string Redirect)>();
 var tickets = new ConcurrentDictionary<string, string>();
 var stats = new ConcurrentDictionary<string, Dictionary<long, St>>();
+var summaries = new ConcurrentDictionary<string, Func<string, Rec>>(); // queued ss2 summaries: queue id -> commit
 var Json = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 const string Sync = "www.auction-assistant.example", Acc = "www.account-service.example";
 
@@ -119,9 +120,9 @@ sync.MapGet("/api/contributions/queue/{id}", (string id, HttpRequest q) =>
         if (!Regex.IsMatch(id, "\\A[a-f0-9]{64}\\z") || !File.Exists(file)) return Detail("未知的入库编号", 404);
         if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(file)).TotalSeconds < queueSeconds) return R(new { status = "queued", queue_id = id }, 202);
         var parts = File.ReadAllText(file).Split('\n', 2);
-        var rec = CommitRaw(parts[1], parts[0], id);
+        var rec = summaries.TryRemove(id, out var summary) ? summary(id) : parts[1].Length > 0 ? CommitRaw(parts[1], parts[0], id) : null;
         File.Delete(file);
-        return R(Accepted(rec, true));
+        return rec != null ? R(Accepted(rec, true)) : Detail("未知的入库编号", 404); // a summary queued before a restart is gone
     }
 });
 // ss2 summary in place of the raw scan: {"summary":{ss2}, "contribution_id":transfer id (optional)}
@@ -138,7 +139,11 @@ sync.MapPost("/api/contributions/scan-summary", async (HttpRequest q) =>
         if (!Regex.IsMatch(id, @"\A[A-Za-z0-9_-]{1,128}\z")) return Detail("扫描编号无效", 422);
         if (Find(id) is { } old) return R(Accepted(old, false));
         string Field(string k) => (string?)(k switch { "realm" => s["r"], "faction" => s["fc"], "region" => s["rg"], _ => s["id"]?[k] }) ?? "";
-        return R(Accepted(Commit(id, market, Key(Field), time, (int)count, dev, "", ".json", s.ToJsonString()), true));
+        Rec Save(string queueId) => Commit(id, market, Key(Field), time, (int)count, dev, queueId, ".json", s.ToJsonString());
+        if (queueSeconds <= 0) return R(Accepted(Save(""), true));
+        var queued = Hex(RandomNumberGenerator.GetBytes(32)); summaries[queued] = Save;
+        File.WriteAllText(Path.Combine(data, "queue", queued), dev + "\n");
+        return R(new { accepted = true, status = "queued", queue_id = queued }, 202);
     }
     catch (Exception e) when (e is not IOException) { return Detail("摘要格式无效", 422); }
 });
