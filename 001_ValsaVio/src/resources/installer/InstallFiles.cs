@@ -26,7 +26,7 @@ internal static void WaitForUpdateTarget(int pid,string target,bool requestExit=
 using(p)
 {try{if(p.HasExited)return;var b=new StringBuilder(32768);int size=b.Capacity;
 if(!(Path.DirectorySeparatorChar=='/'?b.Append(Image(pid)).Length>0:QueryFullProcessImageName(p.Handle,0,b,ref size)))
-{var code=Marshal.GetLastWin32Error();if(p.HasExited)return;
+{var code=Marshal.GetLastWin32Error();if(Exited(p,Path.DirectorySeparatorChar=='/'?5000:0))return;// Mono unmaps the program while it exits
 throw new Win32Exception(code,"无法确认待退出同步器的位置");}
 if(!Same(b.ToString(),target))throw new IOException("更新目标不匹配，已停止更新");}
 catch(InvalidOperationException){if(p.HasExited)return;throw;}

@@ -30,7 +30,7 @@ internal static class InstallFiles {
                 StringBuilder name = new StringBuilder(32768); int size = name.Capacity;
                 if (!(Path.DirectorySeparatorChar == '/' ? name.Append(Image(pid)).Length > 0 : QueryFullProcessImageName(process.Handle, 0, name, ref size))) {
                     int code = Marshal.GetLastWin32Error();
-                    if (process.HasExited) return;
+                    if (Exited(process, Path.DirectorySeparatorChar == '/' ? 5000 : 0)) return; // Mono unmaps the program while it exits
                     throw new Win32Exception(code, "无法确认待退出同步器的位置");
                 }
                 if (!Same(name.ToString(), target)) throw new IOException("更新目标不匹配，已停止更新");
