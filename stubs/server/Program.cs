@@ -47,7 +47,7 @@ app.UseRequestDecompression();
 app.Use(async (c, next) =>
 {
     var p = c.Request.Path.Value ?? "";
-    if (need.Length > 0 && c.Request.Host.Host == Sync && p.StartsWith("/api/contribut") && p != "/api/contributions/receipts")
+    if (need.Length > 0 && c.Request.Host.Host == Sync && p.StartsWith("/api/contributions/") && p != "/api/contributions/receipts")
     {
         var m = Regex.Match("ValsaVio/" + c.Request.Headers["X-MeltaTo-Assistant-Version"] + " " + c.Request.Headers.UserAgent, @"ValsaVio/(\d+\.\d+\.\d+)");
         if (!m.Success || Version.Parse(m.Groups[1].Value) < Version.Parse(need))
