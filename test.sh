@@ -41,5 +41,21 @@ for mode in --preview --preview-setup; do
 done
 run "$out/ValsaVio.exe" --preview "$work/launched.png"; rc=$?
 [ $rc = 0 ] && [ -s "$work/launched.png" ] && pass "launcher forwards --preview to runtime/ValsaVio.exe and waits" || fail "launcher forwarding (exit $rc)"
+
+# The sync round trip as users run it (A1, A4, A5, A12): the assistant, started in the tray against the stand-in
+# servers with a game folder that holds scans, a history request and the addon, uploads the scans, writes the
+# market's reference prices and the requested history into the addon and reports telemetry.
+if sh stubs/start.sh > "$work/stubs.log" 2>&1; then
+  sh stubs/make-game.sh "$work/wow" --history > /dev/null; game=$work/wow/_forever_; addon=$game/Interface/AddOns/MELTATO
+  cp -r stubs/addon/MELTATO "$game/Interface/AddOns/"; data=$out/runtime/data; rm -rf "$data"; mkdir -p "$data"
+  printf '{"GameFolders":["%s"],"PreferredGameFolder":"%s"}' "$game" "$game" > "$data/settings.json"
+  HOME=$work setsid xvfb-run -a mono "$out/runtime/ValsaVio.exe" --tray > "$work/assistant.log" 2>&1 & app=$!
+  for i in $(seq 60); do sleep 2
+    python3 -c 'import json,sys;t=json.load(open(sys.argv[1],encoding="utf-8-sig"))["Transfers"];assert len(t)==2 and all(x["Status"]=="上传成功" for x in t)' "$data/settings.json" 2>/dev/null &&
+      grep -q 'forever.normal.horde.cn' "$addon/MeltaToWebPrices.lua" && grep -q 'sync_id=' "$addon/MeltaToDeskHistory.lua" && [ -s stubs/out/data/ops.jsonl ] && break
+  done
+  [ "$i" -lt 60 ] && pass "sync round trip: scans uploaded, prices and history written into the addon, telemetry sent" || fail "sync round trip (see $work/assistant.log, stubs/out/server.log)"
+  kill -- -$app 2>/dev/null; kill "$(cat stubs/out/server.pid)" 2>/dev/null; rm -rf "$data"
+else fail "stand-in servers did not start: $(tail -5 "$work/stubs.log")"; fi
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
