@@ -42,20 +42,29 @@ done
 run "$out/ValsaVio.exe" --preview "$work/launched.png"; rc=$?
 [ $rc = 0 ] && [ -s "$work/launched.png" ] && pass "launcher forwards --preview to runtime/ValsaVio.exe and waits" || fail "launcher forwarding (exit $rc)"
 
-# The sync round trip as users run it (A1, A4, A5, A12): the assistant, started in the tray against the stand-in
-# servers with a game folder that holds scans, a history request and the addon, uploads the scans, writes the
-# market's reference prices and the requested history into the addon and reports telemetry.
+# The assistant as users run it against the stand-in servers, with a game folder that holds scans, a history
+# request and the addon: A1/A4/A5/A12 it uploads the scans, writes the market's reference prices and the requested
+# history into the addon and reports telemetry; A8 登录 signs in and out; A9 开机自动启动 sets and clears the Run value.
+until_() { local n=$1; shift; for _ in $(seq "$n"); do sleep 1; "$@" && return 0; done; return 1; }
+settings() { python3 -c "import json,sys;s=json.load(open(sys.argv[1],encoding='utf-8-sig'));sys.exit(0 if eval(sys.argv[2]) else 1)" "$data/settings.json" "$1" 2>/dev/null; }
+synced() { settings 'len(s["Transfers"])==2 and all(t["Status"]=="上传成功" for t in s["Transfers"])' && grep -q forever.normal.horde.cn "$addon/MeltaToWebPrices.lua" &&
+  grep -q sync_id= "$addon/MeltaToDeskHistory.lua" && [ -s stubs/out/data/ops.jsonl ]; }
+window() { read -r x y < <(xwininfo -root -tree | sed -n 's/.*1120x740+\([0-9]*\)+\([0-9]*\) .*/\1 \2/p' | head -1); [ -n "$y" ]; }
+click() { xdotool mousemove $((x+$1)) $((y+$2)) click 1; }
+autostart() { grep -q GarsaNiaAssistant "$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml" 2>/dev/null; }
+rm -rf stubs/out/data
 if sh stubs/start.sh > "$work/stubs.log" 2>&1; then
   sh stubs/make-game.sh "$work/wow" --history > /dev/null; game=$work/wow/_forever_; addon=$game/Interface/AddOns/MELTATO
   cp -r stubs/addon/MELTATO "$game/Interface/AddOns/"; data=$out/runtime/data; rm -rf "$data"; mkdir -p "$data"
   printf '{"GameFolders":["%s"],"PreferredGameFolder":"%s"}' "$game" "$game" > "$data/settings.json"
-  HOME=$work setsid xvfb-run -a mono "$out/runtime/ValsaVio.exe" --tray > "$work/assistant.log" 2>&1 & app=$!
-  for i in $(seq 60); do sleep 2
-    python3 -c 'import json,sys;t=json.load(open(sys.argv[1],encoding="utf-8-sig"))["Transfers"];assert len(t)==2 and all(x["Status"]=="上传成功" for x in t)' "$data/settings.json" 2>/dev/null &&
-      grep -q 'forever.normal.horde.cn' "$addon/MeltaToWebPrices.lua" && grep -q 'sync_id=' "$addon/MeltaToDeskHistory.lua" && [ -s stubs/out/data/ops.jsonl ] && break
-  done
-  [ "$i" -lt 60 ] && pass "sync round trip: scans uploaded, prices and history written into the addon, telemetry sent" || fail "sync round trip (see $work/assistant.log, stubs/out/server.log)"
-  kill -- -$app 2>/dev/null; kill "$(cat stubs/out/server.pid)" 2>/dev/null; rm -rf "$data"
+  Xvfb -displayfd 3 -screen 0 1400x1000x24 3> "$work/display" 2> /dev/null & screen=$!; sleep 1; export DISPLAY=:$(cat "$work/display")
+  HOME=$work PATH=$PWD/stubs:$PWD/stubs/out/bin:$PATH mono "$out/runtime/ValsaVio.exe" > "$work/assistant.log" 2>&1 & app=$!
+  until_ 120 synced && pass "sync round trip: scans uploaded, prices and history written into the addon, telemetry sent" || fail "sync round trip (see stubs/out/server.log)"
+  until_ 30 window
+  click 775 62; until_ 20 settings 's["LocalAccountToken"]' && { click 775 62; sleep 2; xdotool key Return; until_ 20 settings 'not s["LocalAccountToken"]'; } &&
+    pass "登录 signs in through the account service and out again" || fail "sign-in and sign-out"
+  click 985 701; until_ 10 autostart && { click 985 701; until_ 10 eval '! autostart'; } && pass "开机自动启动 sets and clears the Run value" || fail "auto start"
+  kill $app $screen 2>/dev/null; kill "$(cat stubs/out/server.pid)" 2>/dev/null; rm -rf "$data"
 else fail "stand-in servers did not start: $(tail -5 "$work/stubs.log")"; fi
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
