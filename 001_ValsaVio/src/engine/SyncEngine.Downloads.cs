@@ -6,7 +6,7 @@ namespace GarsaNia;
 sealed partial class SyncEngine
 {
  readonly WebMarketPrices.LocalInspector inspector=new();
- readonly ConcurrentDictionary<string,(DateTime At,long Size,DeskHistory.Request? Request,DeskHistory.Request? Market,string? Loaded)> bridges=new(StringComparer.OrdinalIgnoreCase);
+ readonly ConcurrentDictionary<string,(DateTime At,long Size,DeskHistory.Request? Request,string? Loaded)> bridges=new(StringComparer.OrdinalIgnoreCase);
  string historyError="",priceNote="";long historyRetryAt;int pricesUpdated;
  internal bool PluginUpdateAvailable;
  internal string HistoryStatus{get{
@@ -69,13 +69,13 @@ sealed partial class SyncEngine
   }
  }
  // The newest history request and load acknowledgement the addon saved in one account file.
- (DeskHistory.Request? Request,DeskHistory.Request? Market,string? Loaded) Bridge(string file)
+ (DeskHistory.Request? Request,string? Loaded) Bridge(string file)
  {
   var info=new FileInfo(file);
-  if(bridges.TryGetValue(file,out var b)&&b.At==info.LastWriteTimeUtc&&b.Size==info.Length)return(b.Request,b.Market,b.Loaded);
+  if(bridges.TryGetValue(file,out var b)&&b.At==info.LastWriteTimeUtc&&b.Size==info.Length)return(b.Request,b.Loaded);
   var text=File.ReadAllText(file);
-  b=(info.LastWriteTimeUtc,info.Length,DeskHistory.Parse(text),DeskHistory.Parse(text,true),DeskHistory.LoadedId(text));
-  bridges[file]=b;return(b.Request,b.Market,b.Loaded);
+  b=(info.LastWriteTimeUtc,info.Length,DeskHistory.Parse(text),DeskHistory.LoadedId(text));
+  bridges[file]=b;return(b.Request,b.Loaded);
  }
  async Task RefreshHistory(bool force)
  {
@@ -106,7 +106,7 @@ sealed partial class SyncEngine
  internal string? PriceMarket(string? folder)
  {
   if(folder==null)return null;
-  try{return Games.Files(folder).Select(Bridge).Select(s=>s.Market).Where(r=>r!=null).OrderByDescending(r=>r!.At).FirstOrDefault()?.Market;}
+  try{return Games.Files(folder).Select(Bridge).Select(s=>s.Request).Where(r=>r!=null).OrderByDescending(r=>r!.At).FirstOrDefault()?.Market;}
   catch(Exception e) when(e is IOException or UnauthorizedAccessException){return null;}
  }
  internal (string Text,bool Warning,bool Stale) ReferenceDisplay(string? folder)
