@@ -45,15 +45,21 @@ run "$out/ValsaVio.exe" --preview "$work/launched.png"; rc=$?
 # The assistant as users run it against the stand-in servers, with a game folder that holds scans, a history
 # request and the addon: A1/A4/A5/A12 it uploads the scans, writes the market's reference prices and the requested
 # history into the addon and reports telemetry; A8 登录 signs in and out; A9 开机自动启动 sets and clears the Run value.
+# Then S1 Setup installs into a new folder and starts the assistant, whose A7 update check finds the release the
+# server offers and opens the launcher's update window (L2), which downloads it and runs Setup to update (S2);
+# U1/U2 Uninstall removes it all.
 until_() { local n=$1; shift; for _ in $(seq "$n"); do sleep 1; "$@" && return 0; done; return 1; }
 settings() { python3 -c "import json,sys;s=json.load(open(sys.argv[1],encoding='utf-8-sig'));sys.exit(0 if eval(sys.argv[2]) else 1)" "$data/settings.json" "$1" 2>/dev/null; }
 synced() { settings 'len(s["Transfers"])==2 and all(t["Status"]=="上传成功" for t in s["Transfers"])' && grep -q forever.normal.horde.cn "$addon/MeltaToWebPrices.lua" &&
   grep -q sync_id= "$addon/MeltaToDeskHistory.lua" && [ -s stubs/out/data/ops.jsonl ]; }
 window() { read -r x y < <(xwininfo -root -tree | sed -n 's/.*1120x740+\([0-9]*\)+\([0-9]*\) .*/\1 \2/p' | head -1); [ -n "$y" ]; }
 click() { xdotool mousemove $((x+$1)) $((y+$2)) click 1; }
+# press NAME: clicks the middle of the control whose window carries that name (Mono names its controls' X windows).
+shown() { xwininfo -root -tree | sed -n "s/.*\"$1\": ()  \([0-9]*\)x\([0-9]*\)+[-0-9]*+[-0-9]*  +\([-0-9]*\)+\([-0-9]*\)\$/\1 \2 \3 \4/p" | head -1 | grep .; }
+press() { local w h x y; read -r w h x y < <(shown "$1") && xdotool mousemove $((x+w/2)) $((y+h/2)) click 1; }
 autostart() { grep -q GarsaNiaAssistant "$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml" 2>/dev/null; }
 rm -rf stubs/out/data
-if sh stubs/start.sh > "$work/stubs.log" 2>&1; then
+if sh stubs/start.sh --version 0.3.78 > "$work/stubs.log" 2>&1; then
   sh stubs/make-game.sh "$work/wow" --history > /dev/null; game=$work/wow/_forever_; addon=$game/Interface/AddOns/MELTATO
   cp -r stubs/addon/MELTATO "$game/Interface/AddOns/"; data=$out/runtime/data; rm -rf "$data"; mkdir -p "$data"
   printf '{"GameFolders":["%s"],"PreferredGameFolder":"%s"}' "$game" "$game" > "$data/settings.json"
@@ -64,7 +70,22 @@ if sh stubs/start.sh > "$work/stubs.log" 2>&1; then
   click 775 62; until_ 20 settings 's["LocalAccountToken"]' && { click 775 62; sleep 2; xdotool key Return; until_ 20 settings 'not s["LocalAccountToken"]'; } &&
     pass "登录 signs in through the account service and out again" || fail "sign-in and sign-out"
   click 985 701; until_ 10 autostart && { click 985 701; until_ 10 eval '! autostart'; } && pass "开机自动启动 sets and clears the Run value" || fail "auto start"
-  kill $app $screen 2>/dev/null; kill "$(cat stubs/out/server.pid)" 2>/dev/null; rm -rf "$data"
+  kill $app 2>/dev/null; rm -rf "$data"; inst=$work/inst/GarsaNia
+  HOME=$work mono "$out/Setup.exe" > "$work/setup.log" 2>&1 &
+  until_ 30 press 'C:.GarsaNia' && xdotool key ctrl+a type "$inst" && press '安装'
+  for _ in 1 2; do until_ 60 press OK; done
+  until_ 30 shown '立即更新' > /dev/null && grep -qx GarsaNia.Assistant.Install.v2 "$inst/install/meltato-install.txt" && [ -f "$inst/runtime/ValsaVio.exe" ] &&
+    [ -f "$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/garsaniaassistant/values.xml" ] &&
+    pass "Setup installs into a new folder, registers it and starts the assistant, which offers the newer release" || fail "Setup install and update offer"
+  waiting() { shown '等待旧版同步器退出.*' > /dev/null || { press '立即更新'; false; }; }
+  until_ 90 waiting; pkill -f "mono[-a-z]* $inst/runtime/ValsaVio.exe"  # quit the assistant, as from its tray
+  until_ 60 shown '咕咕赚钱助手同步器已更新至 0.3.78.*' > /dev/null && grep -qx GarsaNia.Assistant.Install.v2 "$inst/install/meltato-install.txt" &&
+    pass "the update window downloads and verifies the release and Setup updates the installed tree" || fail "update through the launcher's window"
+  pkill -f "$work/inst"; sleep 1; entry=$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/garsaniaassistant
+  HOME=$work PATH=$PWD/stubs/powershell:$PATH mono "$inst/Uninstall.exe" > "$work/uninstall.log" 2>&1 &
+  until_ 30 press '删除全部助手数据.*' && press '确认卸载'
+  until_ 60 eval '[ ! -e "$inst" ] && [ ! -e "$entry/values.xml" ]' && pass "Uninstall removes the program with its data and its uninstall entry" || fail "uninstall"
+  until_ 10 press OK; kill $screen "$(cat stubs/out/server.pid)" 2>/dev/null
 else fail "stand-in servers did not start: $(tail -5 "$work/stubs.log")"; fi
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
