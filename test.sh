@@ -52,8 +52,6 @@ until_() { local n=$1; shift; for _ in $(seq "$n"); do sleep 1; "$@" && return 0
 settings() { python3 -c "import json,sys;s=json.load(open(sys.argv[1],encoding='utf-8-sig'));sys.exit(0 if eval(sys.argv[2]) else 1)" "$data/settings.json" "$1" 2>/dev/null; }
 synced() { settings 'len(s["Transfers"])==2 and all(t["Status"]=="上传成功" for t in s["Transfers"])' && grep -q forever.normal.horde.cn "$addon/MeltaToWebPrices.lua" &&
   grep -q sync_id= "$addon/MeltaToDeskHistory.lua" && [ -s stubs/out/data/ops.jsonl ]; }
-window() { read -r x y < <(xwininfo -root -tree | sed -n 's/.*1120x740+\([0-9]*\)+\([0-9]*\) .*/\1 \2/p' | head -1); [ -n "$y" ]; }
-click() { xdotool mousemove $((x+$1)) $((y+$2)) click 1; }
 # press NAME: clicks the middle of the control whose window carries that name (Mono names its controls' X windows).
 shown() { xwininfo -root -tree | sed -n "s/.*\"$1\": ()  \([0-9]*\)x\([0-9]*\)+[-0-9]*+[-0-9]*  +\([-0-9]*\)+\([-0-9]*\)\$/\1 \2 \3 \4/p" | head -1 | grep .; }
 press() { local w h x y; read -r w h x y < <(shown "$1") && xdotool mousemove $((x+w/2)) $((y+h/2)) click 1; }
@@ -66,10 +64,9 @@ if sh stubs/start.sh --version 0.3.78 > "$work/stubs.log" 2>&1; then
   Xvfb -displayfd 3 -screen 0 1400x1000x24 3> "$work/display" 2> /dev/null & screen=$!; sleep 1; export DISPLAY=:$(cat "$work/display")
   HOME=$work PATH=$PWD/stubs:$PWD/stubs/out/bin:$PATH mono "$out/runtime/ValsaVio.exe" > "$work/assistant.log" 2>&1 & app=$!
   until_ 120 synced && pass "sync round trip: scans uploaded, prices and history written into the addon, telemetry sent" || fail "sync round trip (see stubs/out/server.log)"
-  until_ 30 window
-  click 775 62; until_ 20 settings 's["LocalAccountToken"]' && { click 775 62; sleep 2; xdotool key Return; until_ 20 settings 'not s["LocalAccountToken"]'; } &&
+  press '登录'; until_ 20 settings 's["LocalAccountToken"]' && { until_ 10 press '已登录'; sleep 2; xdotool key Return; until_ 20 settings 'not s["LocalAccountToken"]'; } &&
     pass "登录 signs in through the account service and out again" || fail "sign-in and sign-out"
-  click 985 701; until_ 10 autostart && { click 985 701; until_ 10 eval '! autostart'; } && pass "开机自动启动 sets and clears the Run value" || fail "auto start"
+  press '开机自动启动'; until_ 10 autostart && { press '开机自动启动'; until_ 10 eval '! autostart'; } && pass "开机自动启动 sets and clears the Run value" || fail "auto start"
   kill $app 2>/dev/null; rm -rf "$data"; inst=$work/inst/GarsaNia
   HOME=$work mono "$out/Setup.exe" > "$work/setup.log" 2>&1 &
   until_ 30 press 'C:.GarsaNia' && xdotool key ctrl+a type "$inst" && press '安装'
