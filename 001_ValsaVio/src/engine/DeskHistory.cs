@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -99,10 +98,7 @@ static class DeskHistory
   }
   return incoming;
  }
- internal static string SyncId(string json,Request request){
-  using var sha=SHA256.Create();
-  return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(request.At+"|"+request.Market+"|"+request.Items+"\n"+json)).Select(b=>b.ToString("x2")));
- }
+ internal static string SyncId(string json,Request request)=>PluginUpdates.Hash(Encoding.UTF8.GetBytes(request.At+"|"+request.Market+"|"+request.Items+"\n"+json));
  internal static string? LoadedId(string text){var m=Regex.Match(text,@"MeltaToDeskSyncAck\s*=\s*""([a-f0-9]{64})""");return m.Success?m.Groups[1].Value:null;}
  internal static string Coverage(string json,Request request){
   using var document=JsonDocument.Parse(json);var ids=request.Items.Split(',');var missing=Missing(document.RootElement,ids).Count();
