@@ -36,15 +36,20 @@ run "$out/runtime/ValsaVio.exe" --scan-summary-file "$saved" "$work/s1.json"
 python3 -c 'import json,sys;s=json.load(open(sys.argv[1]+".stats"));json.load(open(sys.argv[1]+".wire.json"));d=json.load(open(sys.argv[1]));assert s["listings"]>0 and s["rows"]>0 and d' "$work/s1.json" && pass "--scan-summary-file writes summary, wire and stats" || fail "--scan-summary-file"
 run "$out/runtime/ValsaVio.exe" --scan-summary-v2-file "$saved" "$work/s2.json"
 python3 -c 'import json,sys;s=json.load(open(sys.argv[1]+".stats"));d=json.load(open(sys.argv[1]));assert d["lc"]==s["lc"]>0 and s["ic"]>0' "$work/s2.json" && pass "--scan-summary-v2-file writes ss2 and stats" || fail "--scan-summary-v2-file"
+# drawn PNW: the PNG is at least W px wide and holds the window's text and controls, not its background alone.
+drawn() { [ "$(identify -format %w "$1")" -ge "$2" ] && [ "$(identify -format %k "$1")" -ge 100 ]; }
 for mode in --preview --preview-setup; do
-  run "$out/runtime/ValsaVio.exe" $mode "$work/p$mode.png" && [ "$(identify -format %w "$work/p$mode.png")" -ge 1060 ] && pass "assistant $mode draws the window" || fail "assistant $mode"
+  run "$out/runtime/ValsaVio.exe" $mode "$work/p$mode.png" && drawn "$work/p$mode.png" 1060 && pass "assistant $mode draws the window" || fail "assistant $mode"
 done
+run "$out/Setup.exe" --preview "$work/setup.png" && drawn "$work/setup.png" 600 && pass "Setup --preview draws the window" || fail "Setup --preview"
 run "$out/ValsaVio.exe" --preview "$work/launched.png"; rc=$?
 [ $rc = 0 ] && [ -s "$work/launched.png" ] && pass "launcher forwards --preview to runtime/ValsaVio.exe and waits" || fail "launcher forwarding (exit $rc)"
 
 # The assistant as users run it against the stand-in servers, with a game folder that holds scans, a history
 # request and the addon: A1/A4/A5/A12 it uploads the scans, writes the market's reference prices and the requested
-# history into the addon and reports telemetry; A8 登录 signs in and out; A9 开机自动启动 sets and clears the Run value.
+# history into the addon and reports telemetry, started by the launcher with --tray as at login: hidden, with its icon
+# in the desktop's tray (trayer), whose menu opens it (打开助手) and quits it (退出助手, A10); A8 登录 signs in and
+# out; A9 开机自动启动 sets and clears the Run value.
 # Then S1 Setup installs into a new folder and starts the assistant, whose A7 update check finds the release the
 # server offers and opens the launcher's update window (L2), which downloads it and runs Setup to update (S2);
 # U1/U2 Uninstall removes it all.
@@ -55,6 +60,11 @@ synced() { settings 'len(s["Transfers"])==2 and all(t["Status"]=="上传成功" 
 # press NAME: clicks the middle of the control whose window carries that name (Mono names its controls' X windows).
 shown() { xwininfo -root -tree | sed -n "s/.*\"$1\": ()  \([0-9]*\)x\([0-9]*\)+[-0-9]*+[-0-9]*  +\([-0-9]*\)+\([-0-9]*\)\$/\1 \2 \3 \4/p" | head -1 | grep .; }
 press() { local w h x y; read -r w h x y < <(shown "$1") && xdotool mousemove $((x+w/2)) $((y+h/2)) click 1; }
+# tray KEY: opens the menu of the assistant's icon in the tray and picks an item: Down 打开助手, Up 退出助手.
+icon() { xwininfo -name panel -tree | sed -n 's/^ *0x[0-9a-f]* (has no name): ()  \([0-9]*\)x\([0-9]*\)+0+0  +\([0-9]*\)+\([0-9]*\)$/\1 \2 \3 \4/p' | awk '$1>1' | head -1 | grep .; }
+tray() { local w h x y; read -r w h x y < <(icon) && xdotool mousemove $((x+w/2)) $((y+h/2)) click 3 && sleep 1 && xdotool key "$1" Return; }
+hidden() { [ "$(xwininfo -root -children | sed -n 's/^ *\(0x[0-9a-f]*\) "咕咕赚钱助手同步器".*/\1/p' | xargs -rn1 xwininfo -id | grep -c IsViewable)" = 0 ]; }
+running() { pgrep -f "mono[-a-z]* $1" > /dev/null; }
 autostart() { grep -q GarsaNiaAssistant "$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml" 2>/dev/null; }
 rm -rf stubs/out/data
 if sh stubs/start.sh --version 0.3.78 > "$work/stubs.log" 2>&1; then
@@ -62,12 +72,17 @@ if sh stubs/start.sh --version 0.3.78 > "$work/stubs.log" 2>&1; then
   cp -r stubs/addon/MELTATO "$game/Interface/AddOns/"; data=$out/runtime/data; rm -rf "$data"; mkdir -p "$data"
   printf '{"GameFolders":["%s"],"PreferredGameFolder":"%s"}' "$game" "$game" > "$data/settings.json"
   Xvfb -displayfd 3 -screen 0 1400x1000x24 3> "$work/display" 2> /dev/null & screen=$!; sleep 1; export DISPLAY=:$(cat "$work/display")
-  HOME=$work PATH=$PWD/stubs:$PWD/stubs/out/bin:$PATH mono "$out/runtime/ValsaVio.exe" > "$work/assistant.log" 2>&1 & app=$!
+  trayer --edge bottom --align right --widthtype pixel --width 120 --height 32 2> /dev/null & panel=$!
+  HOME=$work PATH=$PWD/stubs:$PWD/stubs/out/bin:$PATH mono "$out/ValsaVio.exe" --tray > "$work/assistant.log" 2>&1
+  until_ 60 icon > /dev/null && sleep 5 && hidden && tray Down && until_ 10 eval '! hidden' &&
+    pass "--tray starts hidden with its icon in the tray, whose 打开助手 shows the window" || fail "--tray and 打开助手"
   until_ 120 synced && pass "sync round trip: scans uploaded, prices and history written into the addon, telemetry sent" || fail "sync round trip (see stubs/out/server.log)"
   press '登录'; until_ 20 settings 's["LocalAccountToken"]' && { until_ 10 press '已登录'; sleep 2; xdotool key Return; until_ 20 settings 'not s["LocalAccountToken"]'; } &&
     pass "登录 signs in through the account service and out again" || fail "sign-in and sign-out"
   press '开机自动启动'; until_ 10 autostart && { press '开机自动启动'; until_ 10 eval '! autostart'; } && pass "开机自动启动 sets and clears the Run value" || fail "auto start"
-  kill $app 2>/dev/null; rm -rf "$data"; inst=$work/inst/GarsaNia
+  touch "$work/before-exit"; tray Up; until_ 30 eval '! running "$out/runtime/ValsaVio.exe"' && [ "$data/settings.json" -nt "$work/before-exit" ] &&
+    pass "退出助手 in the tray menu ends the assistant and saves its settings" || fail "退出助手"
+  rm -rf "$data"; inst=$work/inst/GarsaNia
   HOME=$work mono "$out/Setup.exe" > "$work/setup.log" 2>&1 &
   until_ 30 press 'C:.GarsaNia' && xdotool key ctrl+a type "$inst" && press '安装'
   for _ in 1 2; do until_ 60 press OK; done
@@ -75,14 +90,14 @@ if sh stubs/start.sh --version 0.3.78 > "$work/stubs.log" 2>&1; then
     [ -f "$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/garsaniaassistant/values.xml" ] &&
     pass "Setup installs into a new folder, registers it and starts the assistant, which offers the newer release" || fail "Setup install and update offer"
   waiting() { shown '等待旧版同步器退出.*' > /dev/null || { press '立即更新'; false; }; }
-  until_ 90 waiting; pkill -f "mono[-a-z]* $inst/runtime/ValsaVio.exe"  # quit the assistant, as from its tray
+  until_ 90 waiting; tray Up  # quit the assistant from its tray
   until_ 60 shown '咕咕赚钱助手同步器已更新至 0.3.78.*' > /dev/null && grep -qx GarsaNia.Assistant.Install.v2 "$inst/install/meltato-install.txt" &&
     pass "the update window downloads and verifies the release and Setup updates the installed tree" || fail "update through the launcher's window"
   pkill -f "$work/inst"; sleep 1; entry=$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/garsaniaassistant
   HOME=$work PATH=$PWD/stubs/powershell:$PATH mono "$inst/Uninstall.exe" > "$work/uninstall.log" 2>&1 &
   until_ 30 press '删除全部助手数据.*' && press '确认卸载'
   until_ 60 eval '[ ! -e "$inst" ] && [ ! -e "$entry/values.xml" ]' && pass "Uninstall removes the program with its data and its uninstall entry" || fail "uninstall"
-  until_ 10 press OK; kill $screen "$(cat stubs/out/server.pid)" 2>/dev/null
+  until_ 10 press OK; kill $panel $screen "$(cat stubs/out/server.pid)" 2>/dev/null
 else fail "stand-in servers did not start: $(tail -5 "$work/stubs.log")"; fi
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]

@@ -160,7 +160,7 @@ internal sealed class StartupContext : ApplicationContext
             ready.FormClosed += (_, _) => { signals.Stop(); tray.Dispose(); shell.Dispose(); };
             if (testing || background) { ready.Opacity = 0; ready.ShowInTaskbar = false; }
             ready.Show();
-            if (background && !testing) { ready.Hide(); ready.Opacity = 1; ready.ShowInTaskbar = true; }
+            if (background && !testing) { ready.ShowInTaskbar = true; ready.Hide(); ready.Opacity = 1; }
             tray.Visible = false;
             shell.Hide();
             if (!testing) StorageMaintenance.Schedule(settings!.GameFolders);
