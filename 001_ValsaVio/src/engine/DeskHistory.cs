@@ -104,7 +104,7 @@ static class DeskHistory
   using var document=JsonDocument.Parse(json);var ids=request.Items.Split(',');var missing=Missing(document.RootElement,ids).Count();
   return $"{ids.Length-missing}/{ids.Length}"+(missing>0?$"，{missing} 个暂无数据":"");
  }
- static string Target(string folder)=>Path.Combine(Games.AddonDirectory(folder),"MELTATO","MeltaToDeskHistory.lua");
+ internal static string Target(string folder)=>Path.Combine(Games.AddonDirectory(folder),"MELTATO","MeltaToDeskHistory.lua");
  // Disk maintenance: history itself is last-good whatever its age; only temporary files of interrupted writes go.
  internal static void Prune(string folder){
   var meltato=Path.GetDirectoryName(Target(folder))!;

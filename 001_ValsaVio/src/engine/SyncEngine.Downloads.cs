@@ -77,6 +77,7 @@ sealed partial class SyncEngine
   b=(info.LastWriteTimeUtc,info.Length,DeskHistory.Parse(text),DeskHistory.LoadedId(text));
   bridges[file]=b;return(b.Request,b.Loaded);
  }
+ static DeskHistory.Request? Newest(IEnumerable<(DeskHistory.Request? Request,string? Loaded)> saved)=>saved.Select(s=>s.Request).Where(r=>r!=null).OrderByDescending(r=>r!.At).FirstOrDefault();
  async Task RefreshHistory(bool force)
  {
   foreach(var folder in settings.GameFolders.ToArray())
@@ -86,12 +87,12 @@ sealed partial class SyncEngine
     var saved=Games.Files(folder).Select(Bridge).ToList();
     settings.HistoryReceipts.TryGetValue(folder,out var receipt);
     if(receipt!=null&&!receipt.Loaded&&saved.Any(s=>s.Loaded==receipt.Id)){receipt.Loaded=true;LocalStore.Save(settings);Notify();}
-    var request=saved.Select(s=>s.Request).Where(r=>r!=null).OrderByDescending(r=>r!.At).FirstOrDefault();
+    var request=Newest(saved);
     if(request==null||receipt!=null&&receipt.At>=request.At||!force&&historyRetryAt>Now)continue;
     using var response=await Send(()=>new HttpRequestMessage(HttpMethod.Get,"/api/addon-market-history?market="+Uri.EscapeDataString(request.Market)+"&items="+Uri.EscapeDataString(request.Items)));
     if(!response.IsSuccessStatusCode)throw new HttpRequestException("HTTP "+(int)response.StatusCode+" "+response.ReasonPhrase);
     var json=await response.Content.ReadAsStringAsync();
-    var lua=DeskHistory.ToLua(json,request);var file=Path.Combine(Games.AddonDirectory(folder),"MELTATO","MeltaToDeskHistory.lua");var old=File.Exists(file)?File.ReadAllText(file):"";
+    var lua=DeskHistory.ToLua(json,request);var file=DeskHistory.Target(folder);var old=File.Exists(file)?File.ReadAllText(file):"";
     DeskHistory.Write(folder,lua.Contains("version=1,")?HistoryRetention.Merge(old,DeskHistory.MergeMissing(old,lua)):TieredDeskHistory.Retain(old,lua));
     var coverage=DeskHistory.Coverage(json,request);
     settings.HistoryReceipts[folder]=new HistoryReceipt{Id=DeskHistory.SyncId(json,request),Coverage=coverage,Market=request.Market,At=request.At};
@@ -106,7 +107,7 @@ sealed partial class SyncEngine
  internal string? PriceMarket(string? folder)
  {
   if(folder==null)return null;
-  try{return Games.Files(folder).Select(Bridge).Select(s=>s.Request).Where(r=>r!=null).OrderByDescending(r=>r!.At).FirstOrDefault()?.Market;}
+  try{return Newest(Games.Files(folder).Select(Bridge))?.Market;}
   catch(Exception e) when(e is IOException or UnauthorizedAccessException){return null;}
  }
  internal (string Text,bool Warning,bool Stale) ReferenceDisplay(string? folder)
