@@ -53,7 +53,7 @@ internal static partial class PluginUpdates
                 if (File.Exists(m) && File.Exists(z) && (File.GetAttributes(m) & FileAttributes.ReparsePoint) == 0 && (File.GetAttributes(z) & FileAttributes.ReparsePoint) == 0 && new FileInfo(m).Length <= 65536 && new FileInfo(z).Length <= MaxZip)
                     current = Validate(File.ReadAllBytes(m), File.ReadAllBytes(z));
             }
-            catch (Exception ex) when (ex is IOException or JsonException or ArgumentException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or ArgumentException)
             { LastError = "插件缓存需要重新下载"; }
         }
     }
@@ -173,9 +173,10 @@ internal static partial class PluginUpdates
                 if (!loaded || current == null ||
                     VersionValue(manifest.version) > VersionValue(current.Info.version))
                 {
+                    var package = Validate(json, zip);
                     LocalStore.Save("updates/addon/manifest.json", json);
                     LocalStore.Save("updates/addon/package.zip", zip);
-                    current = Validate(json, zip);
+                    current = package;
                 }
                 loaded = true;
             }
