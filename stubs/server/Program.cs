@@ -234,7 +234,7 @@ acc.MapPost("/auth/native/start", async (HttpRequest q) =>
 acc.MapGet("/authorize", () =>
 {
     if (Interlocked.Exchange(ref login, null) is not { } l) return Results.Content("登录请求已失效", "text/plain; charset=utf-8", statusCode: 400);
-    var code = Url64(RandomNumberGenerator.GetBytes(32)); codes[code] = (l.Challenge, l.Redirect);
+    var code = Base64Url(RandomNumberGenerator.GetBytes(32)); codes[code] = (l.Challenge, l.Redirect);
     return Results.Redirect(l.Redirect + "?code=" + code + "&state=" + Uri.EscapeDataString(l.State));
 });
 acc.MapPost("/auth/native/exchange", async (HttpRequest q) =>
@@ -242,7 +242,7 @@ acc.MapPost("/auth/native/exchange", async (HttpRequest q) =>
     string code, verifier, redirect;
     try { var b = JsonNode.Parse(await Body(q))!; code = (string)b["code"]!; verifier = (string)b["code_verifier"]!; redirect = (string)b["redirect_uri"]!; }
     catch (Exception e) when (e is not IOException) { return Detail("登录凭据格式无效", 400); }
-    if (!codes.TryRemove(code, out var c) || c.Redirect != redirect || Url64(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))) != c.Challenge) return Detail("登录凭据无效", 400);
+    if (!codes.TryRemove(code, out var c) || c.Redirect != redirect || Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))) != c.Challenge) return Detail("登录凭据无效", 400);
     var token = "acct_" + Hex(RandomNumberGenerator.GetBytes(24)); accounts.Set(token, "user-1");
     return R(new { token, user = User("user-1") });
 });
@@ -319,7 +319,7 @@ static long Now() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 static async Task<string> Body(HttpRequest q) { using var r = new StreamReader(q.Body); return await r.ReadToEndAsync(); }
 static string Hex(byte[] b) => Convert.ToHexString(b).ToLowerInvariant();
 static string Sha(string s) => Hex(SHA256.HashData(Encoding.UTF8.GetBytes(s)));
-static string Url64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+static string Base64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 static bool IsKey(string k) => Regex.IsMatch(k, @"\Aforever\.(normal|pvp|rp|rppvp)\.(horde|alliance|neutral)\.(cn|us|eu|kr|tw)\z");
 // Scan tables as the assistant's ScanReader finds them in SavedVariables, and their fields.
 static string F(string t, string k) => Regex.Match(t, "\\[\"" + Regex.Escape(k) + "\"\\]\\s*=\\s*\"([^\"\\\\]*)\"").Groups[1].Value;

@@ -23,21 +23,21 @@ namespace GarsaNia
             if (!response.IsSuccessStatusCode) throw new InvalidOperationException(data.TryGetProperty("detail", out var detail) && detail.ValueKind == JsonValueKind.String ? detail.GetString()! : "账户服务暂不可用");
             return data;
         }
-        private static string Url64(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         internal async Task Login(CancellationToken cancellation)
         {
-            var verifier = Url64(RandomNumberGenerator.GetBytes(32));
-            var state = Url64(RandomNumberGenerator.GetBytes(32));
-            var challenge = Url64(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)));
+            var verifier = Base64Url(RandomNumberGenerator.GetBytes(32));
+            var state = Base64Url(RandomNumberGenerator.GetBytes(32));
+            var challenge = Base64Url(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)));
             using var listener = new HttpListener();
             string redirect = "";
             for (var attempt = 0; attempt < 5; attempt++)
             {
-                var port = new TcpListener(IPAddress.Loopback, 0);
-                port.Start();
-                var number = ((IPEndPoint)port.LocalEndpoint).Port;
-                port.Stop();
-                redirect = "http://127.0.0.1:" + number + "/callback/";
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                redirect = "http://127.0.0.1:" + port + "/callback/";
                 listener.Prefixes.Clear();
                 listener.Prefixes.Add(redirect);
                 try { listener.Start(); break; }
@@ -87,7 +87,7 @@ namespace GarsaNia
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) Clear();
             else response.EnsureSuccessStatusCode();
         }
-        internal async Task<string> OpenWebsite()
+        internal async Task<string> WebsiteUrl()
         {
             if (settings.LocalAccountToken.Length == 0) return "https://www.account-service.example/";
             var data = await Post("/auth/handoff", new { }, true);

@@ -22,7 +22,7 @@ sealed class MainForm : Form
  readonly Label emptyRecords=Theme.Label("今天还没有上传记录\n收到新的扫描后，上传结果会显示在这里",11);
  readonly Label lastUpload=Theme.Label("尚无上传记录",9),downloadDetail=Theme.Label("",9);
  string recordsSignature="";
- DateTime folderChecked=DateTime.MinValue;string checkedFolder="";
+ DateTime folderCheckedAt=DateTime.MinValue;string checkedFolder="";
  bool discoveringFolders;
  DateTime lastFolderDiscovery=DateTime.MinValue;
  bool updating;
@@ -30,7 +30,7 @@ sealed class MainForm : Form
  readonly SoftButton proceed=new("进入同步界面",true);
  readonly Label setupHint=Theme.Label("检测插件后，才能开始同步",12,true);
  readonly ToolTip tips=new();
- readonly Label downloads=Theme.Label("等待插件请求",10),priceDownload=Theme.Label("等待更新",10),versions=Theme.Label("",9);
+ readonly Label historyDownload=Theme.Label("等待插件请求",10),priceDownload=Theme.Label("等待更新",10),versions=Theme.Label("",9);
  readonly SoftButton updateButton=new("检查更新");
  DateTime lastUpdateCheck=DateTime.MinValue;
  bool stopping;
@@ -50,7 +50,7 @@ sealed class MainForm : Form
   Text="咕咕赚钱助手同步器";Icon=Assets.AppIcon();BackColor=Theme.Background;ForeColor=Theme.Text;Font=Theme.Font(10);AutoScaleMode=AutoScaleMode.Dpi;ClientSize=new(1120,900);MinimumSize=new(1060,840);StartPosition=FormStartPosition.CenterScreen;
   root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=6,Padding=new(28,20,28,16),BackColor=Theme.Background};
   root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
-  foreach(float height in new[]{100,110,180,130})root.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
+  foreach(var height in new[]{100,110,180,130})root.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
   root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,46));
   Controls.Add(root);
   // Header
@@ -67,7 +67,7 @@ sealed class MainForm : Form
    {
     // Use the live endpoint until the local account service is explicitly chosen.
     string url;
-    using(var loginService=new AccountLogin(settings))url=localAccountPreview?await loginService.OpenWebsite():"https://www.auction-assistant.example";
+    using(var loginService=new AccountLogin(settings))url=localAccountPreview?await loginService.WebsiteUrl():"https://www.auction-assistant.example";
     Process.Start(new ProcessStartInfo(url){UseShellExecute=true});
    }
    catch(Exception ex){MessageBox.Show("账户服务暂不可用："+ex.Message,Text);}
@@ -91,11 +91,11 @@ sealed class MainForm : Form
   // Sync status
   var stateRow=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,Margin=new(0,0,0,14)};
   stateRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));stateRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));
-  Card stateCard=new Card{Dock=DockStyle.Fill,Margin=new(0,0,7,0)},downloadCard=new Card{Dock=DockStyle.Fill,Margin=new(7,0,0,0)};
-  Caption(stateCard,"↑","上传扫描","游戏插件 → 网站","扫描拍卖行并上传服务器，获取最新拍卖行分析数据。");
+  Card uploadCard=new Card{Dock=DockStyle.Fill,Margin=new(0,0,7,0)},downloadCard=new Card{Dock=DockStyle.Fill,Margin=new(7,0,0,0)};
+  Caption(uploadCard,"↑","上传扫描","游戏插件 → 网站","扫描拍卖行并上传服务器，获取最新拍卖行分析数据。");
   Caption(downloadCard,"↓","下载数据","网站 → 游戏插件","获取网站数据，补充行情与插件基础资料。");
-  StatusPanel uploadPanel=AddStatusPanel(stateCard),downloadPanel=AddStatusPanel(downloadCard);
-  stateCard.Resize+=(_,_)=>uploadPanel.Width=Math.Max(100,stateCard.ClientSize.Width-32);
+  StatusPanel uploadPanel=AddStatusPanel(uploadCard),downloadPanel=AddStatusPanel(downloadCard);
+  uploadCard.Resize+=(_,_)=>uploadPanel.Width=Math.Max(100,uploadCard.ClientSize.Width-32);
   downloadCard.Resize+=(_,_)=>downloadPanel.Width=Math.Max(100,downloadCard.ClientSize.Width-32);
   status.SetBounds(16,8,440,44);status.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;status.Font=Theme.Font(11,FontStyle.Bold);
   uploadPanel.Controls.Add(status);
@@ -105,10 +105,10 @@ sealed class MainForm : Form
    var l=Theme.Label(label,10);l.ForeColor=Theme.Muted;l.SetBounds(16,y,120,26);downloadPanel.Controls.Add(l);
    value.SetBounds(144,y,300,26);value.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;value.AutoEllipsis=true;downloadPanel.Controls.Add(value);
   }
-  Row("",downloads,8);Row("",priceDownload,36);Row("基础资料",Theme.Label("随插件更新 · "+Games.LatestPluginVersion,10),64);
+  Row("",historyDownload,8);Row("",priceDownload,36);Row("基础资料",Theme.Label("随插件更新 · "+Games.LatestPluginVersion,10),64);
   downloadDetail.SetBounds(16,100,440,40);downloadDetail.ForeColor=Theme.Muted;downloadPanel.Controls.Add(downloadDetail);
   lastUpload.SetBounds(16,100,440,40);lastUpload.ForeColor=Theme.Muted;uploadPanel.Controls.Add(lastUpload);
-  stateRow.Controls.Add(stateCard,0,0);stateRow.Controls.Add(downloadCard,1,0);root.Controls.Add(stateRow,0,1);syncState=stateRow;
+  stateRow.Controls.Add(uploadCard,0,0);stateRow.Controls.Add(downloadCard,1,0);root.Controls.Add(stateRow,0,1);syncState=stateRow;
   // Game setup
   gameCard=new Card{Dock=DockStyle.Fill,Margin=new(0,0,0,14)};
   var gameTitle=Theme.Label("安装咕咕赚钱助手插件",16,true);gameTitle.Location=new(20,12);gameTitle.Size=new(400,36);gameCard.Controls.Add(gameTitle);
@@ -136,16 +136,16 @@ sealed class MainForm : Form
   };
   gameCard.Controls.Add(proceed);
   // Records
-  var recordsHost=new Panel();root.Controls.Add(recordsHost,0,3);syncSteps=recordsHost;
+  syncSteps=new Panel();root.Controls.Add(syncSteps,0,3);
   var recordsPage=new Panel{Dock=DockStyle.Fill,Margin=new(0)};
-  var tabBar=new Panel{Dock=DockStyle.Top,Height=46};
+  var recordsHeader=new Panel{Dock=DockStyle.Top,Height=46};
   var recordsBody=new Panel{BackColor=Theme.Panel,Dock=DockStyle.Fill};
   var recordsHeading=Theme.Label("今日上传记录",12,true);recordsHeading.Size=new(180,36);
-  tabBar.Controls.Add(recordsHeading);var changeFolder=new SoftButton("更改游戏目录"){Name="changeGameFolderButton",Size=new(180,36),Anchor=AnchorStyles.Right|AnchorStyles.Top};
-  changeFolder.Click+=(_,_)=>ChooseFolder();tabBar.Controls.Add(changeFolder);
-  tabBar.Resize+=(_,_)=>changeFolder.Left=Math.Max(0,tabBar.ClientSize.Width-changeFolder.Width);
+  recordsHeader.Controls.Add(recordsHeading);var changeFolder=new SoftButton("更改游戏目录"){Name="changeGameFolderButton",Size=new(180,36),Anchor=AnchorStyles.Right|AnchorStyles.Top};
+  changeFolder.Click+=(_,_)=>ChooseFolder();recordsHeader.Controls.Add(changeFolder);
+  recordsHeader.Resize+=(_,_)=>changeFolder.Left=Math.Max(0,recordsHeader.ClientSize.Width-changeFolder.Width);
   tips.SetToolTip(changeFolder,"重新选择游戏的 Interface\\AddOns 文件夹");
-  recordsPage.Controls.Add(recordsBody);recordsPage.Controls.Add(tabBar);root.Controls.Add(recordsPage,0,4);syncRecords=recordsPage;
+  recordsPage.Controls.Add(recordsBody);recordsPage.Controls.Add(recordsHeader);root.Controls.Add(recordsPage,0,4);syncRecords=recordsPage;
   ConfigureRecords();records.Dock=DockStyle.Fill;
   var recordBar=new Panel{Dock=DockStyle.Bottom,Height=60,BackColor=Theme.Panel};
   retry.Location=new(12,7);retry.Size=new(144,44);retry.Click+=async(_,_)=>{engine.Retry();await engine.Tick(false);};recordBar.Controls.Add(retry);
@@ -158,21 +158,21 @@ sealed class MainForm : Form
   emptyRecords.Dock=DockStyle.Fill;emptyRecords.TextAlign=ContentAlignment.MiddleCenter;emptyRecords.ForeColor=Theme.Muted;
   recordsBody.Controls.Add(records);recordsBody.Controls.Add(emptyRecords);recordsBody.Controls.Add(recordBar);
   // Footer
-  var footer=new Panel{Dock=DockStyle.Fill};var note=versions;note.Text="同步器 "+SoftwareUpdate.DisplayVersion+"  ·  插件 未检测";note.Location=new(0,10);note.Size=new(690,26);note.ForeColor=Theme.Muted;footer.Controls.Add(note);root.Controls.Add(footer,0,5);
+  var footer=new Panel{Dock=DockStyle.Fill};versions.Text="同步器 "+SoftwareUpdate.DisplayVersion+"  ·  插件 未检测";versions.Location=new(0,10);versions.Size=new(690,26);versions.ForeColor=Theme.Muted;footer.Controls.Add(versions);root.Controls.Add(footer,0,5);
   var autoStart=new CheckBox{Text="开机自动启动",Name="autoStartCheckBox",AutoSize=true,ForeColor=Theme.Text,BackColor=Color.Transparent,Checked=!preview&&LocalStore.AutoStartEnabled,Anchor=AnchorStyles.Top|AnchorStyles.Right};
   autoStart.Location=new(800,10);
   footer.Controls.Add(autoStart);footer.Resize+=(_,_)=>autoStart.Left=footer.Width-autoStart.Width-4;
   var autoUpdate=new CheckBox{Text="自动更新",AutoSize=true,ForeColor=Theme.Text,BackColor=Color.Transparent,Checked=settings.AutoUpdate};
-  void PositionAutoStart()
+  void LayoutFooter()
   {
    autoStart.Left=footer.Width-autoStart.Width-4;autoStart.Top=(footer.ClientSize.Height-autoStart.Height)/2;
    autoUpdate.Location=new Point(autoStart.Left-autoUpdate.Width-18,(footer.ClientSize.Height-autoUpdate.Height)/2);
    updateButton.Location=new Point(autoUpdate.Left-updateButton.Width-20,(footer.ClientSize.Height-updateButton.Height)/2);
-   note.SetBounds(0,(footer.ClientSize.Height-26)/2,Math.Max(180,updateButton.Left-12),26);
+   versions.SetBounds(0,(footer.ClientSize.Height-26)/2,Math.Max(180,updateButton.Left-12),26);
   }
   footer.Controls.Add(autoUpdate);footer.Controls.Add(updateButton);updateButton.Size=new(185,34);
-  footer.Resize+=(_,_)=>PositionAutoStart();
-  PositionAutoStart();
+  footer.Resize+=(_,_)=>LayoutFooter();
+  LayoutFooter();
   autoUpdate.CheckedChanged+=(_,_)=>
   {
    settings.AutoUpdate=autoUpdate.Checked;
@@ -216,8 +216,8 @@ sealed class MainForm : Form
    {
     if(DateTime.UtcNow-lastUpdateCheck>TimeSpan.FromHours(12))await CheckUpdate(false);
     if(DateTime.UtcNow-lastFolderDiscovery>TimeSpan.FromMinutes(1))DiscoverGameFolders();
-    RenderFolder();var wasPage=pluginReady;
-    await engine.Tick(false);if(!wasPage)
+    RenderFolder();var wasReady=pluginReady;
+    await engine.Tick(false);if(!wasReady)
     {
      RenderFolder(true);
      if(pluginReady)ShowSyncPage();
@@ -330,15 +330,15 @@ sealed class MainForm : Form
    label.ForeColor=raw.Contains("暂未更新")?Color.FromArgb(236,187,113):raw.Contains("已载入")||raw.Contains("已确认载入")||raw.Contains("已写入")||raw.Contains("已同步")?Theme.Green:Theme.Muted;
   }
   if(!preview)status.Text=engine.UploadState;
-  DownloadStatus(downloads,engine.HistoryStatus);
+  DownloadStatus(historyDownload,engine.HistoryStatus);
   RenderReferencePrice();
   if(!updating&&!programUpdateFound)updateButton.Text=engine.PluginUpdateAvailable?"插件可更新，点击安装":"检查更新";
-  var lastUpload=settings.Transfers.Where(t=>t.Status is "上传成功" or "已收录").Select(t=>t.CompletedAt>0?t.CompletedAt:t.ProcessedAt).DefaultIfEmpty(0).Max();
+  var lastUploadAt=settings.Transfers.Where(t=>t.Status is "上传成功" or "已收录").Select(t=>t.CompletedAt>0?t.CompletedAt:t.ProcessedAt).DefaultIfEmpty(0).Max();
   string TimeText(long at)=>DateTimeOffset.FromUnixTimeSeconds(at).LocalDateTime.ToString("MM/dd HH:mm");
-  this.lastUpload.Text=lastUpload>0?"最近上传成功："+TimeText(lastUpload):settings.Transfers.Any(t=>t.Status is "上传成功" or "已收录")?"已有成功记录 · 早期记录未保存上传时间":"尚无上传记录";
+  lastUpload.Text=lastUploadAt>0?"最近上传成功："+TimeText(lastUploadAt):settings.Transfers.Any(t=>t.Status is "上传成功" or "已收录")?"已有成功记录 · 早期记录未保存上传时间":"尚无上传记录";
   downloadDetail.Text=settings.LastHistoryAt>0?DisplayMarket(settings.LastHistoryScope)+"\n最近历史更新："+TimeText(settings.LastHistoryAt):
    settings.LastPricesAt>0?"最近参考价格更新："+TimeText(settings.LastPricesAt):"尚无下载成功记录";
-  tips.SetToolTip(downloads,engine.HistoryStatus+"\n在游戏行情台选择物品并请求同步历史，保存插件数据后，同步器才能收到物品列表。");
+  tips.SetToolTip(historyDownload,engine.HistoryStatus+"\n在游戏行情台选择物品并请求同步历史，保存插件数据后，同步器才能收到物品列表。");
   retry.Visible=settings.Transfers.Any(t=>t.Pending);
   var recent=settings.Transfers.Any(t=>t.Today||t.Pending);
   records.Visible=recent;emptyRecords.Visible=!recent;
@@ -364,8 +364,8 @@ sealed class MainForm : Form
  void RenderFolder(bool force=false)
  {
   var selected=folderSelect.SelectedItem as string??"";
-  if(!force&&selected==checkedFolder&&DateTime.UtcNow-folderChecked<TimeSpan.FromSeconds(30))return;
-  checkedFolder=selected;folderChecked=DateTime.UtcNow;
+  if(!force&&selected==checkedFolder&&DateTime.UtcNow-folderCheckedAt<TimeSpan.FromSeconds(30))return;
+  checkedFolder=selected;folderCheckedAt=DateTime.UtcNow;
   versions.Text="同步器 "+SoftwareUpdate.DisplayVersion+"  ·  插件 "+(selected.Length==0?"未检测":preview?Games.LatestPluginVersion:Games.PluginStatus(selected));
   if(folderSelect.SelectedItem is not string folder){folderMenu.Text="尚未选择 AddOns 目录  ▾";folderMenu.Invalidate();folderInfo.Text="没有找到游戏；请点击“选择 AddOns 目录”。";pluginInfo.Text="插件尚未检测";install.Enabled=false;pluginReady=false;proceed.Enabled=false;setupHint.Text="请选择 AddOns 目录，再安装插件。";return;}
   folderMenu.Text=Games.AddonDirectory(folder)+"  ▾";
@@ -524,7 +524,7 @@ sealed class MainForm : Form
    {
     await PluginUpdates.Refresh(true);
     if(!Version.TryParse(PluginUpdates.Version,out var latestAddon) || latestAddon<requiredAddon)throw new InvalidDataException("官网尚无满足服务器要求的插件版本，请稍后重试或退出");
-    var folder=SettingsFolder();if(folder==null)throw new InvalidDataException("请先选择游戏 AddOns 目录");
+    var folder=TargetGameFolder();if(folder==null)throw new InvalidDataException("请先选择游戏 AddOns 目录");
     await Task.Run(()=>Games.Install(folder));RenderFolder(true);
    }
    engine.CompleteRequiredUpdate();dialog.CompleteAndClose();engine.Tick(false);
@@ -534,6 +534,6 @@ sealed class MainForm : Form
    dialog.SetFailure("更新未完成："+error.Message+"\n本地扫描已保留，可重试或退出。");
   }
  }
- string? SettingsFolder()=>folderSelect.SelectedItem as string??settings.GameFolders.FirstOrDefault(Games.IsClient);
+ string? TargetGameFolder()=>folderSelect.SelectedItem as string??settings.GameFolders.FirstOrDefault(Games.IsClient);
  protected override void Dispose(bool disposing){if(disposing){gameFolderMenu.Dispose();tips.Dispose();}base.Dispose(disposing);}
 }

@@ -8,14 +8,14 @@ namespace GarsaNia;
 
 internal sealed class StartupContext : ApplicationContext
 {
-    private readonly Form shell;
+    private readonly Form startupWindow;
     private readonly Label progress;
     private readonly Button retry;
     private readonly NotifyIcon tray;
     private readonly System.Windows.Forms.Timer signals;
     private readonly CancellationTokenSource stop = new();
     private Task? loading;
-    private MainForm? ready;
+    private MainForm? mainWindow;
     private bool closing;
     private readonly bool testing;
     private readonly bool background;
@@ -24,7 +24,7 @@ internal sealed class StartupContext : ApplicationContext
 
     internal StartupContext(bool testing = false)
     {
-        shell = new StartupWindow { Text = "咕咕赚钱助手同步器", Width = 560, Height = 230, StartPosition = FormStartPosition.CenterScreen, BackColor = Theme.Background, ForeColor = Theme.Text };
+        startupWindow = new StartupWindow { Text = "咕咕赚钱助手同步器", Width = 560, Height = 230, StartPosition = FormStartPosition.CenterScreen, BackColor = Theme.Background, ForeColor = Theme.Text };
         progress = Theme.Label("正在读取本机数据，扫描记录会保留…", 11f, false);
         retry = new Button { Text = "重试", Dock = DockStyle.Bottom, Height = 40, Visible = false };
         tray = new NotifyIcon { Icon = Assets.AppIcon(), Text = "咕咕赚钱助手同步器 · 正在启动", Visible = true };
@@ -33,20 +33,20 @@ internal sealed class StartupContext : ApplicationContext
         this.testing = testing;
         if (testing)
         {
-            shell.Opacity = 0;
-            shell.ShowInTaskbar = false;
+            startupWindow.Opacity = 0;
+            startupWindow.ShowInTaskbar = false;
         }
-        shell.Icon = Assets.AppIcon();
+        startupWindow.Icon = Assets.AppIcon();
         progress.Dock = DockStyle.Fill;
-        shell.Controls.Add(progress);
-        shell.Controls.Add(retry);
+        startupWindow.Controls.Add(progress);
+        startupWindow.Controls.Add(retry);
         ContextMenuStrip menu = new();
         menu.Items.Add("打开同步器", null, (_, _) => Show());
         menu.Items.Add("退出", null, async (_, _) => await CloseStartup());
         tray.ContextMenuStrip = menu;
         tray.DoubleClick += (_, _) => Show();
         retry.Click += async (_, _) => await Load();
-        shell.FormClosing += async (_, e) => { if (!closing) { e.Cancel = true; await CloseStartup(); } };
+        startupWindow.FormClosing += async (_, e) => { if (!closing) { e.Cancel = true; await CloseStartup(); } };
         signals.Tick += async (_, _) =>
         {
             if (!started)
@@ -54,7 +54,7 @@ internal sealed class StartupContext : ApplicationContext
                 started = true;
                 _ = Load();
             }
-            if (!testing && !background && ready == null && !closing && !shell.Visible && DateTime.UtcNow - began > TimeSpan.FromSeconds(2)) shell.Show();
+            if (!testing && !background && mainWindow == null && !closing && !startupWindow.Visible && DateTime.UtcNow - began > TimeSpan.FromSeconds(2)) startupWindow.Show();
             if (InstanceSignals.ShowRequest.WaitOne(0))
             {
                 Show();
@@ -62,14 +62,14 @@ internal sealed class StartupContext : ApplicationContext
             }
             if (InstanceSignals.StopRequest.WaitOne(0))
             {
-                if (ready != null) ready.Exit();
+                if (mainWindow != null) mainWindow.Exit();
                 else await CloseStartup();
             }
         };
-        _ = shell.Handle;
+        _ = startupWindow.Handle;
         signals.Start();
     }
-    internal static void SelfTest(string report, bool cancel = false)
+    internal static void SelfTest(string reportPath, bool cancel = false)
     {
         using StartupContext context = new(true);
         using System.Windows.Forms.Timer timer = new() { Interval = 100 };
@@ -79,10 +79,10 @@ internal sealed class StartupContext : ApplicationContext
         {
             try
             {
-                if (++ticks > 150) throw new Exception($"startup lifecycle timeout (stage={stage}, ready={context.ready != null}): {context.progress.Text}");
+                if (++ticks > 150) throw new Exception($"startup lifecycle timeout (stage={stage}, ready={context.mainWindow != null}): {context.progress.Text}");
                 if (stage == 0)
                 {
-                    if (!context.shell.IsHandleCreated) throw new Exception("startup UI unavailable");
+                    if (!context.startupWindow.IsHandleCreated) throw new Exception("startup UI unavailable");
                     InstanceSignals.ShowRequest.Set();
                     stage = 1;
                 }
@@ -95,15 +95,15 @@ internal sealed class StartupContext : ApplicationContext
                     }
                     else stage = 2;
                 }
-                else if (stage == 2 && context.ready != null)
+                else if (stage == 2 && context.mainWindow != null)
                 {
-                    context.ready.Hide();
+                    context.mainWindow.Hide();
                     InstanceSignals.ShowRequest.Set();
                     stage = 3;
                 }
                 else if (stage == 3 && InstanceSignals.Acknowledged.WaitOne(0))
                 {
-                    if (!context.ready!.Visible) throw new Exception("activation failed");
+                    if (!context.mainWindow!.Visible) throw new Exception("activation failed");
                     InstanceSignals.StopRequest.Set();
                     stage = 4;
                 }
@@ -112,23 +112,23 @@ internal sealed class StartupContext : ApplicationContext
             {
                 failure = exception.ToString();
                 timer.Stop();
-                if (context.ready != null) context.ready.Exit();
+                if (context.mainWindow != null) context.mainWindow.Exit();
                 else _ = context.CloseStartup();
             }
         };
         timer.Start();
         Application.Run(context);
         if (failure != null || stage != 4) throw new Exception(failure ?? "shutdown handshake incomplete");
-        File.WriteAllText(report, (cancel ? "PASS exit while startup data load is in progress" : "PASS window responsive during delayed data loading\nPASS duplicate activation while starting\nPASS hidden window restored\nPASS graceful stop signal") + "\n");
+        File.WriteAllText(reportPath, (cancel ? "PASS exit while startup data load is in progress" : "PASS window responsive during delayed data loading\nPASS duplicate activation while starting\nPASS hidden window restored\nPASS graceful stop signal") + "\n");
     }
     private void Show()
     {
-        if (ready != null) ready.ShowWindow();
+        if (mainWindow != null) mainWindow.ShowWindow();
         else if (!testing)
         {
-            shell.Show();
-            shell.WindowState = FormWindowState.Normal;
-            shell.Activate();
+            startupWindow.Show();
+            startupWindow.WindowState = FormWindowState.Normal;
+            startupWindow.Activate();
         }
     }
     private async Task Load()
@@ -155,14 +155,14 @@ internal sealed class StartupContext : ApplicationContext
             await loading;
             if (closing || stop.IsCancellationRequested) return;
             if (!testing) StartupLog.Write("data ready; opening main window");
-            ready = new(testing, settings!);
-            MainForm = ready;
-            ready.FormClosed += (_, _) => { signals.Stop(); tray.Dispose(); shell.Dispose(); };
-            if (testing || background) { ready.Opacity = 0; ready.ShowInTaskbar = false; }
-            ready.Show();
-            if (background && !testing) { ready.ShowInTaskbar = true; ready.Hide(); ready.Opacity = 1; }
+            mainWindow = new(testing, settings!);
+            MainForm = mainWindow;
+            mainWindow.FormClosed += (_, _) => { signals.Stop(); tray.Dispose(); startupWindow.Dispose(); };
+            if (testing || background) { mainWindow.Opacity = 0; mainWindow.ShowInTaskbar = false; }
+            mainWindow.Show();
+            if (background && !testing) { mainWindow.ShowInTaskbar = true; mainWindow.Hide(); mainWindow.Opacity = 1; }
             tray.Visible = false;
-            shell.Hide();
+            startupWindow.Hide();
             if (!testing) StorageMaintenance.Schedule(settings!.GameFolders);
         }
         catch (OperationCanceledException) { }
@@ -171,7 +171,7 @@ internal sealed class StartupContext : ApplicationContext
             if (!testing) StartupLog.Write("startup error: " + exception.GetType().Name + " " + exception.Message);
             progress.Text = "暂时无法读取本机数据，原扫描仍保留。\n" + exception.Message;
             retry.Visible = true;
-            if (!testing && !background) shell.Show();
+            if (!testing && !background) startupWindow.Show();
             tray.Text = "咕咕赚钱助手同步器 · 数据读取需要处理";
         }
     }
@@ -183,7 +183,7 @@ internal sealed class StartupContext : ApplicationContext
         try { if (loading != null) await loading; } catch { }
         signals.Stop();
         tray.Dispose();
-        shell.Close();
+        startupWindow.Close();
         ExitThread();
     }
 }
@@ -231,7 +231,7 @@ internal sealed class StartupWindow : Form
 internal static class StorageBudget
 {
     internal const long MiB = 1_048_576, PendingLimit = 300 * MiB, CompletedLimit = 128 * MiB, QueueLimit = 450 * MiB;
-    internal const int PendingCount = 100, RecordLimit = 2000, ReceiptLimit = 4096;
+    internal const int PendingCountLimit = 100, RecordLimit = 2000, ReceiptLimit = 4096;
     internal static bool Finished(Transfer t) => t.Status is "上传成功" or "已收录" or "已跳过";
     internal static long Bytes(string folder)
     {
@@ -242,7 +242,7 @@ internal static class StorageBudget
     internal static bool CanAccept(Preferences settings, long incoming)
     {
         Transfer[] pending = settings.Transfers.Where(t => !Finished(t) && File.Exists(t.PayloadFile)).ToArray();
-        if (pending.Length >= PendingCount || pending.Sum(t => new FileInfo(t.PayloadFile).Length) + incoming > PendingLimit) return false;
+        if (pending.Length >= PendingCountLimit || pending.Sum(t => new FileInfo(t.PayloadFile).Length) + incoming > PendingLimit) return false;
         return Bytes(LocalStore.Queue) + incoming <= QueueLimit;
     }
     internal static bool Maintain(Preferences settings, long now, bool persist = true)
