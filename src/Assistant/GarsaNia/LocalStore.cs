@@ -18,7 +18,7 @@ internal static class LocalStore {
         foreach(var path in Directory.EnumerateFiles(Queue,"*.lua"))
         {
             InstallFiles.Checkpoint?.Invoke();
-            if(new FileInfo(path).Length>15*1024*1024)continue;
+            if(new FileInfo(path).Length>15*StorageBudget.MiB)continue;
             var id=Path.GetFileNameWithoutExtension(path);
             if(known.Contains(id)||value.CompletedReceipts.ContainsKey(id))continue;
             var parsed=ScanReader.Parse(File.ReadAllText(path)).FirstOrDefault();
@@ -93,7 +93,7 @@ internal static class Games {
     internal static IEnumerable<string> Find(IEnumerable<string>? knownFolders=null)
     {
         var roots=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach(var drive in new[]{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)})roots.Add(Path.Combine(drive,"World of Warcraft"));
+        foreach(var programFiles in new[]{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)})roots.Add(Path.Combine(programFiles,"World of Warcraft"));
         foreach(var disk in new[]{"C:\\","D:\\","E:\\"})foreach(var folder in new[]{"World of Warcraft",@"Games\World of Warcraft",@"Games\WoW",@"Battle.net\World of Warcraft"})roots.Add(Path.Combine(disk,folder));
         foreach(var hive in new[]{Microsoft.Win32.Registry.LocalMachine,Microsoft.Win32.Registry.CurrentUser})foreach(var key in new[]{@"SOFTWARE\Blizzard Entertainment\World of Warcraft",@"SOFTWARE\WOW6432Node\Blizzard Entertainment\World of Warcraft"}){using var registry=hive.OpenSubKey(key);if(registry?.GetValue("InstallPath") is string installed)roots.Add(installed);}
         foreach(var path in knownFolders??Enumerable.Empty<string>()){roots.Add(path);var parent=Directory.GetParent(path);if(parent!=null)roots.Add(parent.FullName);}
@@ -231,7 +231,7 @@ internal static class Games {
         if(!IsForeverFolder(folder))throw new InvalidDataException("仅支持 _forever_ 无限正式服目录。");
         if(ClientRunning()){InstallWithReload(folder);return;}
         var target=Path.Combine(folder,"Interface","AddOns","MELTATO");
-        var oldDir=Path.Combine(folder,"Interface","AddOns","AuctionArbitrageScanner");
+        var legacyDir=Path.Combine(folder,"Interface","AddOns","AuctionArbitrageScanner");
         var keepingInstalled=NewerInstalled(folder);
         if(keepingInstalled&&!PluginMatches(folder))throw new InvalidDataException("已安装更高版本插件，但文件不完整。请使用新版助手修复。");
         var transaction=Path.Combine(folder,"MeltaToAddonBackups",DateTime.Now.ToString("yyyyMMdd-HHmmss-fff")+"-"+Guid.NewGuid().ToString("N"));
@@ -254,9 +254,9 @@ internal static class Games {
                 Directory.Move(staged,target);installed=true;
             }
             if(!PluginMatches(folder))throw new IOException("MELTATO 插件文件校验失败。");
-            if(Directory.Exists(oldDir)){Directory.Move(oldDir,Path.Combine(transaction,"AuctionArbitrageScanner"));legacyMoved=true;}
+            if(Directory.Exists(legacyDir)){Directory.Move(legacyDir,Path.Combine(transaction,"AuctionArbitrageScanner"));legacyMoved=true;}
         }catch{
-            if(legacyMoved)Directory.Move(Path.Combine(transaction,"AuctionArbitrageScanner"),oldDir);
+            if(legacyMoved)Directory.Move(Path.Combine(transaction,"AuctionArbitrageScanner"),legacyDir);
             if(installed&&Directory.Exists(target))Directory.Move(target,Path.Combine(transaction,"failed-MELTATO"));
             if(Directory.Exists(oldTarget)&&!Directory.Exists(target))Directory.Move(oldTarget,target);
             throw;

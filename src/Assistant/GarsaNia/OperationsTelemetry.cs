@@ -42,16 +42,16 @@ internal static class OperationsTelemetry
         }
     }
 
-    internal static async Task SendBatch(HttpClient client, ScanStage[] scans, string credential, string account, string accountId, bool installed, bool plugin, DateTimeOffset now)
+    internal static async Task SendBatch(HttpClient client, ScanStage[] scans, string credential, string accountToken, string accountId, bool installed, bool pluginDetected, DateTimeOffset now)
     {
         if (scans.Length > 0) await Post(client, "scan-stages", new { scans }, credential);
-        foreach (var kind in new[] { "first_start", installed ? "install_complete" : "", plugin ? "plugin_detected" : "" })
+        foreach (var kind in new[] { "first_start", installed ? "install_complete" : "", pluginDetected ? "plugin_detected" : "" })
         {
             if (kind.Length == 0) continue;
             var day = now.ToOffset(TimeSpan.FromHours(8)).ToString("yyyy-MM-dd");
             var key = kind + ":" + SoftwareUpdate.VersionNumber + ":" + accountId + ":" + (kind == "plugin_detected" ? day : "");
             if (sent.ContainsKey(key)) continue;
-            if (await Post(client, "client", new { kind, version = SoftwareUpdate.VersionNumber, account_token = account }, credential))
+            if (await Post(client, "client", new { kind, version = SoftwareUpdate.VersionNumber, account_token = accountToken }, credential))
                 sent[key] = true;
         }
     }
@@ -72,19 +72,19 @@ internal static class OperationsTelemetry
 
     private static readonly ConcurrentDictionary<string, bool> sent = new();
     private static int busy, scanCursor;
-    private static DateTime next;
+    private static DateTime nextSendAt;
 
     internal static void Schedule(Preferences settings)
     {
-        if (settings.Credential.Length == 0 || DateTime.UtcNow < next || Interlocked.CompareExchange(ref busy, 1, 0) != 0) return;
-        string credential, account, accountId;
-        bool installed, plugin;
+        if (settings.Credential.Length == 0 || DateTime.UtcNow < nextSendAt || Interlocked.CompareExchange(ref busy, 1, 0) != 0) return;
+        string credential, accountToken, accountId;
+        bool installed, pluginDetected;
         try
         {
             credential = LocalStore.Unprotect(settings.Credential);
-            account = settings.LocalAccountToken.Length > 0 ? LocalStore.Unprotect(settings.LocalAccountToken) : "";
+            accountToken = settings.LocalAccountToken.Length > 0 ? LocalStore.Unprotect(settings.LocalAccountToken) : "";
             accountId = settings.LocalAccountId;
-            plugin = settings.GameFolders.Any(Games.WasPluginVerified);
+            pluginDetected = settings.GameFolders.Any(Games.WasPluginVerified);
             installed = HasObservedInstall(LocalStore.InstallRoot);
         }
         catch
@@ -96,13 +96,13 @@ internal static class OperationsTelemetry
         ScanStage[] scans;
         try { scans = BuildScanBatch(settings.Transfers, now, ref scanCursor); }
         catch { Interlocked.Exchange(ref busy, 0); return; }
-        next = DateTime.UtcNow.AddSeconds(30);
+        nextSendAt = DateTime.UtcNow.AddSeconds(30);
         _ = Task.Run(async () =>
         {
             try
             {
                 using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(3) };
-                await SendBatch(client, scans, credential, account, accountId, installed, plugin, DateTimeOffset.FromUnixTimeSeconds(now));
+                await SendBatch(client, scans, credential, accountToken, accountId, installed, pluginDetected, DateTimeOffset.FromUnixTimeSeconds(now));
             }
             catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException) { }
             finally { Interlocked.Exchange(ref busy, 0); }

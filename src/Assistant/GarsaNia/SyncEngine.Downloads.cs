@@ -55,11 +55,11 @@ sealed partial class SyncEngine
     {
      if(!response.IsSuccessStatusCode)throw new HttpRequestException("HTTP "+(int)response.StatusCode+" "+response.ReasonPhrase);
      var json=await response.Content.ReadAsStringAsync();
-     var market=JsonNode.Parse(json)?["markets"]?.AsObject().Select(p=>p.Key).ToArray();
-     if(market?.Length!=1){update.RetryAt=now+300;update.LastError="";LocalStore.Save(settings);continue;}
+     var markets=JsonNode.Parse(json)?["markets"]?.AsObject().Select(p=>p.Key).ToArray();
+     if(markets?.Length!=1){update.RetryAt=now+300;update.LastError="";LocalStore.Save(settings);continue;}
      foreach(var folder in folders)WebMarketPrices.MergeWrite(folder,json);
-     settings.ReferenceVersions[key]=new ReferenceVersion{Market=market[0],ETag=response.Headers.ETag?.Tag??"",Files=folders.ToDictionary(f=>f,f=>WebMarketPrices.MarketDigest(f,market[0])??"")};
-     settings.LastPricesAt=now;pricesUpdated++;priceNote="参考价已更新："+market[0];
+     settings.ReferenceVersions[key]=new ReferenceVersion{Market=markets[0],ETag=response.Headers.ETag?.Tag??"",Files=folders.ToDictionary(f=>f,f=>WebMarketPrices.MarketDigest(f,markets[0])??"")};
+     settings.LastPricesAt=now;pricesUpdated++;priceNote="参考价已更新："+markets[0];
     }
     settings.ReferenceUpdates.Remove(key);
    }

@@ -7,7 +7,7 @@ namespace GarsaNia;
 // The upload side: scans from the game's SavedVariables into data/queue, then to the website. The download side is SyncEngine.Downloads.cs.
 sealed partial class SyncEngine:IDisposable
 {
- // ---- shared contract (owned by this file; the download side uses it as declared) ----
+ // ---- shared by the upload and download sides ----
  internal const string Origin="https://www.auction-assistant.example";
  readonly Preferences settings;readonly HttpClient http;
  internal SyncEngine(Preferences settings,HttpMessageHandler? handler=null,TimeSpan? uploadTimeout=null,string? summaryMode=null,bool shadow=false){this.settings=settings;http=new(handler??new HttpClientHandler()){BaseAddress=new(Origin)};network=handler==null;UploadTimeout=uploadTimeout??TimeSpan.FromSeconds(90);this.summaryMode=summaryMode??"auto";this.shadow=shadow;}
@@ -29,7 +29,7 @@ sealed partial class SyncEngine:IDisposable
  }
  // ---- upload side ----
  readonly bool network,shadow;readonly string summaryMode;
- readonly Dictionary<string,(long,DateTime)> read=new();
+ readonly Dictionary<string,(long,DateTime)> readStamps=new();
  readonly CancellationTokenSource stop=new();
  Task running=Task.CompletedTask;bool stopped;long busyUntil;
  internal string State="";internal string UploadState=>State;
@@ -75,7 +75,7 @@ sealed partial class SyncEngine:IDisposable
   foreach(var file in settings.GameFolders.ToArray().SelectMany(Games.Files).ToArray())
   {
    var info=new FileInfo(file);var stamp=(info.Length,info.LastWriteTimeUtc);
-   if(read.TryGetValue(file,out var seen)&&seen==stamp)continue;
+   if(readStamps.TryGetValue(file,out var seen)&&seen==stamp)continue;
    var scans=await Task.Run(()=>ScanReader.Parse(File.ReadAllText(file)).ToList());
    var kept=true;
    foreach(var(transfer,scan)in scans)
@@ -86,7 +86,7 @@ sealed partial class SyncEngine:IDisposable
     LocalStore.Save(Path.Combine("queue",transfer.Id+".lua"),bytes);
     transfer.DiscoveredAt=Now;settings.Transfers.Add(transfer);added=true;
    }
-   if(kept)read[file]=stamp;
+   if(kept)readStamps[file]=stamp;
   }
   if(added){await LocalStore.SaveAsync(settings);Notify();}
   return full;
@@ -122,10 +122,10 @@ sealed partial class SyncEngine:IDisposable
  {
   t.Status="上传中";t.Detail="";t.UploadStartedAt=Now;Notify();
   var content=await Task.Run(()=>File.ReadAllText(t.PayloadFile),token);
-  if(summaryMode=="auto"&&!t.SummaryFallback&&await Task.Run(()=>{try{return ScanSummaryV2.Build(content);}catch(InvalidDataException){return null;}},token)is{}summary&&await SummaryOnly(token))
+  if(summaryMode=="auto"&&!t.SummaryFallback&&await Task.Run(()=>{try{return ScanSummaryV2.Build(content);}catch(InvalidDataException){return null;}},token)is{}summary&&await SummaryOnlySupported(token))
   {
-   var packed=await Task.Run(()=>Zip("{\"transfer_id\":\""+t.Id+"\",\"summary\":"+summary+"}"),token);
-   using var response=await Send(()=>new(HttpMethod.Post,"/api/contributions/scan-summary"){Content=Zipped(packed,"application/json")},token);
+   var packed=await Task.Run(()=>Gzip("{\"transfer_id\":\""+t.Id+"\",\"summary\":"+summary+"}"),token);
+   using var response=await Send(()=>new(HttpMethod.Post,"/api/contributions/scan-summary"){Content=GzipContent(packed,"application/json")},token);
    if(RequiredClientUpdate!=null){Hold(t);return;}
    if((int)response.StatusCode==429){Busy(t,response);return;}
    if(response.IsSuccessStatusCode){await Accept(t,response,token);t.ScanSummaryStatus="已接收";t.ScanSummaryAt=Now;return;}
@@ -153,10 +153,10 @@ sealed partial class SyncEngine:IDisposable
    }
    catch(Exception e) when(e is HttpRequestException or JsonException or InvalidDataException){}
   }
-  var scan=await Task.Run(()=>Zip(content),token);
+  var scan=await Task.Run(()=>Gzip(content),token);
   using var upload=await Send(()=>
   {
-   var message=new HttpRequestMessage(HttpMethod.Post,"/api/contributions/scans"){Content=Zipped(scan,"text/plain")};
+   var message=new HttpRequestMessage(HttpMethod.Post,"/api/contributions/scans"){Content=GzipContent(scan,"text/plain")};
    message.Headers.TryAddWithoutValidation("X-MeltaTo-Upload-Protocol","fresh-v2");
    if(reservation!=null)message.Headers.TryAddWithoutValidation("X-MeltaTo-Upload-Reservation",reservation);
    return message;
@@ -213,7 +213,7 @@ sealed partial class SyncEngine:IDisposable
   catch(Exception e){t.ScanSummaryStatus="暂未接收";t.ScanSummaryDetail=e.Message;}
   t.ScanSummaryAt=Now;
  }
- async Task<bool> SummaryOnly(CancellationToken token)
+ async Task<bool> SummaryOnlySupported(CancellationToken token)
  {
   try
   {
@@ -250,13 +250,13 @@ sealed partial class SyncEngine:IDisposable
   return "HTTP "+(int)response.StatusCode;
  }
  static string? Text(JsonElement body,string name)=>body.ValueKind==JsonValueKind.Object&&body.TryGetProperty(name,out var value)&&value.ValueKind==JsonValueKind.String?value.GetString():null;
- static byte[] Zip(string text)
+ static byte[] Gzip(string text)
  {
   using var buffer=new MemoryStream();
   using(var zip=new GZipStream(buffer,CompressionLevel.Optimal)){var bytes=Encoding.UTF8.GetBytes(text);zip.Write(bytes,0,bytes.Length);}
   return buffer.ToArray();
  }
- static HttpContent Zipped(byte[] bytes,string type){var content=new ByteArrayContent(bytes);content.Headers.ContentType=new(type){CharSet="utf-8"};content.Headers.ContentEncoding.Add("gzip");return content;}
+ static HttpContent GzipContent(byte[] bytes,string type){var content=new ByteArrayContent(bytes);content.Headers.ContentType=new(type){CharSet="utf-8"};content.Headers.ContentEncoding.Add("gzip");return content;}
  static void Later(Transfer t,string detail,long? seconds=null){t.Status="等待重试";t.Detail=detail;t.RetryAt=Now+(seconds??Math.Min(3600,30L<<Math.Min(t.Failures++,7)));}
  void Busy(Transfer t,HttpResponseMessage response){busyUntil=Now+Math.Max(1,(long)(response.Headers.RetryAfter?.Delta?.TotalSeconds??60));Later(t,"上传服务繁忙，稍后自动重试",busyUntil-Now);}
  static void Hold(Transfer t){t.Status="需要更新";t.Detail="服务器要求更新后继续上传，本地扫描已保留";t.RetryAt=0;}

@@ -100,8 +100,8 @@ static class WebMarketPrices
             compact.Length - 2 - envelope.Length);
         int cursor = 0;
         JsonObject markets = new JsonObject();
-        const string Market = @"\G\[""(forever\.(?:normal|pvp|rp|rppvp)\.(?:horde|alliance|neutral)\.(?:cn|us|eu|kr|tw))""\]=\{as_of=(\d+),(?:generated_at=(\d+),)?items=\{((?:\[\d+\]=\{[0-9.]+,[1-7](?:,[0-9]+)?\},)*)\}\},";
-        foreach (Match market in Regex.Matches(body, Market, RegexOptions.CultureInvariant,
+        const string MarketPattern = @"\G\[""(forever\.(?:normal|pvp|rp|rppvp)\.(?:horde|alliance|neutral)\.(?:cn|us|eu|kr|tw))""\]=\{as_of=(\d+),(?:generated_at=(\d+),)?items=\{((?:\[\d+\]=\{[0-9.]+,[1-7](?:,[0-9]+)?\},)*)\}\},";
+        foreach (Match market in Regex.Matches(body, MarketPattern, RegexOptions.CultureInvariant,
             TimeSpan.FromSeconds(2)))
         {
             if (market.Index != cursor) throw new InvalidDataException("已有参考价市场格式无效");
@@ -172,20 +172,19 @@ static class WebMarketPrices
                 long asOf = market.Value.GetProperty("as_of").GetInt64();
                 if (asOf <= 0 || asOf > generatedAt + 300)
                     throw new InvalidDataException("市场时间无效");
-                long itemGeneratedAt = market.Value.TryGetProperty("generated_at", out JsonElement itemVersion)
-                    ? itemVersion.GetInt64() : generatedAt;
-                if (itemGeneratedAt <= 0 || itemGeneratedAt > generatedAt)
+                long marketGeneratedAt = market.Value.TryGetProperty("generated_at", out JsonElement marketGenerated)
+                    ? marketGenerated.GetInt64() : generatedAt;
+                if (marketGeneratedAt <= 0 || marketGeneratedAt > generatedAt)
                     throw new InvalidDataException("参考价版本时间无效");
                 lua.Append("[\"").Append(market.Name).Append("\"]={as_of=")
-                    .Append(asOf).Append(",generated_at=").Append(itemGeneratedAt)
+                    .Append(asOf).Append(",generated_at=").Append(marketGeneratedAt)
                     .Append(",items={\n");
                 foreach (JsonProperty item in market.Value.GetProperty("items").EnumerateObject())
                 {
                     if (++prices > 150000 || !int.TryParse(item.Name, out int itemId) ||
                         itemId <= 0)
                         throw new InvalidDataException("物品编号无效");
-                    int length = item.Value.GetArrayLength();
-                    if (length is not 2 and not 3)
+                    if (item.Value.GetArrayLength() is not 2 and not 3)
                         throw new InvalidDataException("价格格式无效");
                     if (item.Value[0].GetDecimal() <= 0 || item.Value[0].GetDecimal() >= 1000000000000M ||
                         item.Value[1].GetInt32() is < 1 or > 7)
@@ -220,18 +219,18 @@ static class WebMarketPrices
                 "MeltaToWebPrices.lua");
             try
             {
-                FileInfo attributes = new FileInfo(file);
-                if (!attributes.Exists) { cache.Remove(file); return new LocalData(
+                FileInfo info = new FileInfo(file);
+                if (!info.Exists) { cache.Remove(file); return new LocalData(
                     new Dictionary<string, (int, long)>()); }
                 if (cache.TryGetValue(file, out var cached) &&
-                    cached.Size == attributes.Length &&
-                    cached.Modified == attributes.LastWriteTimeUtc.Ticks)
+                    cached.Size == info.Length &&
+                    cached.Modified == info.LastWriteTimeUtc.Ticks)
                     return cached.Result;
-                if (attributes.Length > 48 << 20)
+                if (info.Length > 48 << 20)
                     return new LocalData(new Dictionary<string, (int, long)>(),
                         "本地参考价文件超过读取上限，原文件保留");
-                long expectedSize = attributes.Length,
-                    expectedModified = attributes.LastWriteTimeUtc.Ticks;
+                long expectedSize = info.Length,
+                    expectedModified = info.LastWriteTimeUtc.Ticks;
                 string saved = File.ReadAllText(file);
                 JsonObject markets = ReadSaved(saved)["markets"].AsObject();
                 var result = markets.ToDictionary(
@@ -239,9 +238,9 @@ static class WebMarketPrices
                     item => (
                         item.Value["items"].AsObject().Count,
                         item.Value["as_of"].GetValue<long>()));
-                attributes.Refresh();
-                if (!attributes.Exists || attributes.Length != expectedSize ||
-                    attributes.LastWriteTimeUtc.Ticks != expectedModified)
+                info.Refresh();
+                if (!info.Exists || info.Length != expectedSize ||
+                    info.LastWriteTimeUtc.Ticks != expectedModified)
                     return new LocalData(new Dictionary<string, (int, long)>(),
                         "参考价正在更新，稍后确认");
                 LocalData current = new LocalData(result);
@@ -278,13 +277,13 @@ static class WebMarketPrices
         string path = Path.Combine(Games.AddonDirectory(folder), "MELTATO", "MeltaToWebPrices.lua");
         if (!File.Exists(Path.Combine(Path.GetDirectoryName(path), "MELTATO.toc"))) return;
         /* Replace the complete file, never just the current client region. */
-        string next = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            File.WriteAllText(next, lua, new UTF8Encoding(false));
-            File.Move(next, path, true);
+            File.WriteAllText(temporary, lua, new UTF8Encoding(false));
+            File.Move(temporary, path, true);
         }
-        finally { if (File.Exists(next)) File.Delete(next); }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
 }
 }
