@@ -130,13 +130,13 @@ internal static void MergeSettings(string source,string target)
  {
   if(item is not Dictionary<string,object> transfer)throw new IOException("旧同步记录格式无效，原配置已保留");
   var id=Text(transfer,"Id");if(!Regex.IsMatch(id,"^[a-fA-F0-9]{64}$"))throw new IOException("旧扫描标识无效，原配置已保留");
-  if(!transfers.TryGetValue(id,out var current)||new[]{"上传成功","已收录","已跳过"}.Contains(Text(transfer,"Status")))transfers[id]=transfer;
+  if(!transfers.TryGetValue(id,out _)||new[]{"上传成功","已收录","已跳过"}.Contains(Text(transfer,"Status")))transfers[id]=transfer;
  }
  data["Transfers"]=transfers.Values.ToArray();
  // New receipts must win and older completed receipt IDs must survive.
  var receipts=new Dictionary<string,object>();
- foreach(var sourceConfig in new[]{sourceData,data})
-  if(sourceConfig.TryGetValue("CompletedReceipts",out var old)&&old is Dictionary<string,object> values)foreach(var item in values)receipts[item.Key]=item.Value;
+ foreach(var settings in new[]{sourceData,data})
+  if(settings.TryGetValue("CompletedReceipts",out var completed)&&completed is Dictionary<string,object> values)foreach(var item in values)receipts[item.Key]=item.Value;
  data["CompletedReceipts"]=receipts;
  var result=JsonSerializer.Serialize(data);
  var temporary=target+".merge-"+Guid.NewGuid().ToString("N");

@@ -122,8 +122,8 @@ static class DeskHistory
   foreach(var section in seen)HistoryRetention.Read(text,section);
   var path=Target(folder);
   if(!File.Exists(Path.Combine(Path.GetDirectoryName(path)!,"MELTATO.toc")))throw new IOException("插件目录暂不可用");
-  var next=path+"."+Guid.NewGuid().ToString("N")+".tmp";
-  try{File.WriteAllText(next,lua,new UTF8Encoding(false));File.Move(next,path,true);}
-  finally{if(File.Exists(next))File.Delete(next);}
+  var temporary=path+"."+Guid.NewGuid().ToString("N")+".tmp";
+  try{File.WriteAllText(temporary,lua,new UTF8Encoding(false));File.Move(temporary,path,true);}
+  finally{if(File.Exists(temporary))File.Delete(temporary);}
  }
 }

@@ -140,30 +140,30 @@ internal static class GameBackupCleanup
         foreach (var group in saved.GroupBy(s => (Account: s.Account.ToUpperInvariant(), s.File.Size)).Where(g => g.Count() > 1))
         {
             var existing = new Dictionary<string, Saved>();
-            foreach (Saved share in group.OrderByDescending(s => s.Live).ThenBy(s => s.File.Path.EndsWith(".bak", StringComparison.OrdinalIgnoreCase)).ThenByDescending(s => s.File.Path, StringComparer.Ordinal))
+            foreach (Saved copy in group.OrderByDescending(s => s.Live).ThenBy(s => s.File.Path.EndsWith(".bak", StringComparison.OrdinalIgnoreCase)).ThenByDescending(s => s.File.Path, StringComparer.Ordinal))
             {
                 InstallFiles.Checkpoint?.Invoke();
                 if (Games.ClientRunning())
                 {
                     return new Result(removed, bytes, saved.Count(s => !s.Live && File.Exists(s.File.Path)), false);
                 }
-                string? id = Digest(share.File);
-                if (id == null)
+                string? digest = Digest(copy.File);
+                if (digest == null)
                 {
                     complete = false;
                     continue;
                 }
-                if (!existing.TryGetValue(id, out Saved? keeper))
+                if (!existing.TryGetValue(digest, out Saved? keeper))
                 {
-                    existing[id] = share;
+                    existing[digest] = copy;
                 }
-                else if (!share.Live)
+                else if (!copy.Live)
                 {
                     BeforeDuplicateDelete?.Invoke();
-                    if (DeleteDuplicate(root, share.File, keeper.File, id))
+                    if (DeleteDuplicate(root, copy.File, keeper.File, digest))
                     {
                         removed++;
-                        bytes += share.File.Size;
+                        bytes += copy.File.Size;
                     }
                     else
                     {

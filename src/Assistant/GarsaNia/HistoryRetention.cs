@@ -64,27 +64,27 @@ internal static class HistoryRetention {
 
     internal static string Merge(string previous, string incoming)
     {
-        static string Compact(string y) => Regex.Replace(Regex.Replace(y, @"(?m)^--[^\r\n]*", ""), @"\s+", "");
+        static string Compact(string value) => Regex.Replace(Regex.Replace(value, @"(?m)^--[^\r\n]*", ""), @"\s+", "");
         if (Encoding.UTF8.GetByteCount(previous) > Budget || Encoding.UTF8.GetByteCount(incoming) > Budget)
             throw new InvalidDataException("历史缓存达到保护容量，保留上次数据");
         var old = Compact(previous); var incomingCompact = Compact(incoming);
         var incomingTimestamp = Regex.Match(incomingCompact, @"generated_at=(\d+)");
-        var pendingMark = Regex.Match(incomingCompact, @"sync_id=""([a-f0-9]{64})""");
+        var syncId = Regex.Match(incomingCompact, @"sync_id=""([a-f0-9]{64})""");
         if (!incomingTimestamp.Success) throw new InvalidDataException("历史版本无效");
         var oldTimestamp = Regex.Match(old, @"generated_at=(\d+)");
         var incomingNewer = !oldTimestamp.Success || long.Parse(incomingTimestamp.Groups[1].Value) >= long.Parse(oldTimestamp.Groups[1].Value);
-        var header = incomingNewer ? incomingTimestamp.Groups[1].Value : oldTimestamp.Groups[1].Value;
+        var generatedAt = incomingNewer ? incomingTimestamp.Groups[1].Value : oldTimestamp.Groups[1].Value;
         var output = new StringBuilder("-- Public daily quotes. No private inventory.\nMeltaToDeskHistory={version=1,generated_at=")
-            .Append(header).Append(",intraday_period=3600");
-        if (pendingMark.Success) output.Append(",sync_id=\"").Append(pendingMark.Groups[1].Value).Append('"');
+            .Append(generatedAt).Append(",intraday_period=3600");
+        if (syncId.Success) output.Append(",sync_id=\"").Append(syncId.Groups[1].Value).Append('"');
         foreach (var section in Sections)
         {
             var merged = Read(old, section);
             foreach (var incomingMarket in Read(incomingCompact, section))
             {
-                if (!merged.TryGetValue(incomingMarket.Key, out var rows)) merged[incomingMarket.Key] = rows = [];
+                if (!merged.TryGetValue(incomingMarket.Key, out var items)) merged[incomingMarket.Key] = items = [];
                 foreach (var item in incomingMarket.Value) if (item.Value.Length != 0)
-                        rows[item.Key] = Combine(rows.GetValueOrDefault(item.Key, ""), item.Value, section, incomingNewer);
+                        items[item.Key] = Combine(items.GetValueOrDefault(item.Key, ""), item.Value, section, incomingNewer);
             }
             output.Append(',').Append(section).Append("={");
             foreach (var market in merged) { output.Append("[\"").Append(market.Key).Append("\"]={"); foreach (var item in market.Value) output.Append('[').Append(item.Key).Append("]={").Append(item.Value).Append("},"); output.Append("},"); }

@@ -15,7 +15,7 @@ internal static class ScanSummaryV2
     {
         var records = ScanReader.Parse(scanContent).Take(2).ToArray();
         if (records.Length != 1) throw new InvalidDataException("未找到唯一的扫描记录");
-        string body = records[0].Item2;
+        string body = records[0].Scan;
         string market = ScanReader.Field(body, "market"), realm = ScanReader.Field(body, "realm");
         string faction = ScanReader.Field(body, "faction"), region = ScanReader.Field(body, "region");
         long timestamp = ScanReader.Number(body, "timestamp"), build = ScanReader.Number(body, "build");

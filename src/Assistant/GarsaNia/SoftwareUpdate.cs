@@ -32,10 +32,10 @@ internal static class SoftwareUpdate {
             File.Copy(Path.Combine(root, "ValsaVio.exe"), copy);
             string pipeName = "GarsaNia.UpdateHost." + Guid.NewGuid().ToString("N");
             using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            var load = new ProcessStartInfo(copy) { UseShellExecute = false };
+            var start = new ProcessStartInfo(copy) { UseShellExecute = false };
             foreach (string argument in new[] { "--update-dialog", executable, Environment.ProcessId.ToString(), Channel, VersionNumber, pipeName })
-                load.ArgumentList.Add(argument);
-            using var child = Process.Start(load) ?? throw new IOException("无法打开更新窗口");
+                start.ArgumentList.Add(argument);
+            using var child = Process.Start(start) ?? throw new IOException("无法打开更新窗口");
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             Task connect = pipe.WaitForConnectionAsync(timeout.Token), exit = child.WaitForExitAsync();
             if (await Task.WhenAny(connect, exit) == exit) { if (child.ExitCode != 0) throw new IOException("更新窗口启动失败"); return; }

@@ -79,7 +79,7 @@ internal static class StorageMaintenance {
             var name = Path.GetFileName(folder);
             if (name != "legacy-import") {
                 if (!name.StartsWith("legacy-import-")) continue;
-                var supplier = name; if (!Guid.TryParseExact(supplier[14..], "N", out _)) continue;
+                if (!Guid.TryParseExact(name[14..], "N", out _)) continue;
             }
             if (!InstallFiles.InUse(folder)) InstallFiles.Migrate(install, folder, true, false);
         }
@@ -88,8 +88,7 @@ internal static class StorageMaintenance {
             foreach (var archive in Directory.GetFiles(backups, "*.zip")) {
                 var stem = Path.GetFileNameWithoutExtension(archive);
                 if (stem.Length >= 32) {
-                    var supplier = stem; var tail = supplier.Length - 32;
-                    if (Guid.TryParseExact(supplier[tail..], "N", out _) && GameBackupCleanup.DisposableProgramArchive(archive)) { InstallFiles.NoLinks(archive); File.Delete(archive); }
+                    if (Guid.TryParseExact(stem[^32..], "N", out _) && GameBackupCleanup.DisposableProgramArchive(archive)) { InstallFiles.NoLinks(archive); File.Delete(archive); }
                 }
             }
             InstallFiles.RemoveEmpty(backups);
@@ -122,7 +121,7 @@ internal static class StorageMaintenance {
             var name = Path.GetFileName(folder);
             if (name != "legacy-import") {
                 if (!name.StartsWith("legacy-import-")) continue;
-                var supplier = name; if (!Guid.TryParseExact(supplier[14..], "N", out _)) continue;
+                if (!Guid.TryParseExact(name[14..], "N", out _)) continue;
             }
             if (!InstallFiles.InUse(folder)) InstallFiles.Migrate(install, folder, true, false);
         }
@@ -138,7 +137,7 @@ internal static class StorageMaintenance {
                 var name = Path.GetFileName(folder);
                 if (name != "legacy-import") {
                     if (!name.StartsWith("legacy-import-")) continue;
-                    var supplier = name; if (!Guid.TryParseExact(supplier[14..], "N", out _)) continue;
+                    if (!Guid.TryParseExact(name[14..], "N", out _)) continue;
                 }
                 if (!InstallFiles.InUse(folder)) InstallFiles.Migrate(LocalStore.InstallRoot, folder, false, true);
             }

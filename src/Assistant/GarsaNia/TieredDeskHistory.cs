@@ -30,9 +30,9 @@ internal static class TieredDeskHistory {
                     item.Value.GetArrayLength() > (v3 && period == 300 ? 4096 : age / period + 1)) throw new InvalidDataException("历史物品范围无效");
                 sb.Append('[').Append(item.Name).Append("]={");
                 long last = 0;
-                foreach (var p in item.Value.EnumerateArray()) {
-                    if (p.GetArrayLength() != (v3 ? 9 : 7)) throw new InvalidDataException("历史格式无效");
-                    var start = p[0].GetInt64(); var observed = p[1].GetInt64();
+                foreach (var row in item.Value.EnumerateArray()) {
+                    if (row.GetArrayLength() != (v3 ? 9 : 7)) throw new InvalidDataException("历史格式无效");
+                    var start = row[0].GetInt64(); var observed = row[1].GetInt64();
                     if (start <= last || observed > generated ||
                         (v3 && period == 300
                             ? start < generated - age || observed != start
@@ -42,8 +42,8 @@ internal static class TieredDeskHistory {
                     sb.Append('{');
                     for (var i = 0; i < (v3 ? 9 : 7); i++) {
                         if (i > 0) sb.Append(',');
-                        if (i is >= 2 and <= 4 && p[i].ValueKind == JsonValueKind.Null) { sb.Append("false"); continue; }
-                        var v = p[i].GetDecimal();
+                        if (i is >= 2 and <= 4 && row[i].ValueKind == JsonValueKind.Null) { sb.Append("false"); continue; }
+                        var v = row[i].GetDecimal();
                         if (v < 0 || v >= 1_000_000_000_000m ||
                             (i is >= 2 and <= 4 && v == 0) ||
                             ((!v3 && i >= 5 || i >= 7) &&
@@ -73,28 +73,28 @@ internal static class TieredDeskHistory {
         var active = HistoryRetention.Read(incomingLua, "five").Keys.ToHashSet();
         var recency = new Dictionary<string, long>();
         foreach (var (key,_,_) in Policy) foreach (var source in new[] { previousLua, incomingLua })
-            foreach (var item in HistoryRetention.Read(source, key))
-                foreach (var row in item.Value)
-                    foreach (Match match in Regex.Matches(row.Value, @"\{([0-9]+),"))
-                        recency[item.Key] = Math.Max(recency.GetValueOrDefault(item.Key), long.Parse(match.Groups[1].Value));
+            foreach (var market in HistoryRetention.Read(source, key))
+                foreach (var item in market.Value)
+                    foreach (Match match in Regex.Matches(item.Value, @"\{([0-9]+),"))
+                        recency[market.Key] = Math.Max(recency.GetValueOrDefault(market.Key), long.Parse(match.Groups[1].Value));
         var retained = recency.Keys.Union(active).OrderByDescending(k => active.Contains(k)).ThenByDescending(k => recency.GetValueOrDefault(k)).Take(4).ToHashSet();
         foreach (var (key,period,age) in Policy) {
-            var old = previousLua.Contains(version) ? HistoryRetention.Read(previousLua, key) : [];
-            foreach (var item in HistoryRetention.Read(incomingLua, key)) old[item.Key] = item.Value;
+            var markets = previousLua.Contains(version) ? HistoryRetention.Read(previousLua, key) : [];
+            foreach (var market in HistoryRetention.Read(incomingLua, key)) markets[market.Key] = market.Value;
             sb.Append(',').Append(key).Append("={");
-            foreach (var item in old) if (retained.Contains(item.Key)) {
-                var rows = new StringBuilder(); foreach (var m in item.Value) {
-                    var kept = Regex.Matches(m.Value, @"\{([0-9]+),[^{}]+\}").Cast<Match>()
+            foreach (var market in markets) if (retained.Contains(market.Key)) {
+                var rows = new StringBuilder(); foreach (var item in market.Value) {
+                    var kept = Regex.Matches(item.Value, @"\{([0-9]+),[^{}]+\}").Cast<Match>()
                         .Where(match => long.Parse(match.Groups[1].Value) >= (version == "version=3" && period == 300 ? now - age : (now - age) / period * period)).Select(match =>
                         match.Value + ",").ToArray();
-                    if (kept.Length > 0) rows.Append('[').Append(m.Key).Append("]={").Append(string.Concat(kept)).Append("},");
+                    if (kept.Length > 0) rows.Append('[').Append(item.Key).Append("]={").Append(string.Concat(kept)).Append("},");
                 }
-                if (rows.Length > 0) sb.Append("[\"").Append(item.Key).Append("\"]={").Append(rows).Append("},");
+                if (rows.Length > 0) sb.Append("[\"").Append(market.Key).Append("\"]={").Append(rows).Append("},");
             }
             sb.Append('}');
         }
         var text = sb.Append("}\n").ToString();
-        if (Encoding.UTF8.GetByteCount(text) > 96 * 1024 * 1024) throw new InvalidDataException("历史缓存达到容量限制");
+        if (Encoding.UTF8.GetByteCount(text) > HistoryRetention.Budget) throw new InvalidDataException("历史缓存达到容量限制");
         return text;
     }
 
