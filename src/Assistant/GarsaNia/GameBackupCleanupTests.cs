@@ -3,7 +3,7 @@ namespace GarsaNia;
 internal static class GameBackupCleanupTests {
     internal static void Run(Action<bool, string> check) {
         var scratch = Path.Combine(Path.GetTempPath(), "meltato-game-clean-" + Guid.NewGuid().ToString("N"));
-        var online = Games.ClientRunning; var checkpoint = InstallFiles.Checkpoint; Games.ClientRunning = () => false;
+        var clientRunning = Games.ClientRunning; var checkpoint = InstallFiles.Checkpoint; Games.ClientRunning = () => false;
         string file(string relative, string value = "test") { var path = InstallFiles.Child(scratch, relative); Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, value); return path; }
         try {
             var duplicateRoot = Path.Combine(scratch, "duplicates"); var oldest = file(BackupPath(
@@ -38,10 +38,10 @@ internal static class GameBackupCleanupTests {
             var programRoot = Path.Combine(scratch, "program");
             GameBackupCleanup.Clean(programRoot);
             check(File.Exists(oldProgram), "incomplete active addon keeps its old program snapshots");
-            var activeGu = Path.Combine(Games.AddonDirectory(programRoot), "MELTATO"); Directory.CreateDirectory(activeGu);
-            foreach (var part in Games.PluginFiles) File.WriteAllBytes(Path.Combine(activeGu, part), Assets.PluginBytes(part));
-            File.WriteAllBytes(Path.Combine(activeGu, "MeltaToWebPrices.lua"), Assets.PluginBytes("MeltaToWebPrices.lua"));
-            File.WriteAllBytes(Path.Combine(activeGu, "MeltaToDeskHistory.lua"), Assets.PluginBytes("MeltaToDeskHistory.lua"));
+            var activeAddon = Path.Combine(Games.AddonDirectory(programRoot), "MELTATO"); Directory.CreateDirectory(activeAddon);
+            foreach (var part in Games.PluginFiles) File.WriteAllBytes(Path.Combine(activeAddon, part), Assets.PluginBytes(part));
+            File.WriteAllBytes(Path.Combine(activeAddon, "MeltaToWebPrices.lua"), Assets.PluginBytes("MeltaToWebPrices.lua"));
+            File.WriteAllBytes(Path.Combine(activeAddon, "MeltaToDeskHistory.lua"), Assets.PluginBytes("MeltaToDeskHistory.lua"));
             var matches = Games.PluginMatches(programRoot);
             GameBackupCleanup.Clean(programRoot);
             check(matches && !File.Exists(oldProgram) && File.Exists(unknownProgram) && Games.PluginMatches(programRoot),
@@ -99,7 +99,7 @@ internal static class GameBackupCleanupTests {
             try { GameBackupCleanup.Clean(Path.Combine(scratch, "bounded")); } catch (IOException) { deepRejected = true; }
             check(deepRejected && File.ReadAllText(deepFile) == "deep-data",
                 "abnormal nested backup trees are preserved without unbounded cleanup");
-        } finally { Games.ClientRunning = online; InstallFiles.Checkpoint = checkpoint; GameBackupCleanup.BeforeDuplicateDelete = null; InstallFiles.DeleteTree(scratch); }
+        } finally { Games.ClientRunning = clientRunning; InstallFiles.Checkpoint = checkpoint; GameBackupCleanup.BeforeDuplicateDelete = null; InstallFiles.DeleteTree(scratch); }
     }
     internal static string BackupPath(string client, string snapshot, string tail) => client + "/MeltaToAddonBackups/" + snapshot + "/" + tail;
 }

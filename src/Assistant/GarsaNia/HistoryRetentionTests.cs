@@ -19,9 +19,9 @@ internal static class HistoryRetentionTests
                 for (var i = 1; i <= 200; i++)
                 {
                     output.Append('[').Append(i).Append("]={");
-                    if (!empty) for (var hours = 0; hours < (section == "daily" ? 30 : 48); hours++)
+                    if (!empty) for (var step = 0; step < (section == "daily" ? 30 : 48); step++)
                         {
-                            var time = (section == "daily" ? day : hour) - hours * (section == "daily" ? 86400 : 3600);
+                            var time = (section == "daily" ? day : hour) - step * (section == "daily" ? 86400 : 3600);
                             output.Append("{").Append(time).Append(",").Append(time).Append(",").Append(time + 10).Append(",")
                                 .Append(price).Append(",").Append(price).Append(",").Append(price).Append(",")
                                 .Append(price).Append(",false,false,10},");

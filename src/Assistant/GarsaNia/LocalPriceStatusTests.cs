@@ -39,7 +39,7 @@ static class LocalPriceStatusTests
  {
   long now=DateTimeOffset.UtcNow.ToUnixTimeSeconds();
   File.WriteAllText(PriceFile(game),Prices("forever.normal.horde.cn",now));
-  Color? Price(bool failed)
+  Color? PriceColor(bool failed)
   {
    var preferences=new Preferences{GameFolders=[game]};
    if(failed)preferences.ReferenceUpdates["market"]=new ReferenceUpdate{LastError="下载失败：HTTP 503"};
@@ -48,8 +48,8 @@ static class LocalPriceStatusTests
    try{return All(window).OfType<Label>().FirstOrDefault(l=>l.Text==(failed?"待重试 · 保留上次数据":"已有 1 个市场参考价"))?.ForeColor;}
    finally{window.Exit();window.Dispose();}
   }
-  check(Price(false)==Theme.Green,"the price label shows local prices in green");
-  check(Price(true)==Color.FromArgb(236,187,113),"the price label warns when an update must be retried");
+  check(PriceColor(false)==Theme.Green,"the price label shows local prices in green");
+  check(PriceColor(true)==Color.FromArgb(236,187,113),"the price label warns when an update must be retried");
  });
  static IEnumerable<Control> All(Control parent)=>parent.Controls.Cast<Control>().SelectMany(c=>All(c).Prepend(c));
 }

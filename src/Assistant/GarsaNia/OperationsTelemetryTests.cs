@@ -61,15 +61,15 @@ internal static class OperationsTelemetryTests
             "review quarantine is separate from genuine upload failure");
         using var handler = new Handler();
         using var client = new HttpClient(handler);
-        var account = "fixture-" + Guid.NewGuid().ToString("N");
+        var accountId = "fixture-" + Guid.NewGuid().ToString("N");
         var now = DateTimeOffset.FromUnixTimeSeconds(1_794_418_000);
-        OperationsTelemetry.SendBatch(client, first, "fixture-device", "fixture-account", account, true, true, now).GetAwaiter().GetResult();
+        OperationsTelemetry.SendBatch(client, first, "fixture-device", "fixture-account", accountId, true, true, now).GetAwaiter().GetResult();
         check(handler.Kinds.SequenceEqual(["first_start", "install_complete", "plugin_detected"]),
             "scan transport failure does not suppress installation and plugin events");
-        OperationsTelemetry.SendBatch(client, first, "fixture-device", "fixture-account", account, true, true, now).GetAwaiter().GetResult();
+        OperationsTelemetry.SendBatch(client, first, "fixture-device", "fixture-account", accountId, true, true, now).GetAwaiter().GetResult();
         check(handler.Kinds.Count(k => k == "first_start") == 2 && handler.Kinds.Count(k => k == "install_complete") == 1,
             "failed event retries while successful events stay deduplicated");
-        OperationsTelemetry.SendBatch(client, first, "fixture-device", "fixture-account", account, true, true, now.AddDays(1)).GetAwaiter().GetResult();
+        OperationsTelemetry.SendBatch(client, first, "fixture-device", "fixture-account", accountId, true, true, now.AddDays(1)).GetAwaiter().GetResult();
         check(handler.Kinds.Count(k => k == "plugin_detected") == 2 && transfers.Count == 46, "plugin observation renews daily without changing upload queue");
         check(handler.TraceBytes < 8192 && handler.TraceShape, "real JSON scan request fits server limit and contains timing fields only");
     }

@@ -17,9 +17,9 @@ internal static class ReferencePriceTests
         string recent = WebMarketPrices.ToLua(Pack("forever.normal.horde.cn", now - 7776000, 100));
         string empty = "-- Public reference prices are supplied by the synchronizer.\r\nMeltaToWebPrices = MeltaToWebPrices or {}\r\n";
         check(WebMarketPrices.Merge(empty, Pack("forever.normal.horde.cn", now, 300)).Contains("{300,7,"), "independent addon empty stub accepts first reference download");
-        string six = WebMarketPrices.Merge(recent, Pack("forever.pvp.alliance.cn", now - 10, 200));
-        check(six.Contains("forever.normal.horde.cn") && six.Contains("forever.pvp.alliance.cn") && six.Contains("{100,7,") && six.Contains("{200,7,"), "single-market update retains other markets indefinitely");
-        string replaced = WebMarketPrices.Merge(six, Pack("forever.normal.horde.cn", now, 300));
+        string twoMarkets = WebMarketPrices.Merge(recent, Pack("forever.pvp.alliance.cn", now - 10, 200));
+        check(twoMarkets.Contains("forever.normal.horde.cn") && twoMarkets.Contains("forever.pvp.alliance.cn") && twoMarkets.Contains("{100,7,") && twoMarkets.Contains("{200,7,"), "single-market update retains other markets indefinitely");
+        string replaced = WebMarketPrices.Merge(twoMarkets, Pack("forever.normal.horde.cn", now, 300));
         check(replaced.Contains("{300,7,") && replaced.Contains("{200,7,") && !replaced.Contains("{100,7,"), "only confirmed market is replaced");
         check(WebMarketPrices.Merge(replaced, Pack("forever.normal.horde.cn", now - 20, 50)) == replaced, "older retry cannot replace newer market prices");
         string twoRegions = WebMarketPrices.Merge(WebMarketPrices.Merge(WebMarketPrices.Merge(replaced, Pack("forever.pvp.alliance.tw", now, 410)), Pack("forever.pvp.alliance.kr", now, 520)), Pack("forever.pvp.alliance.tw", now + 1, 430));
@@ -46,7 +46,7 @@ internal static class ReferencePriceTests
             string text = JsonSerializer.Serialize(new { version = 1, generated_at = now, markets = new Dictionary<string, object?> { [market] = new { as_of = now, generated_at = now, items = entries } } });
             many = WebMarketPrices.Merge(many, text);
         }
-        check(markets.All(type => many.Contains(type)) && System.Text.RegularExpressions.Regex.Matches(many, "\\[\\d+\\]=\\{").Count == 60_000, "six reference markets retain ten thousand item prices each");
+        check(markets.All(market => many.Contains(market)) && System.Text.RegularExpressions.Regex.Matches(many, "\\[\\d+\\]=\\{").Count == 60_000, "six reference markets retain ten thousand item prices each");
         check(Encoding.UTF8.GetByteCount(many) < 48 * 1024 * 1024, "six market reference exports fit the independent 48 MiB budget");
 
         string previous = LocalStore.Root;
@@ -60,7 +60,7 @@ internal static class ReferencePriceTests
             Directory.CreateDirectory(addon);
             File.WriteAllText(Path.Combine(addon, "MELTATO.toc"), "test");
             string path = Path.Combine(addon, "MeltaToWebPrices.lua");
-            File.WriteAllText(path, six);
+            File.WriteAllText(path, twoMarkets);
             using var server = new Server(Pack("forever.normal.horde.cn", now, 300));
             var preferences = new Preferences { Consent = true, Credential = LocalStore.Protect("test") };
             using (var idleEngine = new SyncEngine(preferences, server))
@@ -90,7 +90,7 @@ internal static class ReferencePriceTests
             void Refresh() => ((Task)typeof(SyncEngine).GetMethod("RefreshWebPrices", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(engine, null)!).GetAwaiter().GetResult();
             server.Fail = true;
             Refresh();
-            check(File.ReadAllText(path) == six && preferences.ReferenceUpdates.Count == 1 && preferences.ReferenceUpdates["source"].RetryAt > now, "failed download retains data and persists only a download retry");
+            check(File.ReadAllText(path) == twoMarkets && preferences.ReferenceUpdates.Count == 1 && preferences.ReferenceUpdates["source"].RetryAt > now, "failed download retains data and persists only a download retry");
             check(LocalStore.Load().ReferenceUpdates["source"].LastError.Contains("503") && engine.ReferenceDisplay(game).Stale && engine.PriceStatus.Contains("自动重试"), "download error persists with HTTP reason and visible retry warning");
             Refresh();
             check(server.Downloads == 1, "download failure observes retry delay");

@@ -11,7 +11,7 @@ static class ScanSummaryOnlyTests {
         Directory.CreateDirectory(LocalStore.Queue);
         try {
             Transfer supported = Transfer();
-            using (var server = new Server(capability: true, summary: System.Net.HttpStatusCode.OK)) {
+            using (var server = new Server(capability: true, summaryStatus: System.Net.HttpStatusCode.OK)) {
                 using var engine = new SyncEngine(new() { Consent = true, Credential = LocalStore.Protect("test-only"), Transfers = [supported] }, server, null, "auto");
                 engine.Tick(false).GetAwaiter().GetResult();
                 check(supported.Status == "上传成功" && supported.ScanSummaryStatus == "已接收", "ss2-only upload completes without raw transfer");
@@ -21,7 +21,7 @@ static class ScanSummaryOnlyTests {
                     "ss2-only sends the complete aggregate format: " + server.SummaryBody);
             }
             Transfer legacy = Transfer();
-            using (var server = new Server(capability: false, summary: System.Net.HttpStatusCode.OK, direct: true)) {
+            using (var server = new Server(capability: false, summaryStatus: System.Net.HttpStatusCode.OK, direct: true)) {
                 var preferences = new Preferences() { Consent = true, Credential = LocalStore.Protect("test-only") };
                 preferences.Transfers = [legacy];
                 using var engine = new SyncEngine(preferences, server, null, "auto");
@@ -30,7 +30,7 @@ static class ScanSummaryOnlyTests {
                     "missing ss2 capability falls back to the legacy raw path");
             }
             Transfer rejected = Transfer();
-            using (var server = new Server(capability: true, summary: (System.Net.HttpStatusCode)422, direct: true)) {
+            using (var server = new Server(capability: true, summaryStatus: (System.Net.HttpStatusCode)422, direct: true)) {
                 var preferences = new Preferences() { Consent = true, Credential = LocalStore.Protect("test-only") };
                 preferences.Transfers = [rejected];
                 using var engine = new SyncEngine(preferences, server, null, "auto");
@@ -39,7 +39,7 @@ static class ScanSummaryOnlyTests {
                     "summary validation failure falls back to raw without losing the scan");
             }
             Transfer transient = Transfer();
-            using (var server = new Server(capability: true, summary: System.Net.HttpStatusCode.InternalServerError, direct: true)) {
+            using (var server = new Server(capability: true, summaryStatus: System.Net.HttpStatusCode.InternalServerError, direct: true)) {
                 var preferences = new Preferences() { Consent = true, Credential = LocalStore.Protect("test-only") };
                 preferences.Transfers = [transient];
                 using var engine = new SyncEngine(preferences, server, null, "auto");
@@ -63,12 +63,12 @@ static class ScanSummaryOnlyTests {
     }
     sealed class Server : HttpMessageHandler {
         readonly bool summaryOnlyCapability, directAccepted;
-        readonly System.Net.HttpStatusCode summary;
+        readonly System.Net.HttpStatusCode summaryStatus;
         internal int RawUploads, SummaryUploads;
         internal string SummaryBody = "";
-        internal Server(bool capability, System.Net.HttpStatusCode summary, bool direct = false) {
+        internal Server(bool capability, System.Net.HttpStatusCode summaryStatus, bool direct = false) {
             summaryOnlyCapability = capability;
-            this.summary = summary;
+            this.summaryStatus = summaryStatus;
             directAccepted = direct;
         }
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) {
@@ -89,7 +89,7 @@ static class ScanSummaryOnlyTests {
                     body = output.ToArray();
                 }
                 SummaryBody = Encoding.UTF8.GetString(body);
-                return Reply(summary == System.Net.HttpStatusCode.OK ? "{\"inserted\":true}" : "{\"detail\":\"summary rejected\"}", summary);
+                return Reply(summaryStatus == System.Net.HttpStatusCode.OK ? "{\"inserted\":true}" : "{\"detail\":\"summary rejected\"}", summaryStatus);
             }
             if (path == "/api/contributions/preflight") {
                 return Reply("{\"action\":\"upload\",\"reservation\":\"" + new string('a', 48) + "\"}");
@@ -97,8 +97,7 @@ static class ScanSummaryOnlyTests {
             if (path == "/api/contributions/scans") {
                 RawUploads++;
                 if (directAccepted) return Reply("{\"inserted\":true}");
-                string queueId = JsonSerializer.Serialize(new { inserted = true, queue_id = new string('a', 64) });
-                return Reply(queueId, System.Net.HttpStatusCode.Accepted);
+                return Reply(JsonSerializer.Serialize(new { inserted = true, queue_id = new string('a', 64) }), System.Net.HttpStatusCode.Accepted);
             }
             if (path.StartsWith("/api/contributions/queue/")) return Reply("{\"inserted\":true}");
             throw new InvalidOperationException("Unexpected test path " + path);

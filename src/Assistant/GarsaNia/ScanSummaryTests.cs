@@ -19,13 +19,13 @@ internal static class ScanSummaryTests
         check(levels.Length == 3 && levels[0].Quantity == 1 && levels[1].Quantity == 2 && levels[2].Quantity == 4 && levels.Sum(v => v.BuyoutTotal) == 820, "summary preserves exact unit-price, time bands and buyout totals");
         var second = s.Items.Single(v => v.ItemId == 200);
         check(second.Median == 910, "median averages the two middle unit prices exactly");
-        string first_json = JsonSerializer.Serialize(s);
-        check(first_json.Contains("\"format\":\"scan-summary-v1\"") && first_json.Contains("\"data_sha256\""), "summary schema is explicit");
+        string firstJson = JsonSerializer.Serialize(s);
+        check(firstJson.Contains("\"format\":\"scan-summary-v1\"") && firstJson.Contains("\"data_sha256\""), "summary schema is explicit");
         using var compact = JsonDocument.Parse(ScanSummary.SerializeCompact(s));
-        var compact_root = compact.RootElement;
-        check(compact_root.GetProperty("f").GetString() == "ss1" && compact_root.GetProperty("lc").GetInt32() == 5 && compact_root.GetProperty("i").GetArrayLength() == 2 && compact_root.GetProperty("i")[0][0].GetInt64() == 100 && compact_root.GetProperty("i")[0][7][0].GetArrayLength() == 5, "compact wire format preserves schema and item identity");
-        var second_summary = ScanSummary.Build("AuctionArbitrageDB = { [\"scans\"] = { [\"market\"]=\"CAMWOW CN1 Realm 1 PvE|Horde|cn\",[\"realm\"]=\"CAMWOW CN1 Realm 1 PvE\",[\"faction\"]=\"Horde\",[\"region\"]=\"cn\",[\"timestamp\"]=1795340000,[\"listingCount\"]=5,[\"build\"]=70959,[\"addonVersion\"]=\"0.3.60\",[\"full\"]=true,[\"skipped\"]=0,[\"data\"]=\"100:1:100:0:1;100:2:220:0:1;100:4:500:0:2;200:1:900:0:1;200:1:920:0:1\"} } }");
-        check(JsonSerializer.Serialize(second_summary) == first_json, "summary generation is deterministic");
+        var compactRoot = compact.RootElement;
+        check(compactRoot.GetProperty("f").GetString() == "ss1" && compactRoot.GetProperty("lc").GetInt32() == 5 && compactRoot.GetProperty("i").GetArrayLength() == 2 && compactRoot.GetProperty("i")[0][0].GetInt64() == 100 && compactRoot.GetProperty("i")[0][7][0].GetArrayLength() == 5, "compact wire format preserves schema and item identity");
+        var secondSummary = ScanSummary.Build("AuctionArbitrageDB = { [\"scans\"] = { [\"market\"]=\"CAMWOW CN1 Realm 1 PvE|Horde|cn\",[\"realm\"]=\"CAMWOW CN1 Realm 1 PvE\",[\"faction\"]=\"Horde\",[\"region\"]=\"cn\",[\"timestamp\"]=1795340000,[\"listingCount\"]=5,[\"build\"]=70959,[\"addonVersion\"]=\"0.3.60\",[\"full\"]=true,[\"skipped\"]=0,[\"data\"]=\"100:1:100:0:1;100:2:220:0:1;100:4:500:0:2;200:1:900:0:1;200:1:920:0:1\"} } }");
+        check(JsonSerializer.Serialize(secondSummary) == firstJson, "summary generation is deterministic");
         bool rejected = false;
         try { ScanSummary.Build("AuctionArbitrageDB = { [\"scans\"] = { [\"market\"]=\"CAMWOW CN1 Realm 1 PvE|Horde|cn\",[\"realm\"]=\"CAMWOW CN1 Realm 1 PvE\",[\"faction\"]=\"Horde\",[\"region\"]=\"cn\",[\"timestamp\"]=1795340000,[\"listingCount\"]=5,[\"build\"]=70959,[\"addonVersion\"]=\"0.3.60\",[\"full\"]=true,[\"skipped\"]=0,[\"data\"]=\"100:1:100:0:1;100:2:220:0:1;100:4:500:0:2;200:1:900:0:1;200:1:920:0:1\"} } }".Replace("100:4:500:0:2", "100:bad:500:0:2")); }
         catch (InvalidDataException) { rejected = true; }

@@ -186,24 +186,24 @@ internal static class SelfTest
         try { DeskHistory.ToLua(hourlyResponse.Replace("\"period\":3600", "\"period\":60"), dailyRequest); }
         catch (InvalidDataException) { rejectedPrecision = true; }
         Check(rejectedPrecision, "reject unsupported history precision");
-        bool rejectedAtomic = false;
+        bool rejectedWrongMarket = false;
         try { DeskHistory.ToLua(dailyResponse.Replace("neutral", "horde"), dailyRequest); }
-        catch (InvalidDataException) { rejectedAtomic = true; }
-        Check(rejectedAtomic, "reject wrong market daily response");
-        string dailyState = Path.Combine(Path.GetTempPath(), "meltato-daily-" + Guid.NewGuid().ToString("N"));
+        catch (InvalidDataException) { rejectedWrongMarket = true; }
+        Check(rejectedWrongMarket, "reject wrong market daily response");
+        string dailyClient = Path.Combine(Path.GetTempPath(), "meltato-daily-" + Guid.NewGuid().ToString("N"));
         try
         {
-            string dailyFile = Path.Combine(Games.AddonDirectory(dailyState), "MELTATO", "MeltaToDeskHistory.lua");
+            string dailyFile = Path.Combine(Games.AddonDirectory(dailyClient), "MELTATO", "MeltaToDeskHistory.lua");
             Directory.CreateDirectory(Path.GetDirectoryName(dailyFile)!);
             long dailyOldDay = normalizedDay - 32 * 86400;
             File.WriteAllText(dailyFile, DeskHistory.ToLua(dailyResponse,
                 dailyRequest).Replace("[42]={", "[42]={{" + dailyOldDay + "," + dailyOldDay + "," + dailyOldDay + ",10,30,5,20,false,25,100},"));
-            DeskHistory.Prune(dailyState);
+            DeskHistory.Prune(dailyClient);
             Check(File.ReadAllText(dailyFile).Contains(dailyOldDay.ToString()) &&
                 File.ReadAllText(dailyFile).Contains(generated.ToString()),
                 "disk maintenance preserves last-good history regardless of wall-clock age");
         }
-        finally { if (Directory.Exists(dailyState)) Directory.Delete(dailyState, true); }
+        finally { if (Directory.Exists(dailyClient)) Directory.Delete(dailyClient, true); }
 
         string independentPriceResponse = "{\"version\":1,\"generated_at\":1792100000,\"markets\":{\"forever.normal.horde.us\":{\"as_of\":1792090000,\"items\":{\"123\":[125.5,2]}}}}";
         Check(WebMarketPrices.ToLua(independentPriceResponse.Replace("forever.normal.horde.us", "forever.normal.neutral.us")).Contains("forever.normal.neutral.us"),
@@ -310,26 +310,26 @@ internal static class SelfTest
                 directoryMenu.Items[2]!.PerformClick();
                 Check(choseOther, "directory menu offers another folder");
 
-                using var portableWindow = new MainForm(true, null);
-                Check(portableWindow.Controls.Find("publicScanConsent", true).Length == 0,
+                using var previewWindow = new MainForm(true, null);
+                Check(previewWindow.Controls.Find("publicScanConsent", true).Length == 0,
                     "Windows sync has no hidden opt-in switch");
-                Check(portableWindow.Controls.Find("publicSyncNotice", true).Length == 0,
+                Check(previewWindow.Controls.Find("publicSyncNotice", true).Length == 0,
                     "obsolete combined sync notice removed");
-                portableWindow.Show();
+                previewWindow.Show();
                 Application.DoEvents();
-                Check(portableWindow.Text == "咕咕赚钱助手同步器", "synchronizer branding");
-                portableWindow.Hide();
-                var startupSwitch = portableWindow.Controls.Find("autoStartCheckBox", true).OfType<CheckBox>().Single();
+                Check(previewWindow.Text == "咕咕赚钱助手同步器", "synchronizer branding");
+                previewWindow.Hide();
+                var startupSwitch = previewWindow.Controls.Find("autoStartCheckBox", true).OfType<CheckBox>().Single();
                 Check(!startupSwitch.Checked && startupSwitch.Enabled,
                     "main UI exposes startup switch off by default");
-                portableWindow.SelectChosenFolder("E:\\new-game\\_forever_");
-                Check(portableWindow.SelectedGameFolder == "E:\\new-game\\_forever_",
+                previewWindow.SelectChosenFolder("E:\\new-game\\_forever_");
+                Check(previewWindow.SelectedGameFolder == "E:\\new-game\\_forever_",
                     "newly chosen folder becomes selected immediately");
-                portableWindow.SelectChosenFolder("F:\\new-game\\_forever_");
-                Check(portableWindow.SelectedGameFolder == "F:\\new-game\\_forever_",
+                previewWindow.SelectChosenFolder("F:\\new-game\\_forever_");
+                Check(previewWindow.SelectedGameFolder == "F:\\new-game\\_forever_",
                     "changing directory does not retain old selection");
-                portableWindow.SelectChosenFolder("e:\\NEW-GAME\\_forever_");
-                Check(portableWindow.SelectedGameFolder == "E:\\new-game\\_forever_",
+                previewWindow.SelectChosenFolder("e:\\NEW-GAME\\_forever_");
+                Check(previewWindow.SelectedGameFolder == "E:\\new-game\\_forever_",
                     "existing directory selection ignores path casing");
                 uiParent.Close();
                 SynchronizationContext.SetSynchronizationContext(null);
@@ -351,18 +351,15 @@ internal static class SelfTest
         string oldClient = Path.Combine(discoverableRoot, "_classic_beta_");
         string expectedClient = Path.Combine(discoverableRoot, "_forever_");
         Directory.CreateDirectory(Path.Combine(oldClient, "WTF", "Account"));
-        string[] expectedPath = [expectedClient, "WTF", "Account", "test", "SavedVariables"];
-        Directory.CreateDirectory(Path.Combine(expectedPath));
-        string[] expectedSnapshot = [expectedClient, "WTF", "Account", "test",
-            "SavedVariables", "AuctionArbitrageScanner.lua"];
-        File.WriteAllText(Path.Combine(expectedSnapshot), "test");
+        Directory.CreateDirectory(Path.Combine(expectedClient, "WTF", "Account", "test", "SavedVariables"));
+        File.WriteAllText(Path.Combine(expectedClient, "WTF", "Account", "test",
+            "SavedVariables", "AuctionArbitrageScanner.lua"), "test");
         var discovered = Games.Find([oldClient]).ToList();
         Check(discovered.Contains(expectedClient) && !discovered.Contains(oldClient),
             "discover Forever sibling and forget beta directory");
         Check(Games.Files(expectedClient).Count() == 1, "CN account scan discovery");
-        var mixedFolders = new Preferences { GameFolders = [oldClient, expectedClient] };
-        mixedFolders.PreferredGameFolder = oldClient;
-        var mixedPreferences = mixedFolders;
+        var mixedPreferences = new Preferences { GameFolders = [oldClient, expectedClient] };
+        mixedPreferences.PreferredGameFolder = oldClient;
         mixedPreferences.HistoryReceipts[oldClient] = new HistoryReceipt();
         Games.ForgetOtherFolders(mixedPreferences);
         Check(mixedPreferences.GameFolders.SequenceEqual([expectedClient]) &&
@@ -405,7 +402,7 @@ internal static class SelfTest
             report.Add("SKIP Windows DPAPI and credential upload tests: isolated test environment has no usable Windows user profile");
 
         // Bundled graphics, scanner and bridge must never depend on an existing directory choice.
-        using var logo = (System.Drawing.Bitmap)Assets.Logo();
+        using var logo = Assets.Logo();
         using var icon = Assets.AppIcon();
         Check(logo.Width > 0 && logo.PixelFormat == System.Drawing.Imaging.PixelFormat.Format32bppArgb &&
             icon.Width >= 16, "embedded logo and multi-resolution icon");
@@ -471,16 +468,13 @@ internal static class SelfTest
                 "AuctionArbitrageScanner");
             Directory.CreateDirectory(legacyPluginDirectory);
             File.WriteAllText(Path.Combine(legacyPluginDirectory, "legacy.txt"), "legacy-addon");
-            string[] scanDirectoryParts = [
-                firstClient, "WTF", "Account", "TEST", "SavedVariables"];
-            string scanDirectory = Path.Combine(scanDirectoryParts);
+            string scanDirectory = Path.Combine(
+                firstClient, "WTF", "Account", "TEST", "SavedVariables");
             Directory.CreateDirectory(scanDirectory);
-            string[] legacyScanPath = [
-                firstClient, "WTF", "Account", "TEST", "SavedVariables", "AuctionArbitrageScanner.lua"];
-            string[] currentScanPath = [
-                firstClient, "WTF", "Account", "TEST", "SavedVariables", "MELTATO.lua"];
-            string legacyScanFile = Path.Combine(legacyScanPath);
-            string currentScanFile = Path.Combine(currentScanPath);
+            string legacyScanFile = Path.Combine(
+                firstClient, "WTF", "Account", "TEST", "SavedVariables", "AuctionArbitrageScanner.lua");
+            string currentScanFile = Path.Combine(
+                firstClient, "WTF", "Account", "TEST", "SavedVariables", "MELTATO.lua");
             string legacyScan = arbitrageSaved + "\nMeltaToTradeDB={privateSetting=true}";
             File.WriteAllText(legacyScanFile, legacyScan);
             Games.ClientRunning = () => true;
@@ -572,10 +566,9 @@ internal static class SelfTest
             Games.ClearReloadAfterExit();
             Check(File.ReadAllText(manualPrivateData) == "private-game-data", "installer preserves game data");
             // A newer complete addon must never be mistaken for an attempted downgrade.
-            string addonFolder = Path.GetDirectoryName(guiPath)!;
             foreach (string pluginFile in new[] { "MELTATO.toc", "MeltaToCore.lua", "AuctionArbitrageScanner.lua" })
             {
-                string pluginPath = Path.Combine(addonFolder, pluginFile);
+                string pluginPath = Path.Combine(addonDirectory, pluginFile);
                 File.WriteAllText(pluginPath, File.ReadAllText(pluginPath)
                     .Replace(Games.LatestPluginVersion, "99.0.0-test1"));
             }
@@ -646,8 +639,7 @@ internal static class SelfTest
                     "legacy incomplete scan automatically skipped today");
                 engine.Retry();
                 Check(failedTransfer.Status == "已跳过", "retry excludes skipped scans");
-                Transfer successfulUpload = transfer, skippedUpload = failedTransfer;
-                successfulUpload.CompletedAt = skippedUpload.CompletedAt =
+                transfer.CompletedAt = failedTransfer.CompletedAt =
                     DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 604_800L;
                 engine.MaintainTransfers();
                 Check(!File.Exists(failedTransfer.PayloadFile) && !File.Exists(transfer.PayloadFile),
@@ -690,12 +682,10 @@ internal static class SelfTest
 
                 // One HTTP 429 pauses the whole queue, even if Retry is clicked before the next tick.
                 var busyPreferences = new Preferences { Consent = true, Credential = LocalStore.Protect(token) };
-                var priorityOlder = olderMarketTransfer;
-                var priorityNewer = newerMarketTransfer;
-                priorityOlder.Status = priorityNewer.Status = "等待上传"; priorityOlder.RetryAt = priorityNewer.RetryAt = 0;
-                busyPreferences.Transfers.AddRange([priorityOlder, priorityNewer]);
-                File.WriteAllText(priorityOlder.PayloadFile, "older");
-                File.WriteAllText(priorityNewer.PayloadFile, "newer");
+                olderMarketTransfer.Status = newerMarketTransfer.Status = "等待上传"; olderMarketTransfer.RetryAt = newerMarketTransfer.RetryAt = 0;
+                busyPreferences.Transfers.AddRange([olderMarketTransfer, newerMarketTransfer]);
+                File.WriteAllText(olderMarketTransfer.PayloadFile, "older");
+                File.WriteAllText(newerMarketTransfer.PayloadFile, "newer");
                 using var busyServer = new FakeServer { Busy = true };
                 using var busyEngine = new SyncEngine(busyPreferences, busyServer);
                 busyEngine.Tick(false).GetAwaiter().GetResult();
@@ -703,7 +693,7 @@ internal static class SelfTest
                 busyEngine.Tick(false).GetAwaiter().GetResult();
                 Check(busyServer.Uploads == 1 && busyEngine.State.Contains("服务器暂忙"),
                     "busy response pauses whole queue even after retry click");
-                Check(File.Exists(priorityOlder.PayloadFile) && File.Exists(priorityNewer.PayloadFile),
+                Check(File.Exists(olderMarketTransfer.PayloadFile) && File.Exists(newerMarketTransfer.PayloadFile),
                     "busy response preserves all queued scans");
             }
         }

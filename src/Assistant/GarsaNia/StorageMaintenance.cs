@@ -188,15 +188,15 @@ internal static class StorageMaintenanceTests {
             check(File.Exists(futurePackage) && File.Exists(customUpdateFile) && File.Exists(userArchive), "future update and unrecognized files preserved");
             check(File.ReadAllText(pending) == "unsent" && Convert.ToString(InstallFiles.ReadSettings(settings)["Marker"]) == "current" && File.Exists(Path.Combine(root, "runtime/ValsaVio.dll")), "active settings pending queue and runtime preserved");
             check(File.ReadAllText(Path.Combine(root, "data/queue/recovered.lua")) == "recover-me" && !Directory.Exists(Path.Combine(root, "data/legacy-import")), "archive queue recovered without retaining legacy archive");
-            var earlyRoot = "early-root/legacy-import-" + Guid.NewGuid().ToString("N");
-            Write(earlyRoot + "/queue/early-pending.lua", "early-pending");
-            Write(earlyRoot + "/settings.json", "{}");
-            Write(earlyRoot + "/runtime/coreclr.dll");
-            Write(earlyRoot + "/App/old.exe");
-            Write(earlyRoot + "/updates/old.exe");
-            InstallFiles.Migrate(root, Path.Combine(root, earlyRoot), false, true);
+            var earlyArchive = "early-root/legacy-import-" + Guid.NewGuid().ToString("N");
+            Write(earlyArchive + "/queue/early-pending.lua", "early-pending");
+            Write(earlyArchive + "/settings.json", "{}");
+            Write(earlyArchive + "/runtime/coreclr.dll");
+            Write(earlyArchive + "/App/old.exe");
+            Write(earlyArchive + "/updates/old.exe");
+            InstallFiles.Migrate(root, Path.Combine(root, earlyArchive), false, true);
             StorageMaintenance.CleanLegacyArchives(root, Path.Combine(root, "early-root"));
-            check(!Directory.Exists(Path.Combine(root, earlyRoot)) && File.ReadAllText(Path.Combine(root, "data/queue/early-pending.lua")) == "early-pending", "GUID legacy-import archives in early user root are removed after preserving pending scans");
+            check(!Directory.Exists(Path.Combine(root, earlyArchive)) && File.ReadAllText(Path.Combine(root, "data/queue/early-pending.lua")) == "early-pending", "GUID legacy-import archives in early user root are removed after preserving pending scans");
             var targetId = new string('a', 64); var sourceId = new string('b', 64);
             Write("merge/data/settings.json", JsonSerializer.Serialize(new {
                 Credential = "new-token",
@@ -237,17 +237,17 @@ internal static class StorageMaintenanceTests {
                 Directory.CreateDirectory(LocalStore.Queue);
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 var oldPending = new Transfer { Id = "pending", Status = "等待上传", Timestamp = now - 60L * 60 * 24 * 90 };
-                using (var handle = File.Create(oldPending.PayloadFile)) handle.SetLength(300L * 1024 * 1024);
+                using (var handle = File.Create(oldPending.PayloadFile)) handle.SetLength(StorageBudget.PendingLimit);
                 var queue = new Preferences { Transfers = new List<Transfer> { oldPending } };
                 check(!StorageBudget.CanAccept(queue, 1L), "projected queue limit rejects extra byte without deleting unsent data");
                 for (int i = 0; i < 2100; i++) queue.Transfers.Add(new Transfer { Id = "done" + i, Status = "上传成功", CompletedAt = now - 60L * 60 * 24 * 8 });
                 for (int i = 0; i < 4200; i++) queue.CompletedReceipts["receipt" + i] = now - i;
-                var oldCached = new Transfer { Id = "cached", Status = "已收录", CompletedAt = now - 10 };
-                queue.Transfers.Add(oldCached);
-                using (var handle = File.Create(oldCached.PayloadFile)) handle.SetLength(128L * 1024 * 1024 + 1);
+                var oversizedCached = new Transfer { Id = "cached", Status = "已收录", CompletedAt = now - 10 };
+                queue.Transfers.Add(oversizedCached);
+                using (var handle = File.Create(oversizedCached.PayloadFile)) handle.SetLength(StorageBudget.CompletedLimit + 1);
                 StorageBudget.Maintain(queue, now, true);
                 check(File.Exists(oldPending.PayloadFile) && queue.Transfers.Contains(oldPending), "old pending scans survive both age and capacity cleanup");
-                check(!File.Exists(oldCached.PayloadFile) && queue.Transfers.Count <= 2001 && queue.CompletedReceipts.Count == 4096, "completed payloads records and dedup receipts are bounded");
+                check(!File.Exists(oversizedCached.PayloadFile) && queue.Transfers.Count <= 2001 && queue.CompletedReceipts.Count == StorageBudget.ReceiptLimit, "completed payloads records and dedup receipts are bounded");
                 var lockedConfirmed = new Transfer { Id = "locked", Status = "上传成功", CompletedAt = now - 60L * 60 * 24 * 8 };
                 queue.Transfers.Add(lockedConfirmed);
                 using (new FileStream(lockedConfirmed.PayloadFile, FileMode.Create, FileAccess.Write, FileShare.None)) {

@@ -11,7 +11,7 @@ internal static class TieredHistoryTests {
         var json = Payload();
         var lua = DeskHistory.ToLua(json, request);
         check(lua.Contains("version=2") && lua.Contains("five=") && lua.Contains("hourly=") && lua.Contains("daily_v2="), "tiered download keeps all three ranges");
-        check(DeskHistory.Parse($"MeltaToDeskRequest = \"{now}|{"forever.rppvp.horde.tw"}|42\"") ?.Market == "forever.rppvp.horde.tw", "all valid region/ruleset history requests accepted");
+        check(DeskHistory.Parse($"MeltaToDeskRequest = \"{now}|forever.rppvp.horde.tw|42\"") ?.Market == "forever.rppvp.horde.tw", "all valid region/ruleset history requests accepted");
         var retained = TieredDeskHistory.Retain(lua, lua, now + 31 * 24 * 60 * 60);
         check(!retained.Contains("[42]="), "offline wall-clock cleanup expires all public historical rows");
         var unsubscribed = DeskHistory.ToLua(Payload("43"), request with { Items = "43" });
@@ -25,8 +25,8 @@ internal static class TieredHistoryTests {
         }
         var v3Series = new Dictionary<string,object>();
         foreach (var (_, period, age) in TieredDeskHistory.Policy) {
-            var base_ = period == 300 ? now - 123 : now / period * period;
-            v3Series[period.ToString()] = new Dictionary<string,object> { ["42"] = new object[] { new object[] { base_, period == 300 ? base_ : now, 10.5m, 12.5m, 15.5m, 2.5m, 1.5m, 2, 1 } } };
+            var start = period == 300 ? now - 123 : now / period * period;
+            v3Series[period.ToString()] = new Dictionary<string,object> { ["42"] = new object[] { new object[] { start, period == 300 ? start : now, 10.5m, 12.5m, 15.5m, 2.5m, 1.5m, 2, 1 } } };
         }
         var v3 = JsonSerializer.Serialize(new { version = 3, market = "forever.rppvp.horde.tw", generated_at = now, series = v3Series });
         var v3Lua = DeskHistory.ToLua(v3, request);
@@ -38,26 +38,26 @@ internal static class TieredHistoryTests {
         var maximumJson = Payload(ids, 210);
         var maximumLua = DeskHistory.ToLua(maximumJson, request with { Items = ids });
         check(Encoding.UTF8.GetByteCount(maximumJson) < 32 * 1024 * 1024 &&
-              Encoding.UTF8.GetByteCount(maximumLua) * 4 < 96 * 1024 * 1024,
+              Encoding.UTF8.GetByteCount(maximumLua) * 4 < HistoryRetention.Budget,
             "maximum subscribed payload fits existing transfer and four-market storage limits");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "tiered-capacity.json"), JsonSerializer.Serialize(new {
             subscribed_items = 210, add_ons = 489, compact_json_bytes = Encoding.UTF8.GetByteCount(maximumJson),
             lua_bytes_per_market = Encoding.UTF8.GetByteCount(maximumLua), lua_bytes_four_markets = Encoding.UTF8.GetByteCount(maximumLua) * 4,
-            transfer_limit_bytes = 32 * 1024 * 1024, storage_limit_bytes = 96 * 1024 * 1024 }));
+            transfer_limit_bytes = 32 * 1024 * 1024, storage_limit_bytes = HistoryRetention.Budget }));
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "tiered-capacity.lua"), maximumLua);
-        string Payload(string ids = "42", int count = 1, string key = "forever.rppvp.horde.tw") {
+        string Payload(string ids = "42", int count = 1, string market = "forever.rppvp.horde.tw") {
         var series = new Dictionary<string,object>();
         foreach (var (_, period, age) in TieredDeskHistory.Policy) {
-            var bySet = new Dictionary<string,object>();
+            var byItem = new Dictionary<string,object>();
             foreach (var id in ids.Split(',')) {
                 var rows = new List<object>();
                 for (var start = (now - age) / period * period; start <= now; start += period)
                     rows.Add(new object[] { start, Math.Min(now, start + period - 1), 99999999999.12345m, 123456789123.12345m, 234567891234.12345m, 999999999999L, 999999999999L });
-                bySet[id] = rows;
+                byItem[id] = rows;
             }
-            series[period.ToString()] = bySet;
+            series[period.ToString()] = byItem;
         }
-        return JsonSerializer.Serialize(new { version = 2, market = key, generated_at = now, series });
+        return JsonSerializer.Serialize(new { version = 2, market, generated_at = now, series });
         }
     }
 }
