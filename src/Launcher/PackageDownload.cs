@@ -14,8 +14,7 @@ internal static class PackageDownload
             InstallFiles.NoLinks(item);
             if (keep == null || InstallFiles.Same(item, keep))
             {
-                var information = new FileInfo(item);
-                if (information.Length <= 134217728L && File.GetLastWriteTimeUtc(item) >= DateTime.UtcNow.AddDays(-7)) continue;
+                if (new FileInfo(item).Length <= 134217728L && File.GetLastWriteTimeUtc(item) >= DateTime.UtcNow.AddDays(-7)) continue;
             }
             try { File.Delete(item); } catch (IOException) { }
         }
@@ -70,8 +69,7 @@ internal static class PackageDownload
                 {
                     if (response.Headers.RetryAfter != null)
                     {
-                        var delta = response.Headers.RetryAfter.Delta;
-                        var retry = delta ?? (response.Headers.RetryAfter.Date is DateTimeOffset date ? date - DateTimeOffset.UtcNow : TimeSpan.Zero);
+                        var retry = response.Headers.RetryAfter.Delta ?? (response.Headers.RetryAfter.Date is DateTimeOffset date ? date - DateTimeOffset.UtcNow : TimeSpan.Zero);
                         wait = Math.Max(wait, (int)Math.Min(60000, Math.Max(0, retry.TotalMilliseconds)));
                     }
                     throw new IOException("服务器暂时繁忙（" + code + "）");

@@ -41,7 +41,6 @@ internal sealed class UpdateDialog : Form
     private Release release;
     private CancellationTokenSource cancellation;
     private bool working, installing, finished, deferred;
-    private string error = "";
     private readonly HttpMessageHandler downloadHandler;
     private NamedPipeClientStream parent;
     private StreamReader parentReader;
@@ -159,8 +158,7 @@ internal sealed class UpdateDialog : Form
         Idle();
         heading.Text = title;
         status.Text = "更新未完成，已保存的数据会保留。请查看详情后重试。";
-        error = ex.ToString();
-        detail.Text = error;
+        detail.Text = ex.ToString();
         details.Visible = true;
         action.Text = "重试";
         cancel.Text = "关闭";
@@ -217,11 +215,11 @@ internal sealed class UpdateDialog : Form
                 status.Text = "当前版本：" + current + "\n正在检查咕咕赚钱助手插件…";
                 action.Enabled = false;
                 await parentWriter.WriteLineAsync("LATEST");
-                var launcherResult = await parentReader.ReadLineAsync();
+                var pluginNotice = await parentReader.ReadLineAsync();
                 if (!IsDisposed)
                 {
                     status.Text = "当前版本：" + current + "\n" +
-                        (launcherResult ?? "插件检查已结束");
+                        (pluginNotice ?? "插件检查已结束");
                     finished = true;
                     action.Text = "完成";
                     action.Enabled = true;
@@ -255,10 +253,10 @@ internal sealed class UpdateDialog : Form
         cancellation = new CancellationTokenSource();
         try
         {
-            var verified = InstallFiles.Child(root, Path.Combine("data", "updates", channel, release.version));
-            Directory.CreateDirectory(verified);
-            var temporary = InstallFiles.Child(verified, "ValsaVio.exe.part");
-            string package = InstallFiles.Child(verified, "ValsaVio.exe");
+            var updateFolder = InstallFiles.Child(root, Path.Combine("data", "updates", channel, release.version));
+            Directory.CreateDirectory(updateFolder);
+            var temporary = InstallFiles.Child(updateFolder, "ValsaVio.exe.part");
+            string package = InstallFiles.Child(updateFolder, "ValsaVio.exe");
             bool ready = File.Exists(package) && new FileInfo(package).Length == release.size &&
                 await Task.Run(() => OperationProgress.Digest(package,
                     OperationProgress.OnContext(s => status.Text = s), "校验已下载文件",
@@ -268,9 +266,7 @@ internal sealed class UpdateDialog : Form
                 HttpMessageHandler handler = downloadHandler;
                 if (handler == null)
                 {
-                    var real = new HttpClientHandler();
-                    real.AllowAutoRedirect = false;
-                    handler = real;
+                    handler = new HttpClientHandler { AllowAutoRedirect = false };
                 }
                 using (var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan })
                     await PackageDownload.Fetch(client, new Uri(release.executable),
@@ -305,19 +301,19 @@ internal sealed class UpdateDialog : Form
 
     private async Task RunInstaller(string package)
     {
-        string channel = "GarsaNia.Install." + Guid.NewGuid().ToString("N");
-        using (var pipe = new NamedPipeServerStream(channel, PipeDirection.In, 1,
+        string pipeName = "GarsaNia.Install." + Guid.NewGuid().ToString("N");
+        using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
         {
             var connected = pipe.WaitForConnectionAsync();
             var start = new ProcessStartInfo(package,
                 "--apply-update-silent " + parentPid + " " +
-                Launcher.Quote(target) + " " + channel);
+                Launcher.Quote(target) + " " + pipeName);
             start.UseShellExecute = false; start.CreateNoWindow = true;
-            using (var progress = Process.Start(start))
+            using (var installer = Process.Start(start))
             {
-                if (progress == null) throw new IOException("无法启动更新程序");
-                var exited = Task.Run(() => progress.WaitForExit());
+                if (installer == null) throw new IOException("无法启动更新程序");
+                var exited = Task.Run(() => installer.WaitForExit());
                 var first = await Task.WhenAny(connected, exited, Task.Delay(30000));
                 if (first != connected)
                 {
@@ -335,7 +331,7 @@ internal sealed class UpdateDialog : Form
                     }
                 }
                 await exited;
-                if (final == null || !final.StartsWith("SUCCESS\t") || progress.ExitCode != 0)
+                if (final == null || !final.StartsWith("SUCCESS\t") || installer.ExitCode != 0)
                     throw new IOException(final == null ? "更新程序意外退出；请重试。" :
                         final.Substring("ERROR\t".Length).Replace("\\n", "\n"));
             }

@@ -134,15 +134,15 @@ internal static class InstallFiles {
         }
         data["Transfers"] = records.Values.ToArray();
         var receipts = new Dictionary<string, object>(); object value;
-        foreach (Dictionary<string, object> source2 in new[] { oldData, data }) if (source2.TryGetValue("CompletedReceipts", out value) && value is Dictionary<string, object>) foreach (var receipt in (Dictionary<string, object>)value) receipts[receipt.Key] = receipt.Value;
+        foreach (Dictionary<string, object> settings in new[] { oldData, data }) if (settings.TryGetValue("CompletedReceipts", out value) && value is Dictionary<string, object>) foreach (var receipt in (Dictionary<string, object>)value) receipts[receipt.Key] = receipt.Value;
         data["CompletedReceipts"] = receipts;
-        string json = new JavaScriptSerializer { MaxJsonLength = 16777216 }.Serialize(data); string next = target + ".merge-" + Guid.NewGuid().ToString("N");
-        try { File.WriteAllText(next, json, Encoding.UTF8); ReadSettings(next); File.Replace(next, target, null); }
-        finally { if (File.Exists(next)) File.Delete(next); }
+        string json = new JavaScriptSerializer { MaxJsonLength = 16777216 }.Serialize(data); string temporary = target + ".merge-" + Guid.NewGuid().ToString("N");
+        try { File.WriteAllText(temporary, json, Encoding.UTF8); ReadSettings(temporary); File.Replace(temporary, target, null); }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
     internal static bool InUse(string folder) {
-        string full = Full(folder) + Path.DirectorySeparatorChar;
-        foreach (Process p in Process.GetProcesses()) using (p) { try { string image = p.MainModule.FileName; if (image.StartsWith(full, StringComparison.OrdinalIgnoreCase)) return true; } catch (Win32Exception) { if (p.ProcessName.StartsWith("MeltaTo", StringComparison.OrdinalIgnoreCase)) return true; } catch (InvalidOperationException) { } }
+        string prefix = Full(folder) + Path.DirectorySeparatorChar;
+        foreach (Process p in Process.GetProcesses()) using (p) { try { if (p.MainModule.FileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return true; } catch (Win32Exception) { if (p.ProcessName.StartsWith("MeltaTo", StringComparison.OrdinalIgnoreCase)) return true; } catch (InvalidOperationException) { } }
         return false;
     }
     internal static void RemoveEmpty(string folder) { NoLinks(folder); if (!Directory.Exists(folder)) return; foreach (string child in Directory.GetDirectories(folder)) RemoveEmpty(child); if (Directory.GetFileSystemEntries(folder).Length == 0) Directory.Delete(folder); }

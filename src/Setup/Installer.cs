@@ -167,7 +167,7 @@ internal class Installer
     private static void Commit(string root, string stage, string rollback,
         string[] obsolete = null, Action<string> report = null)
     {
-        var changed = new List<string>();
+        var deleted = new List<string>();
         var replaced = new List<string>();
         var added = new List<string>();
         var files = new List<string>(); InstallFiles.Walk(stage, p => files.Add(p));
@@ -211,14 +211,14 @@ internal class Installer
             if (!names.Contains(name, StringComparer.OrdinalIgnoreCase))
             {
                 string destination = InstallFiles.Child(root, name);
-                if (File.Exists(destination)) { File.Delete(destination); changed.Add(name); }
+                if (File.Exists(destination)) { File.Delete(destination); deleted.Add(name); }
             }
             commitProgress.Advance(1);
         }
         }
         catch
         {
-            foreach (var name in changed)
+            foreach (var name in deleted)
             {
                 string destination = InstallFiles.Child(root, name);
                 Directory.CreateDirectory(Path.GetDirectoryName(destination));
@@ -318,8 +318,7 @@ internal class Installer
         }
 
         {
-            string base_ = Path.GetTempPath();
-            string longRoot = Path.Combine(base_, "meltato-long-install-" + Guid.NewGuid().ToString("N"));
+            string longRoot = Path.Combine(Path.GetTempPath(), "meltato-long-install-" + Guid.NewGuid().ToString("N"));
             try
             {
                 string nested = longRoot;
@@ -399,9 +398,9 @@ internal class Installer
                 }
                 quickProgress.Close();
             }
-            bool escaped = false;
-            try { InstallFiles.Child(temp, @"..\outside"); } catch (IOException) { escaped = true; }
-            if (!escaped) throw new Exception("path traversal");
+            bool rejected = false;
+            try { InstallFiles.Child(temp, @"..\outside"); } catch (IOException) { rejected = true; }
+            if (!rejected) throw new Exception("path traversal");
             string stage = Path.Combine(temp, "stage");
             string dest = Path.Combine(temp, "dest");
             string rollback = Path.Combine(temp, "rollback");
@@ -503,12 +502,12 @@ internal class Installer
                 !File.Exists(Path.Combine(upgrade, "data", "keep")))
                 throw new Exception("old layout migration");
 
-            string legacy2 = Path.Combine(temp, "legacy");
-            Directory.CreateDirectory(Path.Combine(legacy2, "queue"));
-            File.WriteAllText(Path.Combine(legacy2, "settings.json"), "legacy-settings");
-            File.WriteAllText(Path.Combine(legacy2, "queue", "pending.lua"), "pending");
-            InstallFiles.Migrate(dest, legacy2, true, true);
-            if (Directory.Exists(legacy2) ||
+            string legacyData = Path.Combine(temp, "legacy");
+            Directory.CreateDirectory(Path.Combine(legacyData, "queue"));
+            File.WriteAllText(Path.Combine(legacyData, "settings.json"), "legacy-settings");
+            File.WriteAllText(Path.Combine(legacyData, "queue", "pending.lua"), "pending");
+            InstallFiles.Migrate(dest, legacyData, true, true);
+            if (Directory.Exists(legacyData) ||
                 File.ReadAllText(Path.Combine(dest, "data", "queue", "pending.lua")) != "pending")
                 throw new Exception("migration");
 
@@ -767,10 +766,10 @@ internal class Installer
                                     Installer.Shortcut(launcher,
                                         Environment.GetFolderPath(Environment.SpecialFolder.Programs));
                                     // 桌面快捷方式：旧脚本未创建时不创建
-                                    string oldDesktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                                    if (File.Exists(Path.Combine(oldDesktop, "咕咕赚钱助手.lnk")) ||
-                                        File.Exists(Path.Combine(oldDesktop, "咕咕赚钱助手同步器.lnk")))
-                                        Installer.Shortcut(launcher, oldDesktop);
+                                    string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                                    if (File.Exists(Path.Combine(desktop, "咕咕赚钱助手.lnk")) ||
+                                        File.Exists(Path.Combine(desktop, "咕咕赚钱助手同步器.lnk")))
+                                        Installer.Shortcut(launcher, desktop);
                                 }
                                 catch
                                 {

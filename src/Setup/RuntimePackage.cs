@@ -23,8 +23,8 @@ internal sealed class RuntimePackage {
         if(microsoft==null||microsoft.Length==0)throw new IOException("缺少微软运行环境下载配置");
         var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach(var archive in microsoft) {
-            var zip=await download(archive); var size=new FileInfo(zip).Length;
-            if(size!=archive.size)throw new IOException("微软运行环境校验失败，原安装未修改");
+            var zip=await download(archive);
+            if(new FileInfo(zip).Length!=archive.size)throw new IOException("微软运行环境校验失败，原安装未修改");
             if(await Task.Run(()=>OperationProgress.Digest(zip,status,"校验微软运行环境包"))!=archive.sha256)throw new IOException("微软运行环境校验失败，原安装未修改");
             await Task.Run(()=>{ using(var z=ZipFile.OpenRead(zip)) {
                 var extract=new OperationProgress("解压运行环境", archive.entries.Sum(pair=>z.GetEntry(pair.Value)==null?0:z.GetEntry(pair.Value).Length), status, false);
@@ -59,23 +59,23 @@ internal sealed class RuntimePackage {
         using(var reader=new StreamReader(stream)) return new JavaScriptSerializer().Deserialize<RuntimePackage>(reader.ReadToEnd());
     }
     internal bool Matches(string root, Action<string> status=null) {
-        var p=new OperationProgress("校验运行环境文件", files.Sum(pair=>{ var path=InstallFiles.Child(root,pair.Key); return File.Exists(path)?new FileInfo(path).Length:0; }), status, false);
+        var progress=new OperationProgress("校验运行环境文件", files.Sum(pair=>{ var path=InstallFiles.Child(root,pair.Key); return File.Exists(path)?new FileInfo(path).Length:0; }), status, false);
         foreach(var pair in files) {
             var path=InstallFiles.Child(root,pair.Key);
             try {
-                if(!File.Exists(path)||p.Hash(path)!=pair.Value)return false;
+                if(!File.Exists(path)||progress.Hash(path)!=pair.Value)return false;
             } catch(IOException) { return false; }
         }
         return files.Count>0;
     }
     private static void Extract(string zip,string stage,Action<string> status) {
-        using(var a=ZipFile.OpenRead(zip)) {
-            var p=new OperationProgress("解压程序文件", a.Entries.Sum(e=>e.Length), status, false);
-            foreach(var e in a.Entries) {
+        using(var archive=ZipFile.OpenRead(zip)) {
+            var progress=new OperationProgress("解压程序文件", archive.Entries.Sum(e=>e.Length), status, false);
+            foreach(var e in archive.Entries) {
                 if(e.FullName.EndsWith("/"))continue;
                 var target=InstallFiles.Child(stage, e.FullName.Replace('/',Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                using(var input=e.Open()) using(var output=File.Create(target)) p.Copy(input,output);
+                using(var input=e.Open()) using(var output=File.Create(target)) progress.Copy(input,output);
             }
         }
     }
@@ -91,13 +91,13 @@ internal sealed class RuntimePackage {
     internal async Task Prepare(string root,string stage,string zip,Func<string,Stream> resource,Action<string> status) {
         status=OperationProgress.OnContext(status);
         status("正在校验本地专用运行环境…");
-        bool reuse; if((reuse=await Task.Run(()=>Matches(root,status)))) {
+        if(await Task.Run(()=>Matches(root,status))) {
             status("运行环境完整，正在复用；仅更新助手程序…");
             await Task.Run(()=>{
-                var p=new OperationProgress("复用本地运行环境", files.Sum(pair=>new FileInfo(InstallFiles.Child(root,pair.Key)).Length), status, false);
+                var progress=new OperationProgress("复用本地运行环境", files.Sum(pair=>new FileInfo(InstallFiles.Child(root,pair.Key)).Length), status, false);
                 foreach(var pair in files) {
                     var target=InstallFiles.Child(stage,pair.Key); Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    using(var input=File.OpenRead(InstallFiles.Child(root,pair.Key))) using(var output=File.Create(target)) p.Copy(input,output);
+                    using(var input=File.OpenRead(InstallFiles.Child(root,pair.Key))) using(var output=File.Create(target)) progress.Copy(input,output);
                 }
             });
         } else {

@@ -29,7 +29,7 @@ class Uninstall {
     }
 
     internal static void WaitForInstalledProcesses(string root) {
-        var markedPrefix = InstallFiles.Full(root) + Path.DirectorySeparatorChar;
+        var rootPrefix = InstallFiles.Full(root) + Path.DirectorySeparatorChar;
         var watch = Stopwatch.StartNew();
         foreach (var candidate in Process.GetProcesses()) {
             using (candidate) {
@@ -39,7 +39,7 @@ class Uninstall {
                     try { processPath = candidate.MainModule.FileName; }
                     catch (InvalidOperationException) { continue; }
                     catch (Win32Exception) { continue; }
-                    if (!Path.GetFullPath(processPath).StartsWith(markedPrefix, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!Path.GetFullPath(processPath).StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) continue;
                     var remaining = Math.Max(0, 20000 - (int)watch.ElapsedMilliseconds);
                     if (!candidate.WaitForExit(remaining)) throw new IOException("同步器进程尚未完全退出（PID " + candidate.Id + "）。为保护正在保存的数据，本次未强制结束进程；请退出同步器后重试卸载。");
                 }
@@ -48,7 +48,7 @@ class Uninstall {
         }
     }
 
-    static void Shortcut(string folder, string target) {
+    static void RemoveShortcuts(string folder, string target) {
         foreach (var name in new[] { "咕咕赚钱助手.lnk", "咕咕赚钱助手同步器.lnk" }) {
             var file = Path.Combine(folder, name);
             if (File.Exists(file)) {
@@ -59,7 +59,7 @@ class Uninstall {
         }
     }
 
-    static string[] Games(string root) {
+    static string[] GameFolders(string root) {
         var games = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var history = Path.Combine(root, "data", "installed-games.txt");
         if (File.Exists(history)) foreach (var line in File.ReadAllLines(history)) if (Path.IsPathRooted(line)) games.Add(line);
@@ -73,7 +73,7 @@ class Uninstall {
         return games.ToArray();
     }
 
-    static void RemoveGames(string[] games, bool checkProcesses = true) {
+    static void RemoveFromGames(string[] games, bool checkProcesses = true) {
         if (checkProcesses) foreach (var process in Process.GetProcesses()) using (process) if (process.ProcessName.StartsWith("Wow", StringComparison.OrdinalIgnoreCase))
             throw new IOException("请完全退出魔兽世界后再清理插件及游戏内数据。");
 
@@ -101,7 +101,7 @@ class Uninstall {
         }
     }
 
-    internal static void RemoveOwned(string root, bool data) {
+    internal static void RemoveOwned(string root, bool removeData) {
         if (!InstallFiles.Installed(root)) throw new IOException("安装记录无效，拒绝清理");
         var owned = InstallFiles.OwnedPath(root);
         var marker = InstallFiles.MarkerPath(root);
@@ -110,7 +110,7 @@ class Uninstall {
             if (entry == "data" || entry.Replace('/', '\\').StartsWith("data\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("安装清单无效");
             InstallFiles.Child(root, entry);
         }
-        if (data) InstallFiles.Walk(InstallFiles.Child(root, "data"), p => { });
+        if (removeData) InstallFiles.Walk(InstallFiles.Child(root, "data"), p => { });
 
         var blocked = new List<string>();
         foreach (var relative in entries.Where(n => !InstallFiles.Same(InstallFiles.Child(root, n), marker) && !InstallFiles.Same(InstallFiles.Child(root, n), owned))) {
@@ -124,7 +124,7 @@ class Uninstall {
         File.Delete(InstallFiles.Child(root, "ValsaVio.exe.previous"));
         var folders = entries.Select(n => Path.GetDirectoryName(InstallFiles.Child(root, n))).Distinct().OrderByDescending(s => s.Length);
         foreach (var folder in folders) if (!InstallFiles.Same(root, folder) && Directory.Exists(folder) && Directory.GetFileSystemEntries(folder).Length == 0) RetryLocked(() => Directory.Delete(folder));
-        if (data) {
+        if (removeData) {
             InstallFiles.DeleteTree(InstallFiles.Child(root, "data"));
             foreach (var path in Directory.GetDirectories(root, ".meltato-*")) {
                 var name = Path.GetFileName(path); Guid token;
@@ -133,7 +133,7 @@ class Uninstall {
             }
         }
         File.Delete(owned);
-        if (data) File.Delete(marker);
+        if (removeData) File.Delete(marker);
         var work = InstallFiles.Child(root, @"install\work");
         if (Directory.Exists(work) && Directory.GetFileSystemEntries(work).Length == 0) RetryLocked(() => Directory.Delete(work));
         foreach (var relative in entries) { var folder = Path.GetDirectoryName(InstallFiles.Child(root, relative)); while (!InstallFiles.Same(root, folder)) { if (Directory.Exists(folder)) { if (Directory.GetFileSystemEntries(folder).Length != 0) break; RetryLocked(() => Directory.Delete(folder)); } folder = Path.GetDirectoryName(folder); } }
@@ -157,32 +157,32 @@ class Uninstall {
             if (!InstallFiles.Installed(installRoot)) throw new IOException("安装记录无效");
             using (var form = new Form { Text = "卸载咕咕赚钱助手同步器", Width = 680, Height = 380, StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, Font = new System.Drawing.Font("Microsoft YaHei UI", 10) }) {
                 var message = new Label { Left = 24, Top = 20, Width = 610, Height = 80, Text = "将卸载助手程序、专用运行环境、快捷方式及开机启动项。\n安装目录：" + installRoot };
-                var saved = new CheckBox { Left = 24, Top = 110, Width = 610, Height = 30, Text = "删除全部助手数据（配置、待上传扫描、更新包、缓存和日志）", Checked = false };
+                var deleteData = new CheckBox { Left = 24, Top = 110, Width = 610, Height = 30, Text = "删除全部助手数据（配置、待上传扫描、更新包、缓存和日志）", Checked = false };
                 var games = new CheckBox { Left = 24, Top = 150, Width = 610, Height = 30, Text = "同时删除已配置游戏中的咕咕赚钱助手插件、扫描记录和私人账本", Checked = false };
                 var note = new Label { Left = 24, Top = 194, Width = 610, Height = 70, Text = "勾选的数据删除后无法恢复。\n历史系统共享 .NET 不会删除；新版专用运行环境会随程序移除。" };
                 var ok = new Button { Left = 410, Top = 280, Width = 110, Height = 30, Text = "确认卸载", DialogResult = DialogResult.OK };
                 var cancel = new Button { Left = 535, Top = 280, Width = 100, Height = 30, Text = "取消", DialogResult = DialogResult.Cancel };
-                form.Controls.AddRange(new Control[] { message, saved, games, note, ok, cancel }); form.CancelButton = cancel;
+                form.Controls.AddRange(new Control[] { message, deleteData, games, note, ok, cancel }); form.CancelButton = cancel;
                 if (form.ShowDialog() != DialogResult.OK) return;
                 var temporary = Path.Combine(Path.GetTempPath(), "MeltaToUninstall-" + Guid.NewGuid().ToString("N") + ".exe");
                 File.Copy(Application.ExecutablePath, temporary);
-                Process.Start(new ProcessStartInfo(temporary, "--remove \"" + installRoot.TrimEnd('\\') + "\" " + Process.GetCurrentProcess().Id + " " + (saved.Checked ? "1" : "0") + " " + (games.Checked ? "1" : "0")) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
+                Process.Start(new ProcessStartInfo(temporary, "--remove \"" + installRoot.TrimEnd('\\') + "\" " + Process.GetCurrentProcess().Id + " " + (deleteData.Checked ? "1" : "0") + " " + (games.Checked ? "1" : "0")) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
                 return;
             }
         }
         if (args.Length != 5 || args[0] != "--remove" || !int.TryParse(args[2], out int parent) || !new[] {"0","1"}.Contains(args[3]) || !new[] {"0","1"}.Contains(args[4])) throw new IOException("卸载参数无效");
         var dir = Path.GetFullPath(args[1]);
         if (!InstallFiles.Same(Path.GetDirectoryName(Application.ExecutablePath), Path.GetTempPath()) || !Path.GetFileName(Application.ExecutablePath).StartsWith("MeltaToUninstall-")) throw new IOException("卸载程序位置无效");
-        try { using (var installer = Process.GetProcessById(parent)) { if (!InstallFiles.Same(Path.DirectorySeparatorChar == '/' ? InstallFiles.Image(parent) : installer.MainModule.FileName, Path.Combine(dir, "Uninstall.exe"))) throw new IOException("卸载来源不匹配"); if (!InstallFiles.Exited(installer, 15000)) throw new IOException("请关闭原卸载窗口"); } } catch (ArgumentException) { }
+        try { using (var originalUninstaller = Process.GetProcessById(parent)) { if (!InstallFiles.Same(Path.DirectorySeparatorChar == '/' ? InstallFiles.Image(parent) : originalUninstaller.MainModule.FileName, Path.Combine(dir, "Uninstall.exe"))) throw new IOException("卸载来源不匹配"); if (!InstallFiles.Exited(originalUninstaller, 15000)) throw new IOException("请关闭原卸载窗口"); } } catch (ArgumentException) { }
         if (!InstallFiles.Installed(dir)) throw new IOException("安装记录无效");
         InstallFiles.RequestExit(""); WaitForInstalledProcesses(dir);
-        using (var once = new Mutex(false, @"Local\GarsaNia.Assistant")) {
-            if (!InstallFiles.Acquire(once)) throw new IOException("请先从右下角托盘退出助手，再卸载");
+        using (var assistantMutex = new Mutex(false, @"Local\GarsaNia.Assistant")) {
+            if (!InstallFiles.Acquire(assistantMutex)) throw new IOException("请先从右下角托盘退出助手，再卸载");
             try {
-                if (args[4] == "1") RemoveGames(Games(dir));
+                if (args[4] == "1") RemoveFromGames(GameFolders(dir));
                 var target = Path.Combine(dir, "ValsaVio.exe");
-                Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.Programs), target);
-                Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), target);
+                RemoveShortcuts(Environment.GetFolderPath(Environment.SpecialFolder.Programs), target);
+                RemoveShortcuts(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), target);
                 using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true)) {
                     var value = run == null ? null : run.GetValue("GarsaNiaAssistant") as string;
                     if (value != null && value.StartsWith("\"" + target + "\"", StringComparison.OrdinalIgnoreCase)) run.DeleteValue("GarsaNiaAssistant", false);
@@ -192,7 +192,7 @@ class Uninstall {
                 if (!retained) RetryLocked(() => Directory.Delete(dir));
                 using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\GarsaNiaAssistant")) if (key != null && InstallFiles.Same((string)key.GetValue("InstallLocation"), dir)) { key.Close(); Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\GarsaNiaAssistant", false); }
                 MessageBox.Show("助手及专用运行环境已卸载。\n" + (args[3] == "1" ? "助手数据已删除。" : "助手数据已保留在：" + Path.Combine(dir, "data")) + "\n" + (args[4] == "1" ? "已配置游戏中的咕咕赚钱助手插件和数据已删除。" : "游戏内插件和数据已保留。") + (retained ? "\n安装目录仍有保留的文件：" + dir : ""), "卸载完成");
-            } finally { once.ReleaseMutex(); }
+            } finally { assistantMutex.ReleaseMutex(); }
         }
         } catch (Exception exception) { MessageBox.Show("卸载未完成：" + exception.Message, "咕咕赚钱助手同步器"); Environment.ExitCode = 1; }
         finally { CleanupSelf(); }
@@ -231,38 +231,38 @@ class Uninstall {
             Directory.CreateDirectory(save);
             File.WriteAllText(Path.Combine(save, "MELTATO.lua"), "private-ledger");
             File.WriteAllText(Path.Combine(save, "OtherAddon.lua"), "unrelated");
-            RemoveGames(new[] { game }, false);
+            RemoveFromGames(new[] { game }, false);
             if (Directory.Exists(addon) || File.Exists(Path.Combine(save, "MELTATO.lua")) || !File.Exists(Path.Combine(save, "OtherAddon.lua")) || !File.Exists(Path.Combine(otherAddon, "keep.lua"))) throw new Exception("game cleanup scope");
 
             var unrelatedSave = Path.Combine(game, "WTF", "Account", "SavedVariables");
             Directory.CreateDirectory(unrelatedSave);
             File.WriteAllText(Path.Combine(unrelatedSave, "keep.lua"), "unrelated");
             Directory.CreateDirectory(Path.Combine(game, "WTF", "Account", "EMPTY"));
-            RemoveGames(new[] { game, Path.Combine(root, "missing-game") }, false);
-            RemoveGames(new[] { game }, false);
+            RemoveFromGames(new[] { game, Path.Combine(root, "missing-game") }, false);
+            RemoveFromGames(new[] { game }, false);
             if (!File.Exists(Path.Combine(unrelatedSave, "keep.lua")) || !File.Exists(Path.Combine(save, "OtherAddon.lua"))) throw new Exception("missing save directories must preserve unrelated files");
 
-            var previousRuntime = Path.Combine(root, "modern");
-            Directory.CreateDirectory(Path.Combine(previousRuntime, "install", "work"));
-            Directory.CreateDirectory(Path.Combine(previousRuntime, "runtime", "zh-Hans"));
-            Directory.CreateDirectory(Path.Combine(previousRuntime, "data"));
-            File.WriteAllText(Path.Combine(previousRuntime, "runtime", "zh-Hans", "resources.dll"), "owned");
-            File.WriteAllLines(Path.Combine(previousRuntime, "install", "meltato-install.txt"), new[] { "GarsaNia.Assistant.Install.v2", "ValsaVio.exe" });
-            File.WriteAllLines(Path.Combine(previousRuntime, "install", "meltato-owned-files.txt"), new[] { @"runtime\zh-Hans\resources.dll", @"install\meltato-install.txt", @"install\meltato-owned-files.txt" });
-            File.WriteAllText(Path.Combine(previousRuntime, "install", "installation-event.json"), "{}");
-            RemoveOwned(previousRuntime, true);
-            if (Directory.GetFileSystemEntries(previousRuntime).Length != 0) throw new Exception("modern layout cleanup");
+            var modernRoot = Path.Combine(root, "modern");
+            Directory.CreateDirectory(Path.Combine(modernRoot, "install", "work"));
+            Directory.CreateDirectory(Path.Combine(modernRoot, "runtime", "zh-Hans"));
+            Directory.CreateDirectory(Path.Combine(modernRoot, "data"));
+            File.WriteAllText(Path.Combine(modernRoot, "runtime", "zh-Hans", "resources.dll"), "owned");
+            File.WriteAllLines(Path.Combine(modernRoot, "install", "meltato-install.txt"), new[] { "GarsaNia.Assistant.Install.v2", "ValsaVio.exe" });
+            File.WriteAllLines(Path.Combine(modernRoot, "install", "meltato-owned-files.txt"), new[] { @"runtime\zh-Hans\resources.dll", @"install\meltato-install.txt", @"install\meltato-owned-files.txt" });
+            File.WriteAllText(Path.Combine(modernRoot, "install", "installation-event.json"), "{}");
+            RemoveOwned(modernRoot, true);
+            if (Directory.GetFileSystemEntries(modernRoot).Length != 0) throw new Exception("modern layout cleanup");
 
-            var retainedEvent = Path.Combine(root, "retained");
-            Directory.CreateDirectory(Path.Combine(retainedEvent, "install"));
-            Directory.CreateDirectory(Path.Combine(retainedEvent, "data"));
-            File.WriteAllLines(Path.Combine(retainedEvent, "install", "meltato-install.txt"), new[] { "GarsaNia.Assistant.Install.v2", "ValsaVio.exe" });
-            File.WriteAllLines(Path.Combine(retainedEvent, "install", "meltato-owned-files.txt"), new[] { @"install\meltato-install.txt", @"install\meltato-owned-files.txt" });
-            File.WriteAllText(Path.Combine(retainedEvent, "install", "installation-event.json"), "{}");
-            File.WriteAllText(Path.Combine(retainedEvent, "install", "keep.txt"), "unrelated");
-            File.WriteAllText(Path.Combine(retainedEvent, "data", "pending.lua"), "pending");
-            RemoveOwned(retainedEvent, false);
-            if (File.Exists(Path.Combine(retainedEvent, "install", "installation-event.json")) || !File.Exists(Path.Combine(retainedEvent, "data", "pending.lua")) || !File.Exists(Path.Combine(retainedEvent, "install", "keep.txt")) || !InstallFiles.Installed(retainedEvent)) throw new Exception("installation event cleanup preserves pending scans and unrelated files");
+            var retainedRoot = Path.Combine(root, "retained");
+            Directory.CreateDirectory(Path.Combine(retainedRoot, "install"));
+            Directory.CreateDirectory(Path.Combine(retainedRoot, "data"));
+            File.WriteAllLines(Path.Combine(retainedRoot, "install", "meltato-install.txt"), new[] { "GarsaNia.Assistant.Install.v2", "ValsaVio.exe" });
+            File.WriteAllLines(Path.Combine(retainedRoot, "install", "meltato-owned-files.txt"), new[] { @"install\meltato-install.txt", @"install\meltato-owned-files.txt" });
+            File.WriteAllText(Path.Combine(retainedRoot, "install", "installation-event.json"), "{}");
+            File.WriteAllText(Path.Combine(retainedRoot, "install", "keep.txt"), "unrelated");
+            File.WriteAllText(Path.Combine(retainedRoot, "data", "pending.lua"), "pending");
+            RemoveOwned(retainedRoot, false);
+            if (File.Exists(Path.Combine(retainedRoot, "install", "installation-event.json")) || !File.Exists(Path.Combine(retainedRoot, "data", "pending.lua")) || !File.Exists(Path.Combine(retainedRoot, "install", "keep.txt")) || !InstallFiles.Installed(retainedRoot)) throw new Exception("installation event cleanup preserves pending scans and unrelated files");
 
             var longRoot = Path.Combine(root, "long-path");
             var longFolder = longRoot; for (int index = 0; index < 7; index++) longFolder = Path.Combine(longFolder, new string('x', 45));
