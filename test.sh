@@ -46,13 +46,12 @@ run "$out/ValsaVio.exe" --preview "$work/launched.png"; rc=$?
 [ $rc = 0 ] && [ -s "$work/launched.png" ] && pass "launcher forwards --preview to runtime/ValsaVio.exe and waits" || fail "launcher forwarding (exit $rc)"
 
 # The assistant as users run it against the stand-in servers, with a game folder that holds scans, a history
-# request and the addon: A1/A4/A5/A12 it uploads the scans, writes the market's reference prices and the requested
-# history into the addon and reports telemetry, started by the launcher with --tray as at login: hidden, with its icon
-# in the desktop's tray (trayer), whose menu opens it (打开助手) and quits it (退出助手, A10); A8 登录 signs in and
-# out; A9 开机自动启动 sets and clears the Run value.
-# Then S1 Setup installs into a new folder and starts the assistant, whose A7 update check finds the release the
-# server offers and opens the launcher's update window (L2), which downloads it and runs Setup to update (S2);
-# U1/U2 Uninstall removes it all.
+# request and the addon: it uploads the scans, writes the market's reference prices and the requested history into
+# the addon and reports telemetry, started by the launcher with --tray as at login: hidden, with its icon in the
+# desktop's tray (trayer), whose menu opens it (打开助手) and quits it (退出助手); 登录 signs in and out;
+# 开机自动启动 sets and clears the Run value.
+# Then Setup installs into a new folder and starts the assistant, whose update check finds the release the server
+# offers and opens the launcher's update window, which downloads it and runs Setup to update; Uninstall removes it all.
 until_() { local n=$1; shift; for _ in $(seq "$n"); do sleep 1; "$@" && return 0; done; return 1; }
 settings() { python3 -c "import json,sys;s=json.load(open(sys.argv[1],encoding='utf-8-sig'));sys.exit(0 if eval(sys.argv[2]) else 1)" "$data/settings.json" "$1" 2>/dev/null; }
 synced() { settings 'len(s["Transfers"])==2 and all(t["Status"]=="上传成功" for t in s["Transfers"])' && grep -q forever.normal.horde.cn "$addon/MeltaToWebPrices.lua" &&
