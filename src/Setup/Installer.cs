@@ -109,7 +109,7 @@ internal class Installer
                 Application.DoEvents();
                 using (var image = new Bitmap(form.Width, form.Height))
                 {
-                    if (Path.DirectorySeparatorChar == '/') { form.Refresh(); using (var screen = Graphics.FromImage(image)) screen.CopyFromScreen(form.Location, Point.Empty, form.Size); } // Mono's DrawToBitmap paints no child controls
+                    if (Path.DirectorySeparatorChar == '/') { form.Refresh(); using (var graphics = Graphics.FromImage(image)) graphics.CopyFromScreen(form.Location, Point.Empty, form.Size); } // Mono's DrawToBitmap paints no child controls
                     else form.DrawToBitmap(image, new Rectangle(0, 0, form.Width, form.Height));
                     image.Save(args[1]);
                 }
