@@ -61,7 +61,9 @@ shown() { xwininfo -root -tree | sed -n "s/.*\"$1\": ()  \([0-9]*\)x\([0-9]*\)+[
 press() { local w h x y; read -r w h x y < <(shown "$1") && xdotool mousemove $((x+w/2)) $((y+h/2)) click 1; }
 # tray KEY: opens the menu of the assistant's icon in the tray and picks an item: Down 打开助手, Up 退出助手.
 icon() { xwininfo -name panel -tree | sed -n 's/^ *0x[0-9a-f]* (has no name): ()  \([0-9]*\)x\([0-9]*\)+0+0  +\([0-9]*\)+\([0-9]*\)$/\1 \2 \3 \4/p' | awk '$1>1' | head -1 | grep .; }
-tray() { local w h x y; read -r w h x y < <(icon) && xdotool mousemove $((x+w/2)) $((y+h/2)) click 3 && sleep 1 && xdotool key "$1" Return; }
+# menu: a popup (a top-level window without a name) is on the screen.
+menu() { xwininfo -root -children | sed -n 's/^ *\(0x[0-9a-f]*\) (has no name): ().*/\1/p' | xargs -rn1 xwininfo -id | grep -q IsViewable; }
+tray() { local w h x y; read -r w h x y < <(icon) && xdotool mousemove $((x+w/2)) $((y+h/2)) click 3 && until_ 10 menu && xdotool key "$1" Return; }
 hidden() { [ "$(xwininfo -root -children | sed -n 's/^ *\(0x[0-9a-f]*\) "咕咕赚钱助手同步器".*/\1/p' | xargs -rn1 xwininfo -id | grep -c IsViewable)" = 0 ]; }
 running() { pgrep -f "mono[-a-z]* $1" > /dev/null; }
 autostart() { grep -q GarsaNiaAssistant "$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml" 2>/dev/null; }
@@ -91,7 +93,7 @@ if sh stubs/start.sh --version 0.3.78 > "$work/stubs.log" 2>&1; then
   waiting() { shown '等待旧版同步器退出.*' > /dev/null || { press '立即更新'; false; }; }
   until_ 90 waiting; tray Up  # quit the assistant from its tray
   until_ 60 shown '咕咕赚钱助手同步器已更新至 0.3.78.*' > /dev/null && grep -qx GarsaNia.Assistant.Install.v2 "$inst/install/meltato-install.txt" &&
-    pass "the update window downloads and verifies the release and Setup updates the installed tree" || fail "update through the launcher's window"
+    pass "the update window downloads and verifies the release and Setup updates the installed tree" || fail "update through the launcher's window: $(xwininfo -root -tree | awk '/^     0x/{f=/检查更新/} f' | grep -o '"[^"]*"' | sort -u | tr '\n' ' ') marker: $(head -1 "$inst/install/meltato-install.txt" 2>&1)"
   pkill -f "$work/inst"; sleep 1; entry=$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/garsaniaassistant
   HOME=$work PATH=$PWD/stubs/powershell:$PATH mono "$inst/Uninstall.exe" > "$work/uninstall.log" 2>&1 &
   until_ 30 press '删除全部助手数据.*' && press '确认卸载'
