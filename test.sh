@@ -61,10 +61,11 @@ shown() { xwininfo -root -tree | sed -n "s/.*\"$1\": ()  \([0-9]*\)x\([0-9]*\)+[
 press() { local w h x y; read -r w h x y < <(shown "$1") && xdotool mousemove $((x+w/2)) $((y+h/2)) click 1; }
 # tray KEY: opens the menu of the assistant's icon in the tray and picks an item: Down 打开助手, Up 退出助手.
 icon() { xwininfo -name panel -tree | sed -n 's/^ *0x[0-9a-f]* (has no name): ()  \([0-9]*\)x\([0-9]*\)+0+0  +\([0-9]*\)+\([0-9]*\)$/\1 \2 \3 \4/p' | awk '$1>1' | head -1 | grep .; }
-# menu: a popup (a top-level window without a name) is on the screen.
-menu() { xwininfo -root -children | sed -n 's/^ *\(0x[0-9a-f]*\) (has no name): ().*/\1/p' | xargs -rn1 xwininfo -id | grep -q IsViewable; }
+# viewable NAME: counts the top-level windows so named (xwininfo's form) that are on the screen; menu: a popup, which has no name, is.
+viewable() { xwininfo -root -children | sed -n "s/^ *\(0x[0-9a-f]*\) $1.*/\1/p" | xargs -rn1 xwininfo -id | grep -c IsViewable; }
+menu() { [ "$(viewable '(has no name): ()')" != 0 ]; }
 tray() { local w h x y; read -r w h x y < <(icon) && xdotool mousemove $((x+w/2)) $((y+h/2)) click 3 && until_ 10 menu && xdotool key "$1" Return; }
-hidden() { [ "$(xwininfo -root -children | sed -n 's/^ *\(0x[0-9a-f]*\) "咕咕赚钱助手同步器".*/\1/p' | xargs -rn1 xwininfo -id | grep -c IsViewable)" = 0 ]; }
+hidden() { [ "$(viewable '"咕咕赚钱助手同步器"')" = 0 ]; }
 running() { pgrep -f "mono[-a-z]* $1" > /dev/null; }
 autostart() { grep -q GarsaNiaAssistant "$work/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml" 2>/dev/null; }
 rm -rf stubs/out/data
