@@ -29,7 +29,7 @@ namespace GarsaNia
             var verifier = Base64Url(RandomNumberGenerator.GetBytes(32));
             var state = Base64Url(RandomNumberGenerator.GetBytes(32));
             var challenge = Base64Url(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)));
-            using var listener = new HttpListener();
+            var listener = new HttpListener();
             string redirect = "";
             for (var attempt = 0; attempt < 5; attempt++)
             {
@@ -41,8 +41,9 @@ namespace GarsaNia
                 listener.Prefixes.Clear();
                 listener.Prefixes.Add(redirect);
                 try { listener.Start(); break; }
-                catch (HttpListenerException) when (attempt < 4) { continue; }
+                catch (HttpListenerException) when (attempt < 4) { listener = new HttpListener(); continue; }
             }
+            using var started = listener;
             var start = await Post("/auth/native/start", new { code_challenge = challenge, state, redirect_uri = redirect });
             Process.Start(new ProcessStartInfo(start.GetProperty("authorization_url").GetString()!) { UseShellExecute = true });
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
@@ -93,7 +94,7 @@ namespace GarsaNia
             var data = await Post("/auth/handoff", new { }, true);
             return data.GetProperty("url").GetString()!;
         }
-        internal async Task Logout() { await Post("/auth/logout", new { }, true); Clear(); }
+        internal async Task Logout() { try { await Post("/auth/logout", new { }, true); } finally { Clear(); } }
         private void Clear() { settings.LocalAccountToken = ""; settings.LocalAccountEmail = ""; settings.LocalAccountId = ""; LocalStore.Save(settings); }
         public void Dispose() => http.Dispose();
     }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Text.Json;
 using System.Windows.Forms;
 
@@ -30,6 +31,21 @@ namespace GarsaNia
                 check(server.CapabilityCalls == 1 && server.RawUploads == 0, "required update blocks repeated upload attempts");
                 engine.CompleteRequiredUpdate();
                 check(transfer.Status == "等待上传" && engine.RequiredClientUpdate == null, "completed update resumes the retained scan");
+                using (var window = new MainForm(false, new Preferences()))
+                {
+                    const BindingFlags member = BindingFlags.NonPublic | BindingFlags.Instance;
+                    var sync = (System.Windows.Forms.Timer)typeof(MainForm).GetField("timer", member)!.GetValue(window)!;
+                    // The requirement arrives during a sync tick, which exit waits for.
+                    var tick = new TaskCompletionSource<bool>();
+                    typeof(SyncEngine).GetField("running", member)!.SetValue(typeof(MainForm).GetField("engine", member)!.GetValue(window), tick.Task);
+                    using var exit = new System.Windows.Forms.Timer { Interval = 100 };
+                    exit.Tick += (_, _) => { if (Application.OpenForms.OfType<RequiredUpdateDialog>().FirstOrDefault() is { } open) { exit.Stop(); open.ExitButton.PerformClick(); } };
+                    exit.Start();
+                    typeof(MainForm).GetMethod("ShowRequiredUpdate", member)!.Invoke(window, new object[] { requirement! });
+                    check(!sync.Enabled, "exit from the required-update dialog keeps sync stopped while the assistant shuts down");
+                    tick.SetResult(true);
+                    for (var wait = 0; wait < 200 && !window.IsDisposed; wait++) { Application.DoEvents(); Thread.Sleep(50); }
+                }
             }
             finally
             {

@@ -503,7 +503,7 @@ sealed class MainForm : Form
   using var dialog=new RequiredUpdateDialog(requirement);requiredUpdateDialog=dialog;
   dialog.UpdateRequested+=async()=>await ApplyRequiredUpdate(requirement,dialog);
   dialog.ExitRequested+=()=>{dialog.CloseForExit();Exit();};
-  dialog.ShowDialog(this);requiredUpdateDialog=null;if(!exiting&&!IsDisposed)timer.Start();
+  dialog.ShowDialog(this);requiredUpdateDialog=null;if(!exiting&&!stopping&&!IsDisposed)timer.Start();
  }
  async Task ApplyRequiredUpdate(ClientUpdateRequirement requirement,RequiredUpdateDialog dialog)
  {

@@ -696,6 +696,11 @@ internal static class SelfTest
                 Check(File.Exists(olderMarketTransfer.PayloadFile) && File.Exists(newerMarketTransfer.PayloadFile),
                     "busy response preserves all queued scans");
             }
+            var signedIn = new Preferences { LocalAccountToken = LocalStore.Protect("expired"), LocalAccountEmail = "player@example.com", LocalAccountId = "user-1" };
+            using (var account = new AccountLogin(signedIn))
+                try { account.Logout().GetAwaiter().GetResult(); } catch (Exception) { }
+            Check(signedIn.LocalAccountToken.Length == 0 && signedIn.LocalAccountEmail.Length == 0 && signedIn.LocalAccountId.Length == 0,
+                "sign-out clears the local sign-in when the account service refuses it");
         }
         finally { LocalStore.Root = originalState; Games.ClientRunning = originalRunning; }
         File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "self-test.txt"), report, System.Text.Encoding.UTF8);
