@@ -268,7 +268,7 @@ internal sealed class UpdateDialog : Form
                 {
                     handler = new HttpClientHandler { AllowAutoRedirect = false };
                 }
-                using (var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan })
+                using (var client = new HttpClient(handler, downloadHandler == null) { Timeout = Timeout.InfiniteTimeSpan })
                     await PackageDownload.Fetch(client, new Uri(release.executable),
                         temporary, release.size, release.sha256,
                         s => status.Text = s, "下载咕咕赚钱助手同步器", 6, 30000, 2000,
@@ -317,6 +317,7 @@ internal sealed class UpdateDialog : Form
                 var first = await Task.WhenAny(connected, exited, Task.Delay(30000));
                 if (first != connected)
                 {
+                    if (first != exited) installer.Kill();
                     await exited;
                     throw new IOException("更新程序未能连接，请重试。");
                 }
@@ -332,7 +333,7 @@ internal sealed class UpdateDialog : Form
                 }
                 await exited;
                 if (final == null || !final.StartsWith("SUCCESS\t") || installer.ExitCode != 0)
-                    throw new IOException(final == null ? "更新程序意外退出；请重试。" :
+                    throw new IOException(final == null || final.StartsWith("SUCCESS\t") ? "更新程序意外退出；请重试。" :
                         final.Substring("ERROR\t".Length).Replace("\\n", "\n"));
             }
         }
